@@ -1,0 +1,2111 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Net;
+using System.Net.Mail;
+using System.Net.Security;
+using System.Runtime.InteropServices;
+using System.Security;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Windows.Forms;
+
+internal partial class Module1
+{
+    [DllImport("msvcrt.dll", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [SuppressUnmanagedCodeSecurity]
+    internal unsafe static extern void* @new(uint size);
+
+    [DllImport("msvcrt.dll", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [SuppressUnmanagedCodeSecurity]
+    internal unsafe static extern void delete(void* ptr);
+
+    [DllImport("msvcrt.dll", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [SuppressUnmanagedCodeSecurity]
+    internal unsafe static extern int strcpy_s(sbyte* destination, uint destinationSize, sbyte* source);
+
+    internal unsafe static int GetAWSRegion(sbyte* displayName, int displayNameLen, sbyte* systemName, int systemNameLen, sbyte* errorMessage, int errMessageLen)
+    {
+        int result;
+        string text;
+        try
+        {
+            result = _GetAWSRegion(displayName, displayNameLen, systemName, systemNameLen);
+        }
+        catch (Exception ex)
+        {
+            if (errorMessage != null && errMessageLen != 0)
+            {
+                text = GetErrorMessage(ex);
+                CopyString(errorMessage, errMessageLen, text);
+                return 0;
+            }
+            return 0;
+        }
+        return result;
+    }
+
+    internal static QualaBex.IAwsStorage CreateStorage(string key, string secretKey)
+    {
+        return new QualaBex.S3(key, secretKey);
+    }
+
+    internal unsafe static void StoreTransferException(void* exSender, Exception ex)
+    {
+        Module1.StoreExceptionDetails(ex, (sbyte*)*(int*)((byte*)exSender + 16), *(int*)((byte*)exSender + 20), (sbyte*)*(int*)((byte*)exSender + 24), *(int*)((byte*)exSender + 28));
+    }
+
+    internal unsafe static QualaBex.IAwsStorage HolderStorage(Holder* e)
+    {
+        return Module1.GetStorage((d*)e);
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal unsafe static bool HasFileIterator(Holder* e)
+    {
+        int result;
+        if (Module1.GetFileIteratorRoot((f*)((byte*)e + 4)) == null)
+        {
+            result = 0;
+        }
+        else
+        {
+            result = 1;
+        }
+        return (byte)result != 0;
+    }
+
+    internal unsafe static void StartFileIterator(Holder* e, sbyte* container, int containerLen, sbyte* parentFolder, int parentFolderLen)
+    {
+        string text;
+        string text2 = Module1.MakeString(container, containerLen);
+        text = Module1.MakeString(parentFolder, parentFolderLen);
+        Module1.SetFileIteratorRoot((f*)((byte*)e + 4), Module1.GetStorageTarget((d*)e).StartFolderIterator(text2, text));
+    }
+
+    internal unsafe static QualaBex.IAwsFileIterator HolderFileIterator(Holder* e)
+    {
+        return Module1.GetFileIteratorRoot((f*)((byte*)e + 4));
+    }
+
+    internal unsafe static void EndFileIterator(Holder* e)
+    {
+        f* ptr = (f*)((byte*)e + 4);
+        IDisposable disposable = (IDisposable)Module1.GetFileIteratorRoot(ptr);
+        if (disposable != null)
+        {
+            disposable.Dispose();
+        }
+        Module1.SetFileIteratorRoot(ptr, null);
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal unsafe static bool HasMetaDataIterator(Holder* e)
+    {
+        int result;
+        if (Module1.GetMetaDataIteratorRoot((g*)((byte*)e + 8)) == null)
+        {
+            result = 0;
+        }
+        else
+        {
+            result = 1;
+        }
+        return (byte)result != 0;
+    }
+
+    internal unsafe static void StartMetaDataIterator(Holder* e, sbyte* container, int containerLen, sbyte* file, int fileLen)
+    {
+        string text;
+        string text2 = Module1.MakeString(container, containerLen);
+        text = Module1.MakeString(file, fileLen);
+        Module1.SetMetaDataIteratorRoot((g*)((byte*)e + 8), Module1.GetStorageTarget((d*)e).StartMetaDataIterator(text2, text));
+    }
+
+    internal unsafe static QualaBex.IAwsMetaDataIterator HolderMetaDataIterator(Holder* e)
+    {
+        return Module1.GetMetaDataIteratorRoot((g*)((byte*)e + 8));
+    }
+
+    internal unsafe static void EndMetaDataIterator(Holder* e)
+    {
+        g* ptr = (g*)((byte*)e + 8);
+        IDisposable disposable = (IDisposable)Module1.GetMetaDataIteratorRoot(ptr);
+        if (disposable != null)
+        {
+            disposable.Dispose();
+        }
+        Module1.SetMetaDataIteratorRoot(ptr, null);
+    }
+
+    internal unsafe static void SetTransferCallback(Holder* e, IAWSTransfer* callback, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    {
+        *(int*)((byte*)e + 16) = (int)errorMessage;
+        *(int*)((byte*)e + 20) = errMessageLen;
+        *(int*)((byte*)e + 24) = (int)errorCode;
+        *(int*)((byte*)e + 28) = errorCodeLen;
+        Module1.GetCallbackTarget((h*)((byte*)e + 12)).SetTransferCallback(callback, &StoreTransferException, (void*)e);
+    }
+
+    internal unsafe static int _ConnectToS3(sbyte* key, int keyLen, sbyte* secretKey, int secretKeyLen)
+    {
+        Holder* ptr;
+        int result;
+        bool flag;
+        string text = Module1.MakeString(key, keyLen);
+        string text2 = Module1.MakeString(secretKey, secretKeyLen);
+        QualaBex.IAwsStorage awsStorage = Module1.CreateStorage(text, text2);
+        if (awsStorage != null)
+        {
+            ptr = (Holder*)Module1.@new(32U);
+            flag = false;
+            try
+            {
+                if (ptr != null)
+                {
+                    result = (int)Module1.bu(ptr, awsStorage);
+                    flag = true;
+                }
+                else
+                {
+                    result = 0;
+                    flag = true;
+                }
+            }
+            catch
+            {
+                if (!flag)
+                {
+                    Module1.delete((void*)ptr);
+                }
+                throw;
+            }
+            return result;
+        }
+        return 0;
+    }
+
+    internal unsafe static int _GetContainer(int netPtr, sbyte* container, int containerLen, sbyte* regionDisplayName, int regionDisplayNameLen, sbyte* regionSystemName, int regionSystemNameLen)
+    {
+        string text = null;
+        string text3 = null;
+        string text4 = null;
+        if (Module1.GetStorage((d*)netPtr).NextContainer(out text3, out text4, out text))
+        {
+            Module1.CopyString(container, containerLen, text3);
+            Module1.CopyString(regionDisplayName, regionDisplayNameLen, text4);
+            Module1.CopyString(regionSystemName, regionSystemNameLen, text);
+            return 1;
+        }
+        return 0;
+    }
+
+    internal unsafe static int _CreateContainer(int netPtr, sbyte* container, int containerLen, sbyte* region, int regionLen)
+    {
+        string text;
+        string text2 = Module1.MakeString(container, containerLen);
+        text = Module1.MakeString(region, regionLen);
+        return Module1.GetStorage((d*)netPtr).CreateContainer(text2, text);
+    }
+
+    internal unsafe static int _DeleteContainer(int netPtr, sbyte* container, int containerLen)
+    {
+        string container2 = Module1.MakeString(container, containerLen);
+        return Module1.GetStorage((d*)netPtr).DeleteContainer(container2);
+    }
+
+    internal unsafe static int _CreateFolder(int netPtr, sbyte* container, int containerLen, sbyte* folder, int folderLen)
+    {
+        string text;
+        string text2 = Module1.MakeString(container, containerLen);
+        text = Module1.MakeString(folder, folderLen);
+        return Module1.GetStorage((d*)netPtr).CreateFolder(text2, text);
+    }
+
+    internal unsafe static int _DeleteFolder(int netPtr, sbyte* container, int containerLen, sbyte* folder, int folderLen)
+    {
+        string text;
+        string text2 = Module1.MakeString(container, containerLen);
+        text = Module1.MakeString(folder, folderLen);
+        return Module1.GetStorage((d*)netPtr).DeleteFolder(text2, text);
+    }
+
+    internal unsafe static int _DeleteFile(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen)
+    {
+        string text;
+        string text2 = Module1.MakeString(container, containerLen);
+        text = Module1.MakeString(fileName, fileNameLen);
+        return Module1.GetStorage((d*)netPtr).DeleteFile(text2, text);
+    }
+
+    internal unsafe static int _FileExists(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen)
+    {
+        string text;
+        string text2 = Module1.MakeString(container, containerLen);
+        text = Module1.MakeString(fileName, fileNameLen);
+        return Module1.GetStorage((d*)netPtr).FileExists(text2, text);
+    }
+
+    internal unsafe static int _CancelTransfer(int netPtr)
+    {
+        return Module1.GetStorage((d*)netPtr).CancelTransfer();
+    }
+
+    internal unsafe static void _GetTemporaryURL(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, int days, int hours, int minutes, sbyte* ret, int retLen)
+    {
+        string text;
+        string text2;
+        string text3 = Module1.MakeString(container, containerLen);
+        text2 = Module1.MakeString(fileName, fileNameLen);
+        text = Module1.GetStorage((d*)netPtr).GetTemporaryURL(text3, text2, days, hours, minutes);
+        Module1.CopyString(ret, retLen, text);
+    }
+
+    internal unsafe static void _GetPermanentURL(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* ret, int retLen)
+    {
+        string text;
+        string text2;
+        string text3 = Module1.MakeString(container, containerLen);
+        text2 = Module1.MakeString(fileName, fileNameLen);
+        text = Module1.GetStorage((d*)netPtr).GetPermanentURL(text3, text2);
+        Module1.CopyString(ret, retLen, text);
+    }
+
+    internal unsafe static int _AllowPublicAccess(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, int setPublic)
+    {
+        byte num;
+        string text;
+        string text2 = Module1.MakeString(container, containerLen);
+        text = Module1.MakeString(fileName, fileNameLen);
+        byte b;
+        if (setPublic == 0)
+        {
+            b = 0;
+        }
+        else
+        {
+            b = 1;
+        }
+        num = b;
+        return Module1.GetStorage((d*)netPtr).AllowPublicAccess(text2, text, num != 0);
+    }
+
+    internal unsafe static int _HasPublicAccess(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen)
+    {
+        string text;
+        string text2 = Module1.MakeString(container, containerLen);
+        text = Module1.MakeString(fileName, fileNameLen);
+        QualaBex.IAwsStorage awsStorage = Module1.GetStorage((d*)netPtr);
+        int result;
+        if (!awsStorage.HasPublicAccess(text2, text))
+        {
+            result = 0;
+        }
+        else
+        {
+            result = 1;
+        }
+        return result;
+    }
+
+    internal unsafe static int _GetMetaData(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* key, int keyLen, sbyte* ret, int retLen)
+    {
+        int metaData;
+        string value = null;
+        string text = Module1.MakeString(container, containerLen);
+        string text2 = Module1.MakeString(fileName, fileNameLen);
+        string key2 = Module1.MakeString(key, keyLen);
+        metaData = Module1.GetStorage((d*)netPtr).GetMetaData(text, text2, key2, out value);
+        if (metaData == 0)
+        {
+            Module1.CopyString(ret, retLen, value);
+        }
+        return metaData;
+    }
+
+    internal unsafe static int _SetAllMetaData(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* metaData, int metaDataLen)
+    {
+        char[] array;
+        string[] metaDataArray;
+        string text = Module1.MakeString(container, containerLen);
+        string text2 = Module1.MakeString(fileName, fileNameLen);
+        string text3 = Module1.MakeString(metaData, metaDataLen);
+        array = new char[1];
+        array[0] = Convert.ToChar(2);
+        metaDataArray = text3.Split(array, StringSplitOptions.RemoveEmptyEntries);
+        return Module1.GetStorage((d*)netPtr).SetAllMetaData(text, text2, metaDataArray);
+    }
+
+    internal unsafe static int _SetMetaData(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* key, int keyLen, sbyte* value, int valueLen)
+    {
+        string metaDataValue;
+        string text;
+        string container2 = Module1.MakeString(container, containerLen);
+        text = Module1.MakeString(fileName, fileNameLen);
+        string key2 = Module1.MakeString(key, keyLen);
+        metaDataValue = Module1.MakeString(value, valueLen);
+        return Module1.GetStorage((d*)netPtr).SetMetaData(container2, text, key2, metaDataValue);
+    }
+
+    internal unsafe static int _RemoveMetaData(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* key, int keyLen)
+    {
+        string key2;
+        string text = Module1.MakeString(container, containerLen);
+        string fileName2 = Module1.MakeString(fileName, fileNameLen);
+        key2 = Module1.MakeString(key, keyLen);
+        return Module1.GetStorage((d*)netPtr).RemoveMetaData(text, fileName2, key2);
+    }
+
+    internal unsafe static int ProcessException(Exception ex, int netPtr, QualaBex.StorageOp op, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    {
+        int result;
+        Module1.StoreExceptionDetails(ex, errorMessage, errMessageLen, errorCode, errorCodeLen);
+        if (ex is Amazon.Runtime.AmazonServiceException)
+        {
+            Amazon.Runtime.AmazonServiceException ex2 = (Amazon.Runtime.AmazonServiceException)ex;
+            result = Module1.GetStorage((d*)netPtr).MapError(op, ex2.ErrorCode);
+        }
+        else
+        {
+            result = 90;
+        }
+        return result;
+    }
+
+    internal unsafe static int ConnectToS3(sbyte* key, int keyLen, sbyte* secretKey, int secretKeyLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    {
+        int result;
+        try
+        {
+            result = Module1._ConnectToS3(key, keyLen, secretKey, secretKeyLen);
+        }
+        catch (Exception ex)
+        {
+            Module1.StoreExceptionDetails(ex, errorMessage, errMessageLen, errorCode, errorCodeLen);
+            return 0;
+        }
+        return result;
+    }
+
+    internal unsafe static void DisconnectFromS3(int ptr)
+    {
+        if (ptr != 0)
+        {
+            Module1.bv((Holder*)ptr);
+            Module1.delete((void*)ptr);
+        }
+    }
+
+    internal unsafe static void* DestroyHolder(Holder* e, uint flags)
+    {
+        Module1.bv(e);
+        if ((flags & 1U) != 0U)
+        {
+            Module1.delete((void*)e);
+        }
+        return e;
+    }
+
+    internal unsafe static int GetContainer(int netPtr, sbyte* container, int containerLen, sbyte* regionDisplayName, int regionDisplayNameLen, sbyte* regionSystemName, int regionSystemNameLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    {
+        int result;
+        try
+        {
+            result = Module1._GetContainer(netPtr, container, containerLen, regionDisplayName, regionDisplayNameLen, regionSystemName, regionSystemNameLen);
+        }
+        catch (Exception ex)
+        {
+            Module1.StoreExceptionDetails(ex, errorMessage, errMessageLen, errorCode, errorCodeLen);
+            result = 0;
+        }
+        return result;
+    }
+
+    internal unsafe static int CreateContainer(int netPtr, sbyte* container, int containerLen, sbyte* region, int regionLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    {
+        int result;
+        Amazon.Runtime.AmazonServiceException ex;
+        try
+        {
+            result = Module1._CreateContainer(netPtr, container, containerLen, region, regionLen);
+        }
+        catch (Exception ex2)
+        {
+            Module1.StoreExceptionDetails(ex2, errorMessage, errMessageLen, errorCode, errorCodeLen);
+            ex = ex2 as Amazon.Runtime.AmazonServiceException;
+            if (ex != null)
+            {
+                result = Module1.GetStorage((d*)netPtr).MapError(QualaBex.StorageOp.Create, ex.ErrorCode);
+            }
+            else
+            {
+                result = 90;
+            }
+        }
+        return result;
+    }
+
+    internal unsafe static int DeleteContainer(int netPtr, sbyte* container, int containerLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    {
+        int result;
+        Amazon.Runtime.AmazonServiceException ex;
+        try
+        {
+            result = Module1._DeleteContainer(netPtr, container, containerLen);
+        }
+        catch (Exception ex2)
+        {
+            Module1.StoreExceptionDetails(ex2, errorMessage, errMessageLen, errorCode, errorCodeLen);
+            ex = ex2 as Amazon.Runtime.AmazonServiceException;
+            if (ex != null)
+            {
+                result = Module1.GetStorage((d*)netPtr).MapError(QualaBex.StorageOp.Delete, ex.ErrorCode);
+            }
+            else
+            {
+                result = 90;
+            }
+        }
+        return result;
+    }
+
+    internal unsafe static int CreateFolder(int netPtr, sbyte* container, int containerLen, sbyte* folder, int folderLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    {
+        int result;
+        Amazon.Runtime.AmazonServiceException ex;
+        try
+        {
+            result = Module1._CreateFolder(netPtr, container, containerLen, folder, folderLen);
+        }
+        catch (Exception ex2)
+        {
+            Module1.StoreExceptionDetails(ex2, errorMessage, errMessageLen, errorCode, errorCodeLen);
+            ex = ex2 as Amazon.Runtime.AmazonServiceException;
+            if (ex != null)
+            {
+                result = Module1.GetStorage((d*)netPtr).MapError(QualaBex.StorageOp.Create, ex.ErrorCode);
+            }
+            else
+            {
+                result = 90;
+            }
+        }
+        return result;
+    }
+
+    internal unsafe static int DeleteFolder(int netPtr, sbyte* container, int containerLen, sbyte* folder, int folderLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    {
+        int result;
+        Amazon.Runtime.AmazonServiceException ex;
+        try
+        {
+            result = Module1._DeleteFolder(netPtr, container, containerLen, folder, folderLen);
+        }
+        catch (Exception ex2)
+        {
+            Module1.StoreExceptionDetails(ex2, errorMessage, errMessageLen, errorCode, errorCodeLen);
+            ex = ex2 as Amazon.Runtime.AmazonServiceException;
+            if (ex != null)
+            {
+                result = Module1.GetStorage((d*)netPtr).MapError(QualaBex.StorageOp.Delete, ex.ErrorCode);
+            }
+            else
+            {
+                result = 90;
+            }
+        }
+        return result;
+    }
+
+    internal unsafe static int GetNextFile(int netPtr, sbyte* container, int containerLen, sbyte* parentFolder, int parentFolderLen, sbyte* file, int fileLen, int* isFolder, int* modifiedDate, int* modifiedTime, uint* loSize, int* highSize, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    {
+        int result;
+        try
+        {
+            result = Module1._GetNextFile(netPtr, container, containerLen, parentFolder, parentFolderLen, file, fileLen, isFolder, modifiedDate, modifiedTime, loSize, highSize);
+        }
+        catch (Exception ex)
+        {
+            Module1.StoreExceptionDetails(ex, errorMessage, errMessageLen, errorCode, errorCodeLen);
+            result = 0;
+        }
+        return result;
+    }
+
+    internal unsafe static int UploadFile(int netPtr, sbyte* sourceFile, int sourceFileLen, sbyte* container, int containerLen, sbyte* destinationFile, int destinationFileLen, int asynchronous, int encrypted, IAWSTransfer* callback, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    {
+        int result;
+        Amazon.Runtime.AmazonServiceException ex;
+        try
+        {
+            result = Module1._UploadFile(netPtr, sourceFile, sourceFileLen, container, containerLen, destinationFile, destinationFileLen, asynchronous, encrypted, callback, errorMessage, errMessageLen, errorCode, errorCodeLen);
+        }
+        catch (Exception ex2)
+        {
+            Module1.StoreExceptionDetails(ex2, errorMessage, errMessageLen, errorCode, errorCodeLen);
+            ex = ex2 as Amazon.Runtime.AmazonServiceException;
+            if (ex != null)
+            {
+                result = Module1.GetStorage((d*)netPtr).MapError(QualaBex.StorageOp.Upload, ex.ErrorCode);
+            }
+            else
+            {
+                result = 90;
+            }
+        }
+        return result;
+    }
+
+    internal unsafe static int DownloadFile(int netPtr, sbyte* container, int containerLen, sbyte* sourceFile, int sourceFileLen, sbyte* destinationFile, int destinationFileLen, int asynchronous, IAWSTransfer* callback, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    {
+        int result;
+        Amazon.Runtime.AmazonServiceException ex;
+        try
+        {
+            result = Module1._DownloadFile(netPtr, container, containerLen, sourceFile, sourceFileLen, destinationFile, destinationFileLen, asynchronous, callback, errorMessage, errMessageLen, errorCode, errorCodeLen);
+        }
+        catch (Exception ex2)
+        {
+            Module1.StoreExceptionDetails(ex2, errorMessage, errMessageLen, errorCode, errorCodeLen);
+            ex = ex2 as Amazon.Runtime.AmazonServiceException;
+            if (ex != null)
+            {
+                result = Module1.GetStorage((d*)netPtr).MapError(QualaBex.StorageOp.Download, ex.ErrorCode);
+            }
+            else
+            {
+                result = 90;
+            }
+        }
+        return result;
+    }
+
+    internal unsafe static int DeleteFile(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    {
+        int result;
+        Amazon.Runtime.AmazonServiceException ex;
+        try
+        {
+            result = Module1._DeleteFile(netPtr, container, containerLen, fileName, fileNameLen);
+        }
+        catch (Exception ex2)
+        {
+            Module1.StoreExceptionDetails(ex2, errorMessage, errMessageLen, errorCode, errorCodeLen);
+            ex = ex2 as Amazon.Runtime.AmazonServiceException;
+            if (ex != null)
+            {
+                result = Module1.GetStorage((d*)netPtr).MapError(QualaBex.StorageOp.Delete, ex.ErrorCode);
+            }
+            else
+            {
+                result = 90;
+            }
+        }
+        return result;
+    }
+
+    internal unsafe static int FileExists(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    {
+        int result;
+        Amazon.Runtime.AmazonServiceException ex;
+        try
+        {
+            result = Module1._FileExists(netPtr, container, containerLen, fileName, fileNameLen);
+        }
+        catch (Exception ex2)
+        {
+            Module1.StoreExceptionDetails(ex2, errorMessage, errMessageLen, errorCode, errorCodeLen);
+            ex = ex2 as Amazon.Runtime.AmazonServiceException;
+            if (ex != null)
+            {
+                result = Module1.GetStorage((d*)netPtr).MapError(QualaBex.StorageOp.Delete, ex.ErrorCode);
+            }
+            else
+            {
+                result = 90;
+            }
+        }
+        return result;
+    }
+
+    internal unsafe static int CancelTransfer(int netPtr, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    {
+        int result;
+        Amazon.Runtime.AmazonServiceException ex;
+        try
+        {
+            result = Module1._CancelTransfer(netPtr);
+        }
+        catch (Exception ex2)
+        {
+            Module1.StoreExceptionDetails(ex2, errorMessage, errMessageLen, errorCode, errorCodeLen);
+            ex = ex2 as Amazon.Runtime.AmazonServiceException;
+            if (ex != null)
+            {
+                result = Module1.GetStorage((d*)netPtr).MapError(QualaBex.StorageOp.Cancel, ex.ErrorCode);
+            }
+            else
+            {
+                result = 90;
+            }
+        }
+        return result;
+    }
+
+    internal unsafe static void GetTemporaryURL(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, int days, int hours, int minutes, sbyte* ret, int retLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    {
+        try
+        {
+            Module1._GetTemporaryURL(netPtr, container, containerLen, fileName, fileNameLen, days, hours, minutes, ret, retLen);
+        }
+        catch (Exception ex)
+        {
+            Module1.StoreExceptionDetails(ex, errorMessage, errMessageLen, errorCode, errorCodeLen);
+        }
+    }
+
+    internal unsafe static void GetPermanentURL(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* ret, int retLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    {
+        try
+        {
+            Module1._GetPermanentURL(netPtr, container, containerLen, fileName, fileNameLen, ret, retLen);
+        }
+        catch (Exception ex)
+        {
+            Module1.StoreExceptionDetails(ex, errorMessage, errMessageLen, errorCode, errorCodeLen);
+        }
+    }
+
+    internal unsafe static int AllowPublicAccess(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, int setPublic, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    {
+        int result;
+        Amazon.Runtime.AmazonServiceException ex;
+        try
+        {
+            result = Module1._AllowPublicAccess(netPtr, container, containerLen, fileName, fileNameLen, setPublic);
+        }
+        catch (Exception ex2)
+        {
+            Module1.StoreExceptionDetails(ex2, errorMessage, errMessageLen, errorCode, errorCodeLen);
+            ex = ex2 as Amazon.Runtime.AmazonServiceException;
+            if (ex != null)
+            {
+                result = Module1.GetStorage((d*)netPtr).MapError(QualaBex.StorageOp.PublicAccess, ex.ErrorCode);
+            }
+            else
+            {
+                result = 90;
+            }
+        }
+        return result;
+    }
+
+    internal unsafe static int HasPublicAccess(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    {
+        int result;
+        Amazon.Runtime.AmazonServiceException ex;
+        try
+        {
+            result = Module1._HasPublicAccess(netPtr, container, containerLen, fileName, fileNameLen);
+        }
+        catch (Exception ex2)
+        {
+            Module1.StoreExceptionDetails(ex2, errorMessage, errMessageLen, errorCode, errorCodeLen);
+            ex = ex2 as Amazon.Runtime.AmazonServiceException;
+            if (ex != null)
+            {
+                result = Module1.GetStorage((d*)netPtr).MapError(QualaBex.StorageOp.PublicAccess, ex.ErrorCode);
+            }
+            else
+            {
+                result = 90;
+            }
+        }
+        return result;
+    }
+
+    internal unsafe static int GetNextMetaData(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* key, int keyLen, sbyte* value, int valueLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    {
+        int result;
+        try
+        {
+            result = Module1._GetNextMetaData(netPtr, container, containerLen, fileName, fileNameLen, key, keyLen, value, valueLen);
+        }
+        catch (Exception ex)
+        {
+            Module1.StoreExceptionDetails(ex, errorMessage, errMessageLen, errorCode, errorCodeLen);
+            result = 0;
+        }
+        return result;
+    }
+
+    internal unsafe static int GetMetaData(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* key, int keyLen, sbyte* ret, int retLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    {
+        int result;
+        Amazon.Runtime.AmazonServiceException ex;
+        try
+        {
+            result = Module1._GetMetaData(netPtr, container, containerLen, fileName, fileNameLen, key, keyLen, ret, retLen);
+        }
+        catch (Exception ex2)
+        {
+            Module1.StoreExceptionDetails(ex2, errorMessage, errMessageLen, errorCode, errorCodeLen);
+            ex = ex2 as Amazon.Runtime.AmazonServiceException;
+            if (ex != null)
+            {
+                result = Module1.GetStorage((d*)netPtr).MapError(QualaBex.StorageOp.GetMetaData, ex.ErrorCode);
+            }
+            else
+            {
+                result = 90;
+            }
+        }
+        return result;
+    }
+
+    internal unsafe static int SetAllMetaData(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* metaData, int metaDataLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    {
+        int result;
+        Amazon.Runtime.AmazonServiceException ex;
+        try
+        {
+            result = Module1._SetAllMetaData(netPtr, container, containerLen, fileName, fileNameLen, metaData, metaDataLen);
+        }
+        catch (Exception ex2)
+        {
+            Module1.StoreExceptionDetails(ex2, errorMessage, errMessageLen, errorCode, errorCodeLen);
+            ex = ex2 as Amazon.Runtime.AmazonServiceException;
+            if (ex != null)
+            {
+                result = Module1.GetStorage((d*)netPtr).MapError(QualaBex.StorageOp.SetMetaData, ex.ErrorCode);
+            }
+            else
+            {
+                result = 90;
+            }
+        }
+        return result;
+    }
+
+    internal unsafe static int SetMetaData(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* key, int keyLen, sbyte* value, int valueLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    {
+        int result;
+        Amazon.Runtime.AmazonServiceException ex;
+        try
+        {
+            result = Module1._SetMetaData(netPtr, container, containerLen, fileName, fileNameLen, key, keyLen, value, valueLen);
+        }
+        catch (Exception ex2)
+        {
+            Module1.StoreExceptionDetails(ex2, errorMessage, errMessageLen, errorCode, errorCodeLen);
+            ex = ex2 as Amazon.Runtime.AmazonServiceException;
+            if (ex != null)
+            {
+                result = Module1.GetStorage((d*)netPtr).MapError(QualaBex.StorageOp.SetMetaData, ex.ErrorCode);
+            }
+            else
+            {
+                result = 90;
+            }
+        }
+        return result;
+    }
+
+    internal unsafe static int RemoveMetaData(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* key, int keyLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    {
+        int result;
+        Amazon.Runtime.AmazonServiceException ex;
+        try
+        {
+            result = Module1._RemoveMetaData(netPtr, container, containerLen, fileName, fileNameLen, key, keyLen);
+        }
+        catch (Exception ex2)
+        {
+            Module1.StoreExceptionDetails(ex2, errorMessage, errMessageLen, errorCode, errorCodeLen);
+            ex = ex2 as Amazon.Runtime.AmazonServiceException;
+            if (ex != null)
+            {
+                result = Module1.GetStorage((d*)netPtr).MapError(QualaBex.StorageOp.RemoveMetaData, ex.ErrorCode);
+            }
+            else
+            {
+                result = 90;
+            }
+        }
+        return result;
+    }
+
+    [SecuritySafeCritical]
+    [DebuggerStepThrough]
+    internal unsafe static d* InitStorageRoot(d* e)
+    {
+        IntPtr ptr = (IntPtr)GCHandle.Alloc(null);
+        *(int*)e = (int)ptr.ToPointer();
+        return e;
+    }
+
+    [SecurityCritical]
+    [DebuggerStepThrough]
+    internal unsafe static void FreeStorageRoot(d* e)
+    {
+        IntPtr gptr = new IntPtr(*(int*)e);
+        GCHandle gchandle = (GCHandle)gptr;
+        gchandle.Free();
+        *(int*)e = 0;
+    }
+
+    [DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static d* SetStorageRoot(d* e, QualaBex.IAwsStorage value)
+    {
+        IntPtr gptr = new IntPtr(*(int*)e);
+        GCHandle gchandle = (GCHandle)gptr;
+        gchandle.Target = value;
+        return e;
+    }
+
+    [SecuritySafeCritical]
+    internal unsafe static QualaBex.IAwsStorage GetStorage(d* e)
+    {
+        IntPtr gptr = new IntPtr(*(int*)e);
+        GCHandle gchandle = (GCHandle)gptr;
+        return (QualaBex.IAwsStorage)gchandle.Target;
+    }
+
+    [SecuritySafeCritical]
+    internal unsafe static QualaBex.IAwsStorage GetStorageTarget(d* e)
+    {
+        IntPtr gptr = new IntPtr(*(int*)e);
+        GCHandle gchandle = (GCHandle)gptr;
+        return (QualaBex.IAwsStorage)gchandle.Target;
+    }
+
+    [SecuritySafeCritical]
+    [DebuggerStepThrough]
+    internal unsafe static f* InitFileIteratorRoot(f* e)
+    {
+        IntPtr ptr = (IntPtr)GCHandle.Alloc(null);
+        *(int*)e = (int)ptr.ToPointer();
+        return e;
+    }
+
+    [DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static void FreeFileIteratorRoot(f* e)
+    {
+        IntPtr gptr = new IntPtr(*(int*)e);
+        GCHandle gchandle = (GCHandle)gptr;
+        gchandle.Free();
+        *(int*)e = 0;
+    }
+
+    [SecurityCritical]
+    [DebuggerStepThrough]
+    internal unsafe static f* SetFileIteratorRoot(f* e, QualaBex.IAwsFileIterator value)
+    {
+        IntPtr gptr = new IntPtr(*(int*)e);
+        GCHandle gchandle = (GCHandle)gptr;
+        gchandle.Target = value;
+        return e;
+    }
+
+    [SecuritySafeCritical]
+    internal unsafe static QualaBex.IAwsFileIterator GetFileIteratorRoot(f* e)
+    {
+        IntPtr gptr = new IntPtr(*(int*)e);
+        GCHandle gchandle = (GCHandle)gptr;
+        return (QualaBex.IAwsFileIterator)gchandle.Target;
+    }
+
+    [DebuggerStepThrough]
+    [SecuritySafeCritical]
+    internal unsafe static g* InitMetaDataIteratorRoot(g* e)
+    {
+        IntPtr ptr = (IntPtr)GCHandle.Alloc(null);
+        *(int*)e = (int)ptr.ToPointer();
+        return e;
+    }
+
+    [DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static void FreeMetaDataIteratorRoot(g* e)
+    {
+        IntPtr gptr = new IntPtr(*(int*)e);
+        GCHandle gchandle = (GCHandle)gptr;
+        gchandle.Free();
+        *(int*)e = 0;
+    }
+
+    [DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static g* SetMetaDataIteratorRoot(g* e, QualaBex.IAwsMetaDataIterator value)
+    {
+        IntPtr gptr = new IntPtr(*(int*)e);
+        GCHandle gchandle = (GCHandle)gptr;
+        gchandle.Target = value;
+        return e;
+    }
+
+    [SecuritySafeCritical]
+    internal unsafe static QualaBex.IAwsMetaDataIterator GetMetaDataIteratorRoot(g* e)
+    {
+        IntPtr gptr = new IntPtr(*(int*)e);
+        GCHandle gchandle = (GCHandle)gptr;
+        return (QualaBex.IAwsMetaDataIterator)gchandle.Target;
+    }
+
+    [SecuritySafeCritical]
+    [DebuggerStepThrough]
+    internal unsafe static h* InitCallbackRoot(h* e)
+    {
+        IntPtr ptr = (IntPtr)GCHandle.Alloc(null);
+        *(int*)e = (int)ptr.ToPointer();
+        return e;
+    }
+
+    [SecurityCritical]
+    [DebuggerStepThrough]
+    internal unsafe static void FreeCallbackRoot(h* e)
+    {
+        IntPtr gptr = new IntPtr(*(int*)e);
+        GCHandle gchandle = (GCHandle)gptr;
+        gchandle.Free();
+        *(int*)e = 0;
+    }
+
+    [DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static h* SetCallbackRoot(h* e, QualaBex.HolderCallback value)
+    {
+        IntPtr gptr = new IntPtr(*(int*)e);
+        GCHandle gchandle = (GCHandle)gptr;
+        gchandle.Target = value;
+        return e;
+    }
+
+    [SecuritySafeCritical]
+    internal unsafe static QualaBex.HolderCallback GetCallbackRoot(h* e)
+    {
+        IntPtr gptr = new IntPtr(*(int*)e);
+        GCHandle gchandle = (GCHandle)gptr;
+        return (QualaBex.HolderCallback)gchandle.Target;
+    }
+
+    [SecuritySafeCritical]
+    internal unsafe static QualaBex.HolderCallback GetCallbackTarget(h* e)
+    {
+        IntPtr gptr = new IntPtr(*(int*)e);
+        GCHandle gchandle = (GCHandle)gptr;
+        return (QualaBex.HolderCallback)gchandle.Target;
+    }
+
+    internal static MailAddress ToMailAddress(string address, Encoding encoding)
+    {
+        int num;
+        if (encoding == null)
+        {
+            return new MailAddress(address);
+        }
+        num = address.IndexOf('<');
+        if (num > 0)
+        {
+            return new MailAddress(address.Substring(num), address.Substring(0, num - 1), encoding);
+        }
+        return new MailAddress(address);
+    }
+
+    internal static void AddAddresses(MailAddressCollection collection, string address, Encoding encoding)
+    {
+        int num;
+        string[] allAddresses;
+        char[] chArray = new char[1];
+        chArray[0] = ',';
+        allAddresses = address.Split(chArray);
+        for (num = 0; num < allAddresses.Length; ++num)
+        {
+            string s = allAddresses[num];
+            collection.Add(ToMailAddress(s.Trim(), encoding));
+        }
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool _RemoteCertificateValidationCallback(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+    {
+        return sslPolicyErrors == SslPolicyErrors.None;
+    }
+
+    internal static int _SendMail(string SMTPServerHost, string SMTPLoginUserName, string SMTPLoginPassword, int SMTPPort, int SMTPEnableSsl, int SMTPForceCertChek, int showErrorMessage, int receiveRequest, string textMessageEncoding, string fromAddress, string toAddress, string replyToAddress, string subject, string htmlMessage, string embeddedImageFileNames, string textMessage, string attachedFileNames, string ccList, string bccList, out string errMsg)
+    {
+        int num = 0;
+        SmtpClient smtpClient = null;
+        NetworkCredential networkCredential = null;
+        MailMessage mailMessage = null;
+        string errInfo = null;
+        string s = null;
+        Encoding encoding = null;
+        string errorMessage;
+        errMsg = null;
+        try
+        {
+            try
+            {
+                if (string.IsNullOrEmpty(fromAddress))
+                {
+                    throw new ArgumentNullException("fromAddress");
+                }
+                if (string.IsNullOrEmpty(toAddress))
+                {
+                    throw new ArgumentNullException("toAddress");
+                }
+                if (string.IsNullOrEmpty(SMTPServerHost))
+                {
+                    throw new ArgumentNullException("SMTPServerHost");
+                }
+                if (subject == null)
+                {
+                    subject = "";
+                }
+                if (textMessageEncoding == null)
+                {
+                    textMessageEncoding = "";
+                }
+                if (htmlMessage == null)
+                {
+                    htmlMessage = "";
+                }
+                smtpClient = new SmtpClient(SMTPServerHost, SMTPPort);
+                networkCredential = new NetworkCredential(SMTPLoginUserName, SMTPLoginPassword);
+                mailMessage = new MailMessage();
+                if (!string.IsNullOrEmpty(textMessageEncoding) && textMessageEncoding.ToUpper() != "DEFAULT")
+                {
+                    encoding = Encoding.GetEncoding(textMessageEncoding);
+                    mailMessage.BodyEncoding = encoding;
+                }
+                else
+                {
+                    mailMessage.BodyEncoding = Encoding.ASCII;
+                }
+                if (string.IsNullOrEmpty(htmlMessage))
+                {
+                    mailMessage.Subject = subject;
+                    mailMessage.Body = textMessage;
+                    mailMessage.IsBodyHtml = false;
+                }
+
+                s = toAddress;
+                errInfo = "toAddress";
+                Module1.AddAddresses(mailMessage.To, toAddress, encoding);
+                s = fromAddress;
+                errInfo = "fromAddress";
+                mailMessage.From = Module1.ToMailAddress(fromAddress, encoding);
+                smtpClient.Credentials = networkCredential;
+                if (SMTPEnableSsl > 0)
+                {
+                    smtpClient.EnableSsl = true;
+                    SMTPForceCertChek = 0;
+                }
+                else
+                {
+                    smtpClient.EnableSsl = false;
+                }
+                if (!string.IsNullOrEmpty(replyToAddress))
+                {
+                    s = replyToAddress;
+                    errInfo = "replyToAddress";
+                    mailMessage.ReplyTo = Module1.ToMailAddress(replyToAddress, encoding);
+                }
+                mailMessage.Subject = subject;
+                if (receiveRequest > 0)
+                {
+                    mailMessage.Headers.Add("Disposition-Notification-To", fromAddress);
+                }
+                mailMessage.Priority = MailPriority.Normal;
+                if (!string.IsNullOrEmpty(ccList))
+                {
+                    s = ccList;
+                    errInfo = "ccList";
+                    Module1.AddAddresses(mailMessage.CC, ccList, encoding);
+                }
+                if (!string.IsNullOrEmpty(bccList))
+                {
+                    s = bccList;
+                    errInfo = "bccList";
+                    Module1.AddAddresses(mailMessage.Bcc, bccList, encoding);
+                }
+                if (!string.IsNullOrEmpty(htmlMessage))
+                {
+                    mailMessage.Body = htmlMessage;
+                    mailMessage.IsBodyHtml = true;
+                    if (!string.IsNullOrEmpty(embeddedImageFileNames))
+                    {
+                        string[] array;
+                        int num2 = 0;
+                        AlternateView alternateView = AlternateView.CreateAlternateViewFromString(htmlMessage, mailMessage.BodyEncoding, "text/html");
+                        char[] chArray = new char[1];
+                        chArray[0] = ';';
+                        array = embeddedImageFileNames.Split(chArray);
+                        for (int i = 0; i < array.Length; i++)
+                        {
+                            string source = array[i];
+                            LinkedResource resource = new LinkedResource(source, new System.Net.Mime.ContentType("image/" + Path.GetExtension(source).Substring(1)));
+                            num2++;
+                            resource.ContentId = "imageId" + num2;
+                            alternateView.LinkedResources.Add(resource);
+                        }
+                        mailMessage.AlternateViews.Add(alternateView);
+                        if (!string.IsNullOrEmpty(textMessage))
+                        {
+                            AlternateView item = AlternateView.CreateAlternateViewFromString(textMessage, new System.Net.Mime.ContentType("text/plain"));
+                            mailMessage.AlternateViews.Add(item);
+                        }
+                    }
+                }
+                Attachment attachment = null;
+                if (!string.IsNullOrEmpty(attachedFileNames))
+                {
+                    char[] chArray = new char[2];
+                    chArray[0] = ';';
+                    chArray[1] = '|';
+                    string[] fileNames = attachedFileNames.Split(chArray);
+                    for (int j = 0; j < fileNames.Length; j++)
+                    {
+                        string path = fileNames[j];
+                        attachment = new Attachment(path);
+                        mailMessage.Attachments.Add(attachment);
+                    }
+                }
+                int connectionLimit = smtpClient.ServicePoint.ConnectionLimit;
+                smtpClient.Send(mailMessage);
+            }
+            catch (FormatException)
+            {
+                errorMessage = string.Format("{0} is an invalid email address format for {1}.", s, errInfo);
+                errMsg = errorMessage;
+                Module1.ShowErrorMessage(showErrorMessage, errorMessage, "Send Message - Error in Format");
+                num = 2;
+            }
+            catch (SmtpException ex2)
+            {
+                errorMessage = Module1.GetErrorMessage(ex2);
+                errMsg = errorMessage;
+                Module1.ShowErrorMessage(showErrorMessage, errorMessage, "Send Message - Smtp Error");
+                num = 1;
+            }
+            catch (Exception ex3)
+            {
+                errorMessage = Module1.GetErrorMessage(ex3);
+                errMsg = errorMessage;
+                Module1.ShowErrorMessage(showErrorMessage, errorMessage, "Send Message - Error");
+                num = 99;
+            }
+        }
+        finally
+        {
+            if (smtpClient != null)
+            {
+                smtpClient.Dispose();
+            }
+            if (mailMessage != null)
+            {
+                mailMessage.Dispose();
+            }
+            if (networkCredential != null)
+            {
+                IDisposable disposable = networkCredential as IDisposable;
+                if (disposable != null)
+                {
+                    disposable.Dispose();
+                }
+            }
+        }
+        return num;
+    }
+
+    internal unsafe static int SendMail(sbyte* SMTPServerHost, int hostLen, sbyte* SMTPLoginUserName, int userLen, sbyte* SMTPLoginPassword, int pwdLen, int SMTPPort, int SMTPEnableSsl, int SMTPForceCertChek, int showErrorMessage, int receiveRequest, sbyte* textMessageEncoding, int encodingLen, sbyte* fromAddress, int fromLen, sbyte* toAddress, int toLen, sbyte* replyToAddress, int replyLen, sbyte* subject, int subjectLen, sbyte* htmlMessage, int htmlLen, sbyte* embeddedImageFileNames, int imagesLen, sbyte* textMessage, int textLen, sbyte* attachedFileNames, int attachmentsLen, sbyte* ccList, int ccLen, sbyte* bccList, int bccLen, sbyte* errMessage, int errMessageLen)
+    {
+        int result;
+        string text;
+        string text2;
+        string text3;
+        string text4;
+        string text5;
+        string toAddress2 = null;
+        try
+        {
+            string text6;
+            string text7;
+            string text8;
+            string text9;
+            string text10;
+            string text11;
+            string text12;
+            string text13;
+            string text14;
+            string text15 = Module1.MakeString(textMessageEncoding, encodingLen);
+            text2 = Module1.MakeString(SMTPServerHost, hostLen);
+            text14 = Module1.MakeString(SMTPLoginUserName, userLen);
+            text13 = Module1.MakeString(SMTPLoginPassword, pwdLen);
+            text3 = Module1.MakeString(fromAddress, fromLen);
+            text = Module1.MakeString(toAddress, toLen);
+            text4 = Module1.MakeString(replyToAddress, replyLen);
+            text12 = Module1.MakeString(subject, subjectLen);
+            text11 = Module1.MakeString(htmlMessage, htmlLen);
+            text10 = Module1.MakeString(embeddedImageFileNames, imagesLen);
+            text9 = Module1.MakeString(textMessage, textLen);
+            text8 = Module1.MakeString(attachedFileNames, attachmentsLen);
+            text7 = Module1.MakeString(ccList, ccLen);
+            text6 = Module1.MakeString(bccList, bccLen);
+            toAddress2 = null;
+            text3 = text3.Trim();
+            text = text.Trim();
+            text4 = text4.Trim();
+            text2 = text2.Trim();
+            int num = Module1._SendMail(text2, text14, text13, SMTPPort, SMTPEnableSsl, SMTPForceCertChek, showErrorMessage, receiveRequest, text15, text3, text, text4, text12, text11, text10, text9, text8, text7, text6, out toAddress2);
+            Module1.ReturnError(num, errMessage, errMessageLen, toAddress2);
+            result = num;
+        }
+        catch (Exception ex)
+        {
+            text5 = Module1.GetErrorMessage(ex);
+            if (showErrorMessage != 0)
+            {
+                MessageBox.Show(text5, "Send Message - Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+            }
+            Module1.ReturnError(99, errMessage, errMessageLen, text5);
+            result = 99;
+        }
+        return result;
+    }
+
+    internal unsafe static int SendSMS(sbyte* SMTPServerHost, int hostLen, sbyte* SMTPLoginUserName, int nameLen, sbyte* SMTPLoginPassword, int pwdLen, int SMTPPort, int SMTPEnableSsl, int SMTPForceCertChek, int showErrorMessage, sbyte* fromAddress, int fromLen, sbyte* toPhoneNumber, int toLen, sbyte* toCarrier, int carrierLen, sbyte* subject, int subjectLen, sbyte* textMessage, int textLen, sbyte* errorMessage, int errorMessageLen)
+    {
+        int result;
+        string text;
+        string carrier;
+        string text3 = null;
+        try
+        {
+            string text4 = Module1.MakeString(SMTPServerHost, hostLen);
+            string text5 = Module1.MakeString(SMTPLoginUserName, nameLen);
+            string text6 = Module1.MakeString(SMTPLoginPassword, pwdLen);
+            string text7 = Module1.MakeString(fromAddress, fromLen);
+            text7 = text7.Trim();
+            text = "";
+            carrier = Module1.MakeString(toPhoneNumber, toLen);
+            string text8 = Module1.MakeString(toCarrier, carrierLen);
+            if (text8.Contains("{number}"))
+            {
+                text = text8.Replace("{number}", carrier);
+            }
+            else if (text8[0] == '@')
+            {
+                text = carrier + text8;
+            }
+            else
+            {
+                text = carrier + "@" + text8;
+            }
+            string text9 = "";
+            string replyToAddress = text9;
+            string text10 = text9;
+            string htmlMessage = text9;
+            string subject2 = Module1.MakeString(subject, subjectLen);
+            text9 = "";
+            string embeddedImageFileNames = text9;
+            string embeddedImageFileNames2 = text9;
+            string text11 = Module1.MakeString(textMessage, textLen);
+            text9 = "";
+            string attachedFileNames = text9;
+            text3 = null;
+            int num = Module1._SendMail(text4, text5, text6, SMTPPort, SMTPEnableSsl, SMTPForceCertChek, showErrorMessage, 0, text10, text7, text, replyToAddress, subject2, embeddedImageFileNames, embeddedImageFileNames2, text11, attachedFileNames, null, null, out text3);
+            Module1.ReturnError(num, errorMessage, errorMessageLen, text3);
+            result = num;
+        }
+        catch (Exception ex)
+        {
+            string errorMessage2 = Module1.GetErrorMessage(ex);
+            Module1.ShowErrorMessage(showErrorMessage, errorMessage2, "Send Message - Error");
+            Module1.ReturnError(99, errorMessage, errorMessageLen, errorMessage2);
+            result = 99;
+        }
+        return result;
+    }
+
+    internal unsafe static int SendMail(sbyte* SMTPServerHost, int hostLen, sbyte* SMTPLoginUserName, int userLen, sbyte* SMTPLoginPassword, int pwdLen, int SMTPPort, int SMTPEnableSsl, int showErrorMessage, int receiveRequest, sbyte* textMessageEncoding, int encodingLen, sbyte* fromAddress, int fromLen, sbyte* toAddress, int toLen, sbyte* replyToAddress, int replyLen, sbyte* subject, int subjectLen, sbyte* htmlMessage, int htmlLen, sbyte* embeddedImageFileNames, int imagesLen, sbyte* textMessage, int textLen, sbyte* attachedFileNames, int attachmentsLen, sbyte* ccList, int ccLen, sbyte* bccList, int bccLen)
+    {
+        return Module1.SendMail(SMTPServerHost, hostLen, SMTPLoginUserName, userLen, SMTPLoginPassword, pwdLen, SMTPPort, SMTPEnableSsl, 1, showErrorMessage, receiveRequest, textMessageEncoding, encodingLen, fromAddress, fromLen, toAddress, toLen, replyToAddress, replyLen, subject, subjectLen, htmlMessage, htmlLen, embeddedImageFileNames, imagesLen, textMessage, textLen, attachedFileNames, attachmentsLen, ccList, ccLen, bccList, bccLen, null, 0);
+    }
+
+    internal unsafe static int SendMail(sbyte* SMTPServerHost, sbyte* SMTPLoginUserName, sbyte* SMTPLoginPassword, int SMTPPort, int SMTPEnableSsl, int showErrorMessage, int receiveRequest, sbyte* textMessageEncoding, sbyte* fromAddress, sbyte* toAddress, sbyte* replyToAddress, sbyte* subject, sbyte* htmlMessage, sbyte* embeddedImageFileNames, sbyte* textMessage, sbyte* attachedFileNames)
+    {
+        string temp2 = new string(textMessageEncoding);
+        string temp12 = new string(SMTPServerHost);
+        string temp11 = new string(SMTPLoginUserName);
+        string temp10 = new string(SMTPLoginPassword);
+        string temp9 = new string(fromAddress);
+        string temp8 = new string(toAddress);
+        string temp3 = new string(replyToAddress);
+        string temp7 = new string(subject);
+        string temp6 = new string(htmlMessage);
+        string temp5 = new string(embeddedImageFileNames);
+        string temp4 = new string(textMessage);
+        string temp = new string(attachedFileNames);
+        temp9 = temp9.Trim();
+        temp8 = temp8.Trim();
+        temp3 = temp3.Trim();
+        temp12 = temp12.Trim();
+        string errorMessage = null;
+        int result = _SendMail(temp12, temp11, temp10, SMTPPort, SMTPEnableSsl, 1, showErrorMessage, receiveRequest, temp2, temp9, temp8, temp3, temp7, temp6, temp5, temp4, temp, null, null, out errorMessage);
+        return result;
+    }
+
+    internal unsafe static int SendSMS(sbyte* SMTPServerHost, int hostLen, sbyte* SMTPLoginUserName, int nameLen, sbyte* SMTPLoginPassword, int pwdLen, int SMTPPort, int SMTPEnableSsl, int showErrorMessage, sbyte* fromAddress, int fromLen, sbyte* toPhoneNumber, int toLen, sbyte* toCarrier, int carrierLen, sbyte* subject, int subjectLen, sbyte* textMessage, int textLen)
+    {
+        return Module1.SendSMS(SMTPServerHost, hostLen, SMTPLoginUserName, nameLen, SMTPLoginPassword, pwdLen, SMTPPort, SMTPEnableSsl, 1, showErrorMessage, fromAddress, fromLen, toPhoneNumber, toLen, toCarrier, carrierLen, subject, subjectLen, textMessage, textLen, null, 0);
+    }
+
+    internal unsafe static int SendSMS(sbyte* SMTPServerHost, sbyte* SMTPLoginUserName, sbyte* SMTPLoginPassword, int SMTPPort, int SMTPEnableSsl, int showErrorMessage, sbyte* fromAddress, sbyte* toPhoneNumber, sbyte* toCarrier, sbyte* subject, sbyte* textMessage)
+    {
+        string errorMessage = null;
+        string temp = new string(SMTPServerHost);
+        string text = new string(SMTPLoginUserName);
+        string text2 = new string(SMTPLoginPassword);
+        string text3 = new string(fromAddress);
+        text3 = text3.Trim();
+        string temp2 = new string(toPhoneNumber);
+        string text4 = new string(toCarrier);
+        string toAddress;
+        if (text4.Contains("{number}"))
+        {
+            toAddress = text4.Replace("{number}", temp2);
+        }
+        else if (text4[0] == '@')
+        {
+            toAddress = temp2 + text4;
+        }
+        else
+        {
+            toAddress = temp2 + "@" + text4;
+        }
+        string temp3 = "";
+        string text5 = "";
+        string temp4 = new string(subject);
+        string temp5 = "";
+        string temp6 = "";
+        string temp8 = new string(textMessage);
+        string temp9 = "";
+        errorMessage = null;
+        return _SendMail(temp, text, text2, SMTPPort, SMTPEnableSsl, 1, showErrorMessage, 0, temp3, text3, toAddress, text5, temp4, temp5, temp6, temp8, temp9, null, null, out errorMessage);
+    }
+
+    internal static void AddException(StringBuilder sb, Exception ex)
+    {
+        sb.Append(ex.Message);
+        if (ex.InnerException != null)
+        {
+            do
+            {
+                sb.AppendLine();
+                ex = ex.InnerException;
+                sb.Append(ex.Message);
+            }
+            while (ex.InnerException != null);
+        }
+    }
+
+    internal static string GetErrorMessage(Exception ex)
+    {
+        StringBuilder sb = new StringBuilder();
+        AddException(sb, ex);
+        return sb.ToString();
+    }
+
+    internal unsafe static string MakeString(sbyte* str, int len)
+    {
+        char[] trimChars;
+        if (str == null)
+        {
+            return string.Empty;
+        }
+        trimChars = new char[0];
+        return new string(str, 0, len).TrimEnd(trimChars);
+    }
+
+    internal unsafe static void CopyString(sbyte* errMessage, int errMessageLen, string errMsg)
+    {
+        Module1.ReturnError(1, errMessage, errMessageLen, errMsg);
+    }
+
+    internal static void ShowErrorMessage(int showErrorMessage, string errMsg, string titleMsg)
+    {
+        if (showErrorMessage != 0)
+        {
+            try
+            {
+                MessageBox.Show(errMsg, titleMsg, MessageBoxButtons.OK, MessageBoxIcon.Hand);
+            }
+            catch (Exception)
+            {
+            }
+        }
+    }
+
+    internal static string _HttpUploadFile(string endpoint, string fileNameIn, string paramNameIn, string contenttype, string otherParameters, string headers)
+    {
+        PridaRio.HttpWebRequestWrap httpWebRequestWrap = new PridaRio.HttpWebRequestWrap(endpoint, PridaRio.HttpVerb._POST_);
+        if (!string.IsNullOrEmpty(headers))
+        {
+            httpWebRequestWrap.AddHeaders(headers);
+        }
+        httpWebRequestWrap.ContentType = contenttype;
+        httpWebRequestWrap.PostDataFileName = fileNameIn;
+        httpWebRequestWrap.PostDataParamName = paramNameIn;
+        string result = httpWebRequestWrap.MakeRequest(otherParameters);
+        return result;
+    }
+
+    internal unsafe static int HttpUploadFilePW(sbyte* urlIn, sbyte* fileNameIn, sbyte* paramNameIn, sbyte* contentTypeIn, sbyte* otherParametersIn, sbyte* basicUserName, sbyte* basicPassword, sbyte* headersIn, uint responseOutStrLen, sbyte* responseOut)
+    {
+        string text;
+        IntPtr ptr;
+        int result;
+        try
+        {
+            string endpoint = new string(urlIn);
+            string fileNameIn2 = new string(fileNameIn);
+            string paramNameIn2 = new string(paramNameIn);
+            string contenttype = new string(contentTypeIn);
+            string otherParameters = new string(otherParametersIn);
+            string text2 = new string(headersIn);
+            string text3 = new string(basicUserName);
+            string text4 = new string(basicPassword);
+            if (!string.IsNullOrEmpty(text3))
+            {
+                if (!string.IsNullOrEmpty(text2))
+                {
+                    text2 = "|" + text2;
+                }
+                string text5 = Convert.ToBase64String(Encoding.UTF8.GetBytes(text3 + ":" + text4));
+                text2 = "Authorization|Basic " + text5 + text2;
+            }
+            text = null;
+            text = Module1._HttpUploadFile(endpoint, fileNameIn2, paramNameIn2, contenttype, otherParameters, text2);
+            IntPtr zero = IntPtr.Zero;
+            int num = 0;
+            if (text.Length > (int)responseOutStrLen)
+            {
+                num = text.Length;
+                text = text.Substring(0, (int)responseOutStrLen - 1);
+            }
+            else
+            {
+                responseOutStrLen = (uint)text.Length;
+            }
+            IntPtr b = Marshal.StringToHGlobalAnsi(text);
+            ptr = b;
+            zero = b;
+            Module1.strcpy_s(responseOut, responseOutStrLen + 1U, (sbyte*)(void*)zero);
+            result = num;
+        }
+        catch (Exception ex)
+        {
+            string text6 = ex.ToString().Trim();
+            int num2 = text6.Length;
+            if (num2 > (int)responseOutStrLen)
+            {
+                text6 = text6.Substring(0, (int)responseOutStrLen - 1);
+            }
+            else
+            {
+                responseOutStrLen = (uint)text6.Length;
+            }
+            IntPtr intPtr = Marshal.StringToHGlobalAnsi(text6);
+            Module1.strcpy_s(responseOut, responseOutStrLen + 1U, (sbyte*)(void*)intPtr);
+            result = -1;
+        }
+        return result;
+    }
+
+    internal static string _MakeHttpWebRequest(ValueType disableCertificateValidation, string endpoint, PridaRio.HttpVerb method, string postData, string parameters, string contenttype, string headers, string outputFileName)
+    {
+        PridaRio.HttpWebRequestWrap httpWebRequestWrap = new PridaRio.HttpWebRequestWrap(endpoint, method, postData);
+        httpWebRequestWrap.DisableCertificateValidation = disableCertificateValidation;
+        if (!string.IsNullOrEmpty(headers))
+        {
+            httpWebRequestWrap.AddHeaders(headers);
+        }
+        if (!string.IsNullOrEmpty(contenttype))
+        {
+            httpWebRequestWrap.ContentType = contenttype;
+        }
+        if (string.IsNullOrEmpty(outputFileName))
+        {
+            string result = httpWebRequestWrap.MakeRequest(parameters);
+            return result;
+        }
+        httpWebRequestWrap.MakeRequestSaveResponse(parameters, outputFileName);
+        return null;
+    }
+
+    internal unsafe static int MakeHttpWebRequestExtPW(sbyte* endpointIn, int methodIn, sbyte* postDataIn, sbyte* parametersIn, sbyte* contentTypeIn, sbyte* basicUserName, sbyte* basicPassword, sbyte* headersIn, uint responseOutStrLen, sbyte* responseOut)
+    {
+        string msg;
+        ValueType vtB = false;
+        try
+        {
+            string endpoint = new string(endpointIn);
+            string postData = new string(postDataIn);
+            string parameters = new string(parametersIn);
+            string contenttype = new string(contentTypeIn);
+            string headers = new string(headersIn);
+            string text = new string(basicUserName);
+            string text2 = new string(basicPassword);
+            if (!string.IsNullOrEmpty(text))
+            {
+                if (!string.IsNullOrEmpty(headers))
+                {
+                    headers = "|" + headers;
+                }
+                string text3 = Convert.ToBase64String(Encoding.UTF8.GetBytes(text + ":" + text2));
+                headers = "Authorization|Basic " + text3 + headers;
+            }
+            vtB = false;
+            switch (methodIn)
+            {
+                case 100:
+                case 101:
+                case 102:
+                case 103:
+                case 104:
+                    vtB = true;
+                    break;
+            }
+            PridaRio.HttpVerb method;
+            switch (methodIn)
+            {
+                case 1:
+                case 101:
+                    method = PridaRio.HttpVerb._POST_;
+                    break;
+                case 2:
+                case 102:
+                    method = PridaRio.HttpVerb._PUT_;
+                    break;
+                case 3:
+                case 103:
+                    method = PridaRio.HttpVerb._DELETE_;
+                    break;
+                case 4:
+                case 104:
+                    method = PridaRio.HttpVerb._PATCH_;
+                    break;
+                default:
+                    method = PridaRio.HttpVerb._GET_;
+                    break;
+            }
+            string text4 = null;
+            text4 = Module1._MakeHttpWebRequest(vtB, endpoint, method, postData, parameters, contenttype, headers, null);
+            IntPtr zero = IntPtr.Zero;
+            int num = 0;
+            if (text4.Length > (int)responseOutStrLen)
+            {
+                num = text4.Length;
+                text4 = text4.Substring(0, (int)responseOutStrLen - 1);
+            }
+            else
+            {
+                responseOutStrLen = (uint)text4.Length;
+            }
+            IntPtr intPtr = Marshal.StringToHGlobalAnsi(text4);
+            zero = intPtr;
+            Module1.strcpy_s(responseOut, responseOutStrLen + 1U, (sbyte*)(void*)zero);
+            return num;
+        }
+        catch (ApplicationException ex)
+        {
+            msg = ex.Message;
+            int num2 = msg.Length;
+            if (num2 > (int)responseOutStrLen)
+            {
+                msg = msg.Substring(0, (int)responseOutStrLen - 1);
+            }
+            else
+            {
+                responseOutStrLen = (uint)msg.Length;
+            }
+            IntPtr intPtr = Marshal.StringToHGlobalAnsi(msg);
+            Module1.strcpy_s(responseOut, responseOutStrLen + 1U, (sbyte*)(void*)intPtr);
+            return -1;
+        }
+        catch (WebException exception)
+        {
+            string text5;
+            if (!string.IsNullOrEmpty(exception.Message))
+            {
+                int statusNumber = (int)exception.Status;
+                text5 = "{" + string.Format("\"message\": \"{0}\", \"status\": \"{1}\", \"statusnumber\": {2}", exception.Message, exception.Status.ToString(), statusNumber.ToString()) + "}";
+            }
+            else
+            {
+                object[] expr = new object[4];
+                expr[0] = exception.Message;
+                expr[1] = exception.Status.ToString();
+                expr[2] = ((int)exception.Status).ToString();
+                expr[3] = exception.ToString().Trim();
+                text5 = "{" + string.Format("\"message\": \"{0}\", \"status\": \"{1}\", \"statusnumber\": {2}, \"exception\": \"{3}\"", expr) + "}";
+            }
+            int num3 = text5.Length;
+            if (num3 > (int)responseOutStrLen)
+            {
+                text5 = text5.Substring(0, (int)responseOutStrLen - 1);
+            }
+            else
+            {
+                responseOutStrLen = (uint)text5.Length;
+            }
+            IntPtr intPtr = Marshal.StringToHGlobalAnsi(text5);
+            Module1.strcpy_s(responseOut, responseOutStrLen + 1U, (sbyte*)(void*)intPtr);
+            return -1;
+        }
+        catch (Exception ex2)
+        {
+            object[] expr6 = new object[4];
+            expr6[0] = ex2.Message;
+            expr6[1] = ex2.GetType().ToString();
+            expr6[2] = -1;
+            expr6[3] = ex2.ToString().Trim();
+            string text6 = "{" + string.Format("\"message\": \"{0}\", \"status\": \"{1}\", \"statusnumber\": {2}, \"exception\": \"{3}\"", expr6) + "}";
+            int num4 = text6.Length;
+            if (num4 > (int)responseOutStrLen)
+            {
+                text6 = text6.Substring(0, (int)responseOutStrLen - 1);
+            }
+            else
+            {
+                responseOutStrLen = (uint)text6.Length;
+            }
+            IntPtr intPtr = Marshal.StringToHGlobalAnsi(text6);
+            Module1.strcpy_s(responseOut, responseOutStrLen + 1U, (sbyte*)(void*)intPtr);
+            return -1;
+        }
+    }
+
+    internal unsafe static int MakeHttpWebRequestToFileExtPW(sbyte* endpointIn, int methodIn, sbyte* postDataIn, sbyte* parametersIn, sbyte* contentTypeIn, sbyte* basicUserName, sbyte* basicPassword, sbyte* headersIn, uint errorOutStrLen, sbyte* errorOutStr, sbyte* outputFilename)
+    {
+        string msg;
+        ValueType vtB = false;
+        try
+        {
+            string endpoint = new string(endpointIn);
+            string postData = new string(postDataIn);
+            string parameters = new string(parametersIn);
+            string contenttype = new string(contentTypeIn);
+            string text = new string(headersIn);
+            string outputFileName = new string(outputFilename);
+            string text2 = new string(basicUserName);
+            string text3 = new string(basicPassword);
+            if (!string.IsNullOrEmpty(text2))
+            {
+                if (!string.IsNullOrEmpty(text))
+                {
+                    text = "|" + text;
+                }
+                string text4 = Convert.ToBase64String(Encoding.UTF8.GetBytes(text2 + ":" + text3));
+                text = "Authorization|Basic " + text4 + text;
+            }
+            vtB = false;
+            switch (methodIn)
+            {
+                case 100:
+                case 101:
+                case 102:
+                case 103:
+                case 104:
+                    vtB = true;
+                    break;
+            }
+            PridaRio.HttpVerb method;
+            switch (methodIn)
+            {
+                case 1:
+                case 101:
+                    method = PridaRio.HttpVerb._POST_;
+                    break;
+                case 2:
+                case 102:
+                    method = PridaRio.HttpVerb._PUT_;
+                    break;
+                case 3:
+                case 103:
+                    method = PridaRio.HttpVerb._DELETE_;
+                    break;
+                case 4:
+                case 104:
+                    method = PridaRio.HttpVerb._PATCH_;
+                    break;
+                default:
+                    method = PridaRio.HttpVerb._GET_;
+                    break;
+            }
+            Module1._MakeHttpWebRequest(vtB, endpoint, method, postData, parameters, contenttype, text, outputFileName);
+            return 0;
+        }
+        catch (ApplicationException ex)
+        {
+            msg = ex.Message;
+            int num = msg.Length;
+            if (num > (int)errorOutStrLen)
+            {
+                msg = msg.Substring(0, (int)errorOutStrLen - 1);
+            }
+            else
+            {
+                errorOutStrLen = (uint)msg.Length;
+            }
+            IntPtr intPtr = Marshal.StringToHGlobalAnsi(msg);
+            Module1.strcpy_s(errorOutStr, errorOutStrLen + 1U, (sbyte*)(void*)intPtr);
+            return -1;
+        }
+        catch (WebException exception)
+        {
+            string text5;
+            if (!string.IsNullOrEmpty(exception.Message))
+            {
+                int statusNumber = (int)exception.Status;
+                text5 = "{" + string.Format("\"message\": \"{0}\", \"status\": \"{1}\", \"statusnumber\": {2}", exception.Message, exception.Status.ToString(), statusNumber.ToString()) + "}";
+            }
+            else
+            {
+                object[] expr3 = new object[4];
+                expr3[0] = exception.Message;
+                expr3[1] = exception.Status.ToString();
+                expr3[2] = ((int)exception.Status).ToString();
+                expr3[3] = exception.ToString().Trim();
+                text5 = "{" + string.Format("\"message\": \"{0}\", \"status\": \"{1}\", \"statusnumber\": {2}, \"exception\": \"{3}\"", expr3) + "}";
+            }
+            int num2 = text5.Length;
+            if (num2 > (int)errorOutStrLen)
+            {
+                text5 = text5.Substring(0, (int)errorOutStrLen - 1);
+            }
+            else
+            {
+                errorOutStrLen = (uint)text5.Length;
+            }
+            IntPtr intPtr2 = Marshal.StringToHGlobalAnsi(text5);
+            Module1.strcpy_s(errorOutStr, errorOutStrLen + 1U, (sbyte*)(void*)intPtr2);
+            return -1;
+        }
+        catch (Exception ex2)
+        {
+            object[] expr4 = new object[4];
+            expr4[0] = ex2.Message;
+            expr4[1] = ex2.GetType().ToString();
+            expr4[2] = -1;
+            expr4[3] = ex2.ToString().Trim();
+            string text6 = "{" + string.Format("\"message\": \"{0}\", \"status\": \"{1}\", \"statusnumber\": {2}, \"exception\": \"{3}\"", expr4) + "}";
+            int num3 = text6.Length;
+            if (num3 > (int)errorOutStrLen)
+            {
+                text6 = text6.Substring(0, (int)errorOutStrLen - 1);
+            }
+            else
+            {
+                errorOutStrLen = (uint)text6.Length;
+            }
+            IntPtr intPtr3 = Marshal.StringToHGlobalAnsi(text6);
+            Module1.strcpy_s(errorOutStr, errorOutStrLen + 1U, (sbyte*)(void*)intPtr3);
+            return -1;
+        }
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool ValidateServerCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+    {
+        return sslPolicyErrors == SslPolicyErrors.None;
+    }
+
+    internal static int _ImageToPNG(string fileNameInString, string fileNameOutString, int imageRes)
+    {
+        int result;
+        if (File.Exists(fileNameInString))
+        {
+            Bitmap bitmap;
+            int height;
+            int width;
+            FileStream stream = new FileStream(fileNameInString, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            Image image = Image.FromStream(stream);
+            width = image.Width;
+            height = image.Height;
+            float horizontalResolution = image.HorizontalResolution;
+            float verticalResolution = image.VerticalResolution;
+            if (imageRes >= 120)
+            {
+                width = (int)((double)(float)(width * imageRes) / (double)horizontalResolution);
+                float num = imageRes;
+                horizontalResolution = num;
+                height = (int)((double)(float)(height * imageRes) / (double)verticalResolution);
+                verticalResolution = num;
+            }
+            if (fileNameInString.EndsWith(".ico", StringComparison.OrdinalIgnoreCase))
+            {
+                bitmap = new Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            }
+            else
+            {
+                bitmap = new Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+            }
+            bitmap.SetResolution(horizontalResolution, verticalResolution);
+            Graphics graphics = Graphics.FromImage(bitmap);
+            if (image.GetType().ToString() == "System.Drawing.Imaging.Metafile")
+            {
+                Color color = Color.White;
+                graphics.Clear(color);
+            }
+            graphics.DrawImage(image, 0, 0, width, height);
+            bitmap.Save(fileNameOutString, System.Drawing.Imaging.ImageFormat.Png);
+            stream.Close();
+            result = 0;
+        }
+        else
+        {
+            result = 1;
+        }
+        return result;
+    }
+
+    internal static int _ImageToPNG(string fileNameInString, string fileNameOutString)
+    {
+        return _ImageToPNG(fileNameInString, fileNameOutString, 0);
+    }
+
+    internal static int _ImageToPNG(string fileNameInString)
+    {
+        string fileNameOutString = Path.ChangeExtension(fileNameInString, "PNG");
+        return _ImageToPNG(fileNameInString, fileNameOutString, 0);
+    }
+
+    internal unsafe static int ImageToPNG3(sbyte* strNameIn, int inLen, sbyte* strNameOut, int outLen, int imageRes)
+    {
+        if (strNameIn == null)
+        {
+            return 1;
+        }
+        if (strNameOut == null)
+        {
+            return 1;
+        }
+        string fileNameInString = new string(strNameIn, 0, inLen);
+        string fileNameOutString = new string(strNameOut, 0, outLen);
+        int result = Module1._ImageToPNG(fileNameInString, fileNameOutString, imageRes);
+        return result;
+    }
+
+    internal unsafe static int ImageToPNG2(sbyte* strNameIn, int inLen, sbyte* strNameOut, int outLen)
+    {
+        if (strNameIn == null)
+        {
+            return 1;
+        }
+        if (strNameOut == null)
+        {
+            return 1;
+        }
+        string fileNameInString = new string(strNameIn, 0, inLen);
+        string fileNameOutString = new string(strNameOut, 0, outLen);
+        int result = Module1._ImageToPNG(fileNameInString, fileNameOutString, 0);
+        return result;
+    }
+
+    internal unsafe static int ImageToPNG1(sbyte* str, int len)
+    {
+        if (str == null)
+        {
+            return 1;
+        }
+        int result = Module1._ImageToPNG(new string(str, 0, len));
+        return result;
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool thumbnailCallback()
+    {
+        return false;
+    }
+
+    internal unsafe static int SaveThumbnailPix(sbyte* strNameIn, int inLen, sbyte* strNameOut, int outLen, int pixelsWidth)
+    {
+        int result;
+        if (strNameIn == null)
+        {
+            result = 1;
+        }
+        else if (strNameOut == null)
+        {
+            result = 1;
+        }
+        else
+        {
+            string text = new string(strNameIn, 0, inLen);
+            string text2 = new string(strNameOut, 0, outLen);
+            if (File.Exists(text))
+            {
+                FileStream stream = new FileStream(text, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                Image image = Image.FromStream(stream);
+                int width = image.Width;
+                if (pixelsWidth > 0 && pixelsWidth < width)
+                {
+                    Image.GetThumbnailImageAbort thumbnailImageAbort = new Image.GetThumbnailImageAbort(Module1.thumbnailCallback);
+                    int num = image.Height * (pixelsWidth * 100 / width) / 100;
+                    Image image2 = image.GetThumbnailImage(pixelsWidth, num, thumbnailImageAbort, IntPtr.Zero);
+                    image2.Save(text2);
+                }
+                else
+                {
+                    image.Save(text2);
+                }
+                stream.Close();
+            }
+            result = 0;
+        }
+        return result;
+    }
+
+    internal unsafe static int SaveThumbnail(sbyte* strNameIn, int inLen, sbyte* strNameOut, int outLen, int percentage)
+    {
+        int result;
+        if (strNameIn == null)
+        {
+            result = 1;
+        }
+        else if (strNameOut == null)
+        {
+            result = 1;
+        }
+        else
+        {
+            string text = new string(strNameIn, 0, inLen);
+            string text2 = new string(strNameOut, 0, outLen);
+            if (File.Exists(text))
+            {
+                FileStream stream = new FileStream(text, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                Image image = Image.FromStream(stream);
+                if (percentage >= 1 && percentage <= 99)
+                {
+                    Image.GetThumbnailImageAbort thumbnailImageAbort = new Image.GetThumbnailImageAbort(Module1.thumbnailCallback);
+                    int width = image.Width * percentage / 100;
+                    int height = image.Height * percentage / 100;
+                    Image image2 = image.GetThumbnailImage(width, height, thumbnailImageAbort, IntPtr.Zero);
+                    image2.Save(text2);
+                }
+                else
+                {
+                    image.Save(text2);
+                }
+                stream.Close();
+            }
+            result = 0;
+        }
+        return result;
+    }
+
+    internal unsafe static int RotateFlip(sbyte* strNameIn, int inLen, sbyte* strNameOut, int outLen, int _RotateFlipType)
+    {
+        int result;
+        if (strNameIn == null)
+        {
+            result = 1;
+        }
+        else if (strNameOut == null)
+        {
+            result = 1;
+        }
+        else
+        {
+            RotateFlipType rotateFlipType;
+            string text = new string(strNameIn, 0, inLen);
+            string text2 = new string(strNameOut, 0, outLen);
+            if (File.Exists(text))
+            {
+                FileStream stream = new FileStream(text, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                Image image = Image.FromStream(stream);
+                rotateFlipType = RotateFlipType.RotateNoneFlipNone;
+                if (_RotateFlipType == 1)
+                {
+                    rotateFlipType = RotateFlipType.Rotate90FlipNone;
+                }
+                else if (_RotateFlipType == 2)
+                {
+                    rotateFlipType = RotateFlipType.Rotate180FlipNone;
+                }
+                else if (_RotateFlipType == 3)
+                {
+                    rotateFlipType = RotateFlipType.Rotate270FlipNone;
+                }
+                else if (_RotateFlipType == 4)
+                {
+                    rotateFlipType = RotateFlipType.RotateNoneFlipX;
+                }
+                else if (_RotateFlipType == 5)
+                {
+                    rotateFlipType = RotateFlipType.Rotate90FlipX;
+                }
+                else if (_RotateFlipType == 6)
+                {
+                    rotateFlipType = RotateFlipType.Rotate180FlipX;
+                }
+                else if (_RotateFlipType == 7)
+                {
+                    rotateFlipType = RotateFlipType.Rotate270FlipX;
+                }
+                else if (_RotateFlipType == 8)
+                {
+                    rotateFlipType = RotateFlipType.Rotate180FlipX;
+                }
+                else if (_RotateFlipType == 9)
+                {
+                    rotateFlipType = RotateFlipType.Rotate270FlipX;
+                }
+                else if (_RotateFlipType == 10)
+                {
+                    rotateFlipType = RotateFlipType.RotateNoneFlipX;
+                }
+                else if (_RotateFlipType == 11)
+                {
+                    rotateFlipType = RotateFlipType.Rotate90FlipX;
+                }
+                else if (_RotateFlipType == 12)
+                {
+                    rotateFlipType = RotateFlipType.Rotate180FlipNone;
+                }
+                else if (_RotateFlipType == 13)
+                {
+                    rotateFlipType = RotateFlipType.Rotate270FlipNone;
+                }
+                else if (_RotateFlipType == 14)
+                {
+                    rotateFlipType = RotateFlipType.RotateNoneFlipNone;
+                }
+                else
+                {
+                    RotateFlipType rotateFlipType2;
+                    if (_RotateFlipType != 15)
+                    {
+                        rotateFlipType2 = rotateFlipType;
+                    }
+                    else
+                    {
+                        rotateFlipType2 = RotateFlipType.Rotate90FlipNone;
+                    }
+                    rotateFlipType = rotateFlipType2;
+                }
+                image.RotateFlip(rotateFlipType);
+                image.Save(text2);
+                stream.Close();
+            }
+            result = 0;
+        }
+        return result;
+    }
+}

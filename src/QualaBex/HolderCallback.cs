@@ -1,0 +1,47 @@
+using System;
+
+namespace QualaBex
+{
+  internal partial class HolderCallback: IDisposable
+  {
+    private IAwsStorage iface;
+    /// <summary>
+    /// Raw pointers from the caller; they stay valid only as long as the caller keeps them alive.
+    /// </summary>
+    private unsafe IAWSTransfer* callback;
+    private unsafe delegate* <void *, Exception, void> exCallback;
+    private unsafe void* exSender;
+
+    public HolderCallback(IAwsStorage iface)
+    {
+      this.iface = iface;
+      // Subscribing keeps this object referenced by the storage until Dispose removes the handler.
+      this.iface.TransferProgress += OnTransferProgress;
+    }
+
+    protected virtual void Dispose(bool extraDispose)
+    {
+      if (extraDispose)
+      {
+        iface.TransferProgress -= OnTransferProgress;
+      }
+    }
+
+    // Must manually release the listener and callbacks
+    public void Dispose()
+    {
+      Dispose(true);
+      GC.SuppressFinalize(this);
+    }
+
+    /// <summary>
+    /// Replaces any earlier callback; the pointers are stored as given.
+    /// </summary>
+    public unsafe void SetTransferCallback(IAWSTransfer* callback, delegate* <void *, Exception, void> exceptionHandler, void* exSender)
+    {
+      this.callback = callback;
+      exCallback = exceptionHandler;
+      this.exSender = exSender;
+    }
+  }
+}

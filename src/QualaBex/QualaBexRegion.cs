@@ -1,0 +1,95 @@
+using System.Collections.Generic;
+using Microsoft.Win32;
+using Amazon;
+using Amazon.S3;
+using Amazon.S3.Model;
+using Amazon.Runtime;
+using System;
+using System.Runtime.CompilerServices;
+
+namespace QualaBex
+{
+	/// <summary>
+	/// Maps a region name to the storage host name, checking registry overrides before the built-in
+	/// naming rule.
+	/// </summary>
+	internal class QualaBexRegion
+	{
+        private class ServerInfo
+        {
+            public string serverName;
+            public string displayName;
+            public string url;
+        }
+
+        private static Dictionary<string, QualaBexRegion.ServerInfo> specialUrls;
+        private static IEnumerator<KeyValuePair<string, QualaBexRegion.ServerInfo>> iterator;
+
+        /// <summary>
+        /// Loads the overrides once per process; later calls see the cached dictionary, so registry
+        /// changes made after the first call are not picked up.
+        /// </summary>
+        private static void Init()
+        {
+            if (QualaBexRegion.specialUrls == null)
+            {
+                QualaBexRegion.specialUrls = new Dictionary<string, QualaBexRegion.ServerInfo>();
+                // If this key is absent, no overrides exist and every location falls through to
+                // the built-in host names.
+                RegistryKey registryKey = Registry.LocalMachine.OpenSubKey("Software\\DorbeVo\\AWS\\Regions");
+                if (registryKey != null)
+                {
+                    string[] subKeyNames = registryKey.GetSubKeyNames();
+                    for (int i = 0; i < subKeyNames.Length; i++)
+                    {
+                        string text = subKeyNames[i];
+                        QualaBexRegion.ServerInfo serverInfo = new QualaBexRegion.ServerInfo();
+                        RegistryKey registryKey2 = registryKey.OpenSubKey(text);
+                        serverInfo.serverName = text;
+                        // The subkey's default value becomes the display name; the name of the
+                        // subkey itself is the dictionary key.
+                        serverInfo.displayName = (string)registryKey2.GetValue(null);
+                        serverInfo.url = (string)registryKey2.GetValue("URL");
+                        QualaBexRegion.specialUrls.Add(text, serverInfo);
+                    }
+                }
+                QualaBexRegion.iterator = QualaBexRegion.specialUrls.GetEnumerator();
+            }
+        }
+
+        internal static string URL(string location)
+        {
+            QualaBexRegion.ServerInfo serverInfo = null;
+            QualaBexRegion.Init();
+            // An override only wins when it has a non-empty URL; a subkey without one falls back
+            // to the built-in rule.
+            if (QualaBexRegion.specialUrls.TryGetValue(location, out serverInfo) && !string.IsNullOrEmpty(serverInfo.url))
+            {
+                return serverInfo.url;
+            }
+            // A null or empty location and "us-east-1" both map to the global host.
+            if (!string.IsNullOrEmpty(location) && !location.Equals("us-east-1"))
+            {
+                // "EU" is accepted in any case as an alias, e.g. "eu" gives
+                // "s3-eu-west-1.amazonaws.com".
+                if (location.Equals("EU", StringComparison.OrdinalIgnoreCase))
+                {
+                    location = "eu-west-1";
+                }
+                return "s3-" + location + ".amazonaws.com";
+            }
+            return "s3.amazonaws.com";
+        }
+
+        /// <summary>
+        /// Always uses https, so a registry URL must be a bare host name, not a full address with a
+        /// scheme.
+        /// </summary>
+        internal static AmazonS3Config Configuration(string location)
+        {
+            AmazonS3Config amazonS3Config = new AmazonS3Config();
+            amazonS3Config.ServiceURL = "https://" + QualaBexRegion.URL(location);
+            return amazonS3Config;
+        }
+	}
+}
