@@ -46,6 +46,19 @@ internal partial class Module1
         return result;
     }
 
+    internal unsafe static int _GetAWSRegion(sbyte* displayName, int displayNameLen, sbyte* systemName, int systemNameLen)
+    {
+        string text = null;
+        string text2 = null;
+        if (QualaBex.RegionEnumerator.Self.NextRegion(out text, out text2))
+        {
+            Module1.CopyString(displayName, displayNameLen, text);
+            Module1.CopyString(systemName, systemNameLen, text2);
+            return 1;
+        }
+        return 0;
+    }
+
     internal static QualaBex.IAwsStorage CreateStorage(string key, string secretKey)
     {
         return new QualaBex.S3(key, secretKey);
@@ -53,7 +66,7 @@ internal partial class Module1
 
     internal unsafe static void StoreTransferException(void* exSender, Exception ex)
     {
-        Module1.StoreExceptionDetails(ex, (sbyte*)*(int*)((byte*)exSender + 16), *(int*)((byte*)exSender + 20), (sbyte*)*(int*)((byte*)exSender + 24), *(int*)((byte*)exSender + 28));
+        Module1.StoreExceptionDetails(ex, (sbyte*)*(nint*)((byte*)exSender + 16), *(int*)((byte*)exSender + 24), (sbyte*)*(nint*)((byte*)exSender + 32), *(int*)((byte*)exSender + 40));
     }
 
     internal unsafe static QualaBex.IAwsStorage HolderStorage(Holder* e)
@@ -141,30 +154,30 @@ internal partial class Module1
 
     internal unsafe static void SetTransferCallback(Holder* e, IAWSTransfer* callback, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
-        *(int*)((byte*)e + 16) = (int)errorMessage;
-        *(int*)((byte*)e + 20) = errMessageLen;
-        *(int*)((byte*)e + 24) = (int)errorCode;
-        *(int*)((byte*)e + 28) = errorCodeLen;
+        *(nint*)((byte*)e + 16) = (nint)errorMessage;
+        *(int*)((byte*)e + 24) = errMessageLen;
+        *(nint*)((byte*)e + 32) = (nint)errorCode;
+        *(int*)((byte*)e + 40) = errorCodeLen;
         Module1.GetCallbackTarget((h*)((byte*)e + 12)).SetTransferCallback(callback, &StoreTransferException, (void*)e);
     }
 
-    internal unsafe static int _ConnectToS3(sbyte* key, int keyLen, sbyte* secretKey, int secretKeyLen)
+    internal unsafe static nint _ConnectToS3(sbyte* key, int keyLen, sbyte* secretKey, int secretKeyLen)
     {
         Holder* ptr;
-        int result;
+        nint result;
         bool flag;
         string text = Module1.MakeString(key, keyLen);
         string text2 = Module1.MakeString(secretKey, secretKeyLen);
         QualaBex.IAwsStorage awsStorage = Module1.CreateStorage(text, text2);
         if (awsStorage != null)
         {
-            ptr = (Holder*)Module1.@new(32U);
+            ptr = (Holder*)Module1.@new((uint)sizeof(Holder));
             flag = false;
             try
             {
                 if (ptr != null)
                 {
-                    result = (int)Module1.bu(ptr, awsStorage);
+                    result = (nint)Module1.bu(ptr, awsStorage);
                     flag = true;
                 }
                 else
@@ -186,7 +199,7 @@ internal partial class Module1
         return 0;
     }
 
-    internal unsafe static int _GetContainer(int netPtr, sbyte* container, int containerLen, sbyte* regionDisplayName, int regionDisplayNameLen, sbyte* regionSystemName, int regionSystemNameLen)
+    internal unsafe static int _GetContainer(nint netPtr, sbyte* container, int containerLen, sbyte* regionDisplayName, int regionDisplayNameLen, sbyte* regionSystemName, int regionSystemNameLen)
     {
         string text = null;
         string text3 = null;
@@ -201,7 +214,7 @@ internal partial class Module1
         return 0;
     }
 
-    internal unsafe static int _CreateContainer(int netPtr, sbyte* container, int containerLen, sbyte* region, int regionLen)
+    internal unsafe static int _CreateContainer(nint netPtr, sbyte* container, int containerLen, sbyte* region, int regionLen)
     {
         string text;
         string text2 = Module1.MakeString(container, containerLen);
@@ -209,13 +222,13 @@ internal partial class Module1
         return Module1.GetStorage((d*)netPtr).CreateContainer(text2, text);
     }
 
-    internal unsafe static int _DeleteContainer(int netPtr, sbyte* container, int containerLen)
+    internal unsafe static int _DeleteContainer(nint netPtr, sbyte* container, int containerLen)
     {
         string container2 = Module1.MakeString(container, containerLen);
         return Module1.GetStorage((d*)netPtr).DeleteContainer(container2);
     }
 
-    internal unsafe static int _CreateFolder(int netPtr, sbyte* container, int containerLen, sbyte* folder, int folderLen)
+    internal unsafe static int _CreateFolder(nint netPtr, sbyte* container, int containerLen, sbyte* folder, int folderLen)
     {
         string text;
         string text2 = Module1.MakeString(container, containerLen);
@@ -223,7 +236,7 @@ internal partial class Module1
         return Module1.GetStorage((d*)netPtr).CreateFolder(text2, text);
     }
 
-    internal unsafe static int _DeleteFolder(int netPtr, sbyte* container, int containerLen, sbyte* folder, int folderLen)
+    internal unsafe static int _DeleteFolder(nint netPtr, sbyte* container, int containerLen, sbyte* folder, int folderLen)
     {
         string text;
         string text2 = Module1.MakeString(container, containerLen);
@@ -231,7 +244,7 @@ internal partial class Module1
         return Module1.GetStorage((d*)netPtr).DeleteFolder(text2, text);
     }
 
-    internal unsafe static int _DeleteFile(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen)
+    internal unsafe static int _DeleteFile(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen)
     {
         string text;
         string text2 = Module1.MakeString(container, containerLen);
@@ -239,7 +252,7 @@ internal partial class Module1
         return Module1.GetStorage((d*)netPtr).DeleteFile(text2, text);
     }
 
-    internal unsafe static int _FileExists(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen)
+    internal unsafe static int _FileExists(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen)
     {
         string text;
         string text2 = Module1.MakeString(container, containerLen);
@@ -247,12 +260,12 @@ internal partial class Module1
         return Module1.GetStorage((d*)netPtr).FileExists(text2, text);
     }
 
-    internal unsafe static int _CancelTransfer(int netPtr)
+    internal unsafe static int _CancelTransfer(nint netPtr)
     {
         return Module1.GetStorage((d*)netPtr).CancelTransfer();
     }
 
-    internal unsafe static void _GetTemporaryURL(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, int days, int hours, int minutes, sbyte* ret, int retLen)
+    internal unsafe static void _GetTemporaryURL(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, int days, int hours, int minutes, sbyte* ret, int retLen)
     {
         string text;
         string text2;
@@ -262,7 +275,7 @@ internal partial class Module1
         Module1.CopyString(ret, retLen, text);
     }
 
-    internal unsafe static void _GetPermanentURL(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* ret, int retLen)
+    internal unsafe static void _GetPermanentURL(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* ret, int retLen)
     {
         string text;
         string text2;
@@ -272,7 +285,7 @@ internal partial class Module1
         Module1.CopyString(ret, retLen, text);
     }
 
-    internal unsafe static int _AllowPublicAccess(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, int setPublic)
+    internal unsafe static int _AllowPublicAccess(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, int setPublic)
     {
         byte num;
         string text;
@@ -291,7 +304,7 @@ internal partial class Module1
         return Module1.GetStorage((d*)netPtr).AllowPublicAccess(text2, text, num != 0);
     }
 
-    internal unsafe static int _HasPublicAccess(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen)
+    internal unsafe static int _HasPublicAccess(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen)
     {
         string text;
         string text2 = Module1.MakeString(container, containerLen);
@@ -309,7 +322,7 @@ internal partial class Module1
         return result;
     }
 
-    internal unsafe static int _GetMetaData(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* key, int keyLen, sbyte* ret, int retLen)
+    internal unsafe static int _GetMetaData(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* key, int keyLen, sbyte* ret, int retLen)
     {
         int metaData;
         string value = null;
@@ -324,7 +337,7 @@ internal partial class Module1
         return metaData;
     }
 
-    internal unsafe static int _SetAllMetaData(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* metaData, int metaDataLen)
+    internal unsafe static int _SetAllMetaData(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* metaData, int metaDataLen)
     {
         char[] array;
         string[] metaDataArray;
@@ -337,7 +350,7 @@ internal partial class Module1
         return Module1.GetStorage((d*)netPtr).SetAllMetaData(text, text2, metaDataArray);
     }
 
-    internal unsafe static int _SetMetaData(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* key, int keyLen, sbyte* value, int valueLen)
+    internal unsafe static int _SetMetaData(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* key, int keyLen, sbyte* value, int valueLen)
     {
         string metaDataValue;
         string text;
@@ -348,7 +361,7 @@ internal partial class Module1
         return Module1.GetStorage((d*)netPtr).SetMetaData(container2, text, key2, metaDataValue);
     }
 
-    internal unsafe static int _RemoveMetaData(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* key, int keyLen)
+    internal unsafe static int _RemoveMetaData(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* key, int keyLen)
     {
         string key2;
         string text = Module1.MakeString(container, containerLen);
@@ -357,7 +370,79 @@ internal partial class Module1
         return Module1.GetStorage((d*)netPtr).RemoveMetaData(text, fileName2, key2);
     }
 
-    internal unsafe static int ProcessException(Exception ex, int netPtr, QualaBex.StorageOp op, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    internal unsafe static int _GetNextFile(nint netPtr, sbyte* container, int containerLen, sbyte* parentFolder, int parentFolderLen, sbyte* file, int fileLen, int* isFolder, int* modifiedDate, int* modifiedTime, uint* loSize, int* highSize)
+    {
+        Holder* e = (Holder*)netPtr;
+        if (!Module1.HasFileIterator(e))
+        {
+            Module1.StartFileIterator(e, container, containerLen, parentFolder, parentFolderLen);
+        }
+        QualaBex.FileInfo fileInfo = Module1.HolderFileIterator(e).NextFile();
+        if (fileInfo == null)
+        {
+            Module1.EndFileIterator(e);
+            return 0;
+        }
+        Module1.CopyString(file, fileLen, fileInfo.name);
+        *isFolder = fileInfo.isFolder ? 1 : 0;
+        *modifiedDate = 0;
+        *modifiedTime = 0;
+        if (fileInfo.lastModified.HasValue)
+        {
+            DateTime lastModified = fileInfo.lastModified.Value;
+            *modifiedDate = lastModified.Year * 10000 + lastModified.Month * 100 + lastModified.Day;
+            *modifiedTime = lastModified.Hour * 10000 + lastModified.Minute * 100 + lastModified.Second;
+        }
+        *loSize = (uint)fileInfo.size;
+        *highSize = (int)(fileInfo.size >> 32);
+        return 1;
+    }
+
+    internal unsafe static int _UploadFile(nint netPtr, sbyte* sourceFile, int sourceFileLen, sbyte* container, int containerLen, sbyte* destinationFile, int destinationFileLen, int asynchronous, int encrypted, IAWSTransfer* callback, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    {
+        Module1.SetTransferCallback((Holder*)netPtr, callback, errorMessage, errMessageLen, errorCode, errorCodeLen);
+        string text = Module1.MakeString(sourceFile, sourceFileLen);
+        string text2 = Module1.MakeString(container, containerLen);
+        string text3 = Module1.MakeString(destinationFile, destinationFileLen);
+        return Module1.GetStorage((d*)netPtr).UploadFile(text, text2, text3, asynchronous != 0, encrypted != 0);
+    }
+
+    internal unsafe static int _DownloadFile(nint netPtr, sbyte* container, int containerLen, sbyte* sourceFile, int sourceFileLen, sbyte* destinationFile, int destinationFileLen, int asynchronous, IAWSTransfer* callback, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    {
+        Module1.SetTransferCallback((Holder*)netPtr, callback, errorMessage, errMessageLen, errorCode, errorCodeLen);
+        string text = Module1.MakeString(container, containerLen);
+        string text2 = Module1.MakeString(sourceFile, sourceFileLen);
+        string text3 = Module1.MakeString(destinationFile, destinationFileLen);
+        return Module1.GetStorage((d*)netPtr).DownloadFile(text2, text, text3, asynchronous != 0);
+    }
+
+    internal unsafe static int _GetNextMetaData(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* key, int keyLen, sbyte* value, int valueLen)
+    {
+        Holder* e = (Holder*)netPtr;
+        if (!Module1.HasMetaDataIterator(e))
+        {
+            Module1.StartMetaDataIterator(e, container, containerLen, fileName, fileNameLen);
+        }
+        ValueType metaData = Module1.HolderMetaDataIterator(e).NextMetaData();
+        if (metaData == null)
+        {
+            Module1.EndMetaDataIterator(e);
+            return 0;
+        }
+        System.Collections.Generic.KeyValuePair<string, string> pair = (System.Collections.Generic.KeyValuePair<string, string>)metaData;
+        Module1.CopyString(key, keyLen, pair.Key);
+        Module1.CopyString(value, valueLen, pair.Value);
+        return 1;
+    }
+
+    internal unsafe static void StoreExceptionDetails(Exception ex, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    {
+        Module1.CopyString(errorMessage, errMessageLen, Module1.GetErrorMessage(ex));
+        Amazon.Runtime.AmazonServiceException ex2 = ex as Amazon.Runtime.AmazonServiceException;
+        Module1.CopyString(errorCode, errorCodeLen, (ex2 != null) ? ex2.ErrorCode : "");
+    }
+
+    internal unsafe static int ProcessException(Exception ex, nint netPtr, QualaBex.StorageOp op, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         int result;
         Module1.StoreExceptionDetails(ex, errorMessage, errMessageLen, errorCode, errorCodeLen);
@@ -373,9 +458,9 @@ internal partial class Module1
         return result;
     }
 
-    internal unsafe static int ConnectToS3(sbyte* key, int keyLen, sbyte* secretKey, int secretKeyLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    internal unsafe static nint ConnectToS3(sbyte* key, int keyLen, sbyte* secretKey, int secretKeyLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
-        int result;
+        nint result;
         try
         {
             result = Module1._ConnectToS3(key, keyLen, secretKey, secretKeyLen);
@@ -388,13 +473,40 @@ internal partial class Module1
         return result;
     }
 
-    internal unsafe static void DisconnectFromS3(int ptr)
+    internal unsafe static void DisconnectFromS3(nint ptr)
     {
         if (ptr != 0)
         {
             Module1.bv((Holder*)ptr);
             Module1.delete((void*)ptr);
         }
+    }
+
+    internal unsafe static Holder* bu(Holder* e, QualaBex.IAwsStorage storage)
+    {
+        Module1.InitStorageRoot((d*)e);
+        Module1.InitFileIteratorRoot((f*)((byte*)e + 4));
+        Module1.InitMetaDataIteratorRoot((g*)((byte*)e + 8));
+        Module1.InitCallbackRoot((h*)((byte*)e + 12));
+        Module1.SetStorageRoot((d*)e, storage);
+        Module1.SetCallbackRoot((h*)((byte*)e + 12), new QualaBex.HolderCallback(storage));
+        e->errorMessage = null;
+        e->errMessageLen = 0;
+        e->errorCode = null;
+        e->errorCodeLen = 0;
+        return e;
+    }
+
+    internal unsafe static void bv(Holder* e)
+    {
+        Module1.EndFileIterator(e);
+        Module1.EndMetaDataIterator(e);
+        Module1.GetCallbackRoot((h*)((byte*)e + 12)).Dispose();
+        Module1.GetStorage((d*)e).Dispose();
+        Module1.FreeCallbackRoot((h*)((byte*)e + 12));
+        Module1.FreeMetaDataIteratorRoot((g*)((byte*)e + 8));
+        Module1.FreeFileIteratorRoot((f*)((byte*)e + 4));
+        Module1.FreeStorageRoot((d*)e);
     }
 
     internal unsafe static void* DestroyHolder(Holder* e, uint flags)
@@ -407,7 +519,7 @@ internal partial class Module1
         return e;
     }
 
-    internal unsafe static int GetContainer(int netPtr, sbyte* container, int containerLen, sbyte* regionDisplayName, int regionDisplayNameLen, sbyte* regionSystemName, int regionSystemNameLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    internal unsafe static int GetContainer(nint netPtr, sbyte* container, int containerLen, sbyte* regionDisplayName, int regionDisplayNameLen, sbyte* regionSystemName, int regionSystemNameLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         int result;
         try
@@ -422,7 +534,7 @@ internal partial class Module1
         return result;
     }
 
-    internal unsafe static int CreateContainer(int netPtr, sbyte* container, int containerLen, sbyte* region, int regionLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    internal unsafe static int CreateContainer(nint netPtr, sbyte* container, int containerLen, sbyte* region, int regionLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         int result;
         Amazon.Runtime.AmazonServiceException ex;
@@ -446,7 +558,7 @@ internal partial class Module1
         return result;
     }
 
-    internal unsafe static int DeleteContainer(int netPtr, sbyte* container, int containerLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    internal unsafe static int DeleteContainer(nint netPtr, sbyte* container, int containerLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         int result;
         Amazon.Runtime.AmazonServiceException ex;
@@ -470,7 +582,7 @@ internal partial class Module1
         return result;
     }
 
-    internal unsafe static int CreateFolder(int netPtr, sbyte* container, int containerLen, sbyte* folder, int folderLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    internal unsafe static int CreateFolder(nint netPtr, sbyte* container, int containerLen, sbyte* folder, int folderLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         int result;
         Amazon.Runtime.AmazonServiceException ex;
@@ -494,7 +606,7 @@ internal partial class Module1
         return result;
     }
 
-    internal unsafe static int DeleteFolder(int netPtr, sbyte* container, int containerLen, sbyte* folder, int folderLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    internal unsafe static int DeleteFolder(nint netPtr, sbyte* container, int containerLen, sbyte* folder, int folderLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         int result;
         Amazon.Runtime.AmazonServiceException ex;
@@ -518,7 +630,7 @@ internal partial class Module1
         return result;
     }
 
-    internal unsafe static int GetNextFile(int netPtr, sbyte* container, int containerLen, sbyte* parentFolder, int parentFolderLen, sbyte* file, int fileLen, int* isFolder, int* modifiedDate, int* modifiedTime, uint* loSize, int* highSize, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    internal unsafe static int GetNextFile(nint netPtr, sbyte* container, int containerLen, sbyte* parentFolder, int parentFolderLen, sbyte* file, int fileLen, int* isFolder, int* modifiedDate, int* modifiedTime, uint* loSize, int* highSize, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         int result;
         try
@@ -533,7 +645,7 @@ internal partial class Module1
         return result;
     }
 
-    internal unsafe static int UploadFile(int netPtr, sbyte* sourceFile, int sourceFileLen, sbyte* container, int containerLen, sbyte* destinationFile, int destinationFileLen, int asynchronous, int encrypted, IAWSTransfer* callback, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    internal unsafe static int UploadFile(nint netPtr, sbyte* sourceFile, int sourceFileLen, sbyte* container, int containerLen, sbyte* destinationFile, int destinationFileLen, int asynchronous, int encrypted, IAWSTransfer* callback, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         int result;
         Amazon.Runtime.AmazonServiceException ex;
@@ -557,7 +669,7 @@ internal partial class Module1
         return result;
     }
 
-    internal unsafe static int DownloadFile(int netPtr, sbyte* container, int containerLen, sbyte* sourceFile, int sourceFileLen, sbyte* destinationFile, int destinationFileLen, int asynchronous, IAWSTransfer* callback, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    internal unsafe static int DownloadFile(nint netPtr, sbyte* container, int containerLen, sbyte* sourceFile, int sourceFileLen, sbyte* destinationFile, int destinationFileLen, int asynchronous, IAWSTransfer* callback, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         int result;
         Amazon.Runtime.AmazonServiceException ex;
@@ -581,7 +693,7 @@ internal partial class Module1
         return result;
     }
 
-    internal unsafe static int DeleteFile(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    internal unsafe static int DeleteFile(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         int result;
         Amazon.Runtime.AmazonServiceException ex;
@@ -605,7 +717,7 @@ internal partial class Module1
         return result;
     }
 
-    internal unsafe static int FileExists(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    internal unsafe static int FileExists(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         int result;
         Amazon.Runtime.AmazonServiceException ex;
@@ -629,7 +741,7 @@ internal partial class Module1
         return result;
     }
 
-    internal unsafe static int CancelTransfer(int netPtr, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    internal unsafe static int CancelTransfer(nint netPtr, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         int result;
         Amazon.Runtime.AmazonServiceException ex;
@@ -653,7 +765,7 @@ internal partial class Module1
         return result;
     }
 
-    internal unsafe static void GetTemporaryURL(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, int days, int hours, int minutes, sbyte* ret, int retLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    internal unsafe static void GetTemporaryURL(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, int days, int hours, int minutes, sbyte* ret, int retLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         try
         {
@@ -665,7 +777,7 @@ internal partial class Module1
         }
     }
 
-    internal unsafe static void GetPermanentURL(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* ret, int retLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    internal unsafe static void GetPermanentURL(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* ret, int retLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         try
         {
@@ -677,7 +789,7 @@ internal partial class Module1
         }
     }
 
-    internal unsafe static int AllowPublicAccess(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, int setPublic, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    internal unsafe static int AllowPublicAccess(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, int setPublic, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         int result;
         Amazon.Runtime.AmazonServiceException ex;
@@ -701,7 +813,7 @@ internal partial class Module1
         return result;
     }
 
-    internal unsafe static int HasPublicAccess(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    internal unsafe static int HasPublicAccess(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         int result;
         Amazon.Runtime.AmazonServiceException ex;
@@ -725,7 +837,7 @@ internal partial class Module1
         return result;
     }
 
-    internal unsafe static int GetNextMetaData(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* key, int keyLen, sbyte* value, int valueLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    internal unsafe static int GetNextMetaData(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* key, int keyLen, sbyte* value, int valueLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         int result;
         try
@@ -740,7 +852,7 @@ internal partial class Module1
         return result;
     }
 
-    internal unsafe static int GetMetaData(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* key, int keyLen, sbyte* ret, int retLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    internal unsafe static int GetMetaData(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* key, int keyLen, sbyte* ret, int retLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         int result;
         Amazon.Runtime.AmazonServiceException ex;
@@ -764,7 +876,7 @@ internal partial class Module1
         return result;
     }
 
-    internal unsafe static int SetAllMetaData(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* metaData, int metaDataLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    internal unsafe static int SetAllMetaData(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* metaData, int metaDataLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         int result;
         Amazon.Runtime.AmazonServiceException ex;
@@ -788,7 +900,7 @@ internal partial class Module1
         return result;
     }
 
-    internal unsafe static int SetMetaData(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* key, int keyLen, sbyte* value, int valueLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    internal unsafe static int SetMetaData(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* key, int keyLen, sbyte* value, int valueLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         int result;
         Amazon.Runtime.AmazonServiceException ex;
@@ -812,7 +924,7 @@ internal partial class Module1
         return result;
     }
 
-    internal unsafe static int RemoveMetaData(int netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* key, int keyLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    internal unsafe static int RemoveMetaData(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* key, int keyLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         int result;
         Amazon.Runtime.AmazonServiceException ex;
@@ -1432,6 +1544,22 @@ internal partial class Module1
         return new string(str, 0, len).TrimEnd(trimChars);
     }
 
+    /// <summary>
+    /// Writes text into the host's fixed-length buffer: ANSI bytes cut to length, the rest filled
+    /// with spaces.
+    /// </summary>
+    internal unsafe static void ReturnError(int num, sbyte* buffer, int length, string text)
+    {
+        if (num != 0 && buffer != null)
+        {
+            byte[] bytes = Encoding.Default.GetBytes(text ?? "");
+            for (int i = 0; i < length; i++)
+            {
+                buffer[i] = (sbyte)((i < bytes.Length) ? bytes[i] : (byte)' ');
+            }
+        }
+    }
+
     internal unsafe static void CopyString(sbyte* errMessage, int errMessageLen, string errMsg)
     {
         Module1.ReturnError(1, errMessage, errMessageLen, errMsg);
@@ -1838,8 +1966,9 @@ internal partial class Module1
             Image image = Image.FromStream(stream);
             width = image.Width;
             height = image.Height;
-            float horizontalResolution = image.HorizontalResolution;
-            float verticalResolution = image.VerticalResolution;
+            // libgdiplus reports 0 for a BMP or JPEG where GDI+ reports its default of 96 dpi.
+            float horizontalResolution = (image.HorizontalResolution > 0) ? image.HorizontalResolution : 96;
+            float verticalResolution = (image.VerticalResolution > 0) ? image.VerticalResolution : 96;
             if (imageRes >= 120)
             {
                 width = (int)((double)(float)(width * imageRes) / (double)horizontalResolution);

@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Net;
+using System.Text;
 using System.IO.Compression;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Security;
@@ -64,6 +66,79 @@ namespace PridaRio
 		public string MakeRequest()
 		{
 			return this.MakeRequest(null, null);
+		} // End of MakeRequest()
+
+		/// <summary>
+		/// Sends a Request to EndPoint + parameters; returns the response body as text, or writes
+		/// it to responseFileName and returns null. A 4xx or 5xx answer throws its WebException.
+		/// </summary>
+		public string MakeRequest(string parameters, string responseFileName)
+		{
+			HttpWebRequest request = (HttpWebRequest)WebRequest.Create(this.EndPoint + parameters);
+			request.Method = this.HttpVerbName;
+			request.ContentType = this.ContentType;
+			request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
+			if ((bool)this._DisableCertificateValidation)
+			{
+				request.ServerCertificateValidationCallback = delegate { return true; };
+			}
+			foreach (KeyValuePair<string, string> header in this._Headers)
+			{
+				// Headers that HttpWebRequest keeps as properties can only be set through them.
+				switch (header.Key.ToLowerInvariant())
+				{
+					case "accept": request.Accept = header.Value; break;
+					case "content-type": request.ContentType = header.Value; break;
+					case "user-agent": request.UserAgent = header.Value; break;
+					case "referer": request.Referer = header.Value; break;
+					default: request.Headers[header.Key] = header.Value; break;
+				}
+			}
+			byte[] body = null;
+			if (!string.IsNullOrEmpty(this._PostDataFileName))
+			{
+				// The file goes as one multipart/form-data part, typed with ContentType.
+				string boundary = "----------" + DateTime.Now.Ticks.ToString("x");
+				byte[] head = Encoding.UTF8.GetBytes("--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + this._PostDataParamName + "\"; filename=\"" + Path.GetFileName(this._PostDataFileName) + "\"\r\nContent-Type: " + this.ContentType + "\r\n\r\n");
+				byte[] file = File.ReadAllBytes(this._PostDataFileName);
+				byte[] tail = Encoding.UTF8.GetBytes("\r\n--" + boundary + "--\r\n");
+				body = new byte[head.Length + file.Length + tail.Length];
+				head.CopyTo(body, 0);
+				file.CopyTo(body, head.Length);
+				tail.CopyTo(body, head.Length + file.Length);
+				request.ContentType = "multipart/form-data; boundary=" + boundary;
+			}
+			else if (!string.IsNullOrEmpty(this._PostData))
+			{
+				body = Encoding.UTF8.GetBytes(this._PostData);
+			}
+			if (body != null)
+			{
+				request.ContentLength = body.Length;
+				using (Stream stream = request.GetRequestStream())
+				{
+					stream.Write(body, 0, body.Length);
+				}
+			}
+			using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+			{
+				this._StatusCode = response.StatusCode;
+				using (Stream stream = response.GetResponseStream())
+				{
+					if (responseFileName != null)
+					{
+						using (FileStream fileStream = File.Create(responseFileName))
+						{
+							stream.CopyTo(fileStream);
+						}
+						return null;
+					}
+					using (StreamReader reader = new StreamReader(stream))
+					{
+						return reader.ReadToEnd();
+					}
+				}
+			}
 		} // End of MakeRequest()
 		#endregion
 

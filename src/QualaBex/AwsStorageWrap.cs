@@ -80,6 +80,24 @@ namespace QualaBex
 	}
 	#endregion
 
+	#region Enum StorageOp
+	/// <summary>
+	/// The operation whose error MapError maps.
+	/// </summary>
+	internal enum StorageOp
+	{
+		Create,
+		Delete,
+		Upload,
+		Download,
+		Cancel,
+		PublicAccess,
+		GetMetaData,
+		SetMetaData,
+		RemoveMetaData
+	}
+	#endregion
+
 	#region Delegate AWSTransferProgressEventHandler
 	internal delegate void AWSTransferProgressEventHandler(object sender, AWSTransferProgressArgs args);
 	#endregion

@@ -35,6 +35,21 @@ namespace QualaBex
     }
 
     /// <summary>
+    /// Hands a transfer's failure to the exception callback, then its progress to the host.
+    /// </summary>
+    private unsafe void OnTransferProgress(object sender, AWSTransferProgressArgs args)
+    {
+      if (args.AsyncException != null && exCallback != null)
+      {
+        exCallback(exSender, args.AsyncException);
+      }
+      if (callback != null)
+      {
+        ((delegate* unmanaged[Thiscall]<IAWSTransfer*, int, int, void>)callback->functions[0])(callback, args.PercentDone, args.Status);
+      }
+    }
+
+    /// <summary>
     /// Replaces any earlier callback; the pointers are stored as given.
     /// </summary>
     public unsafe void SetTransferCallback(IAWSTransfer* callback, delegate* <void *, Exception, void> exceptionHandler, void* exSender)

@@ -30,6 +30,39 @@ namespace QualaBex
             this.file = file;
         }
 
+        /// <summary>
+        /// Fetches the metadata once, then returns each header and each user metadata entry as a
+        /// boxed KeyValuePair; null after the last, releasing the response.
+        /// </summary>
+        public virtual ValueType NextMetaData()
+        {
+            if (this.retrievalState == 0)
+            {
+                GetObjectMetadataRequest request = new GetObjectMetadataRequest();
+                request.BucketName = this.bucket;
+                request.Key = this.file;
+                this.response = this.client.GetObjectMetadata(request);
+                this.headers = this.response.Headers.Keys.GetEnumerator();
+                this.metaData = this.response.Metadata.Keys.GetEnumerator();
+                this.retrievalState = 1;
+            }
+            if (this.retrievalState == 1)
+            {
+                if (this.headers.MoveNext())
+                {
+                    return new KeyValuePair<string, string>(this.headers.Current, this.response.Headers[this.headers.Current]);
+                }
+                this.retrievalState = 2;
+            }
+            if (this.retrievalState == 2 && this.metaData.MoveNext())
+            {
+                return new KeyValuePair<string, string>(this.metaData.Current, this.response.Metadata[this.metaData.Current]);
+            }
+            this.ReleaseResponse();
+            this.retrievalState = 0;
+            return null;
+        }
+
         private void ReleaseResponse()
         {
             IDisposable disposable = this.response as IDisposable;

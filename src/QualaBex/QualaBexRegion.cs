@@ -57,13 +57,32 @@ namespace QualaBex
             }
         }
 
+        /// <summary>
+        /// Returns the registry's servers one per call; false after the last, and the next call
+        /// starts over.
+        /// </summary>
+        internal static bool NextServer(out string displayName, out string serverName)
+        {
+            QualaBexRegion.Init();
+            if (QualaBexRegion.iterator.MoveNext())
+            {
+                displayName = QualaBexRegion.iterator.Current.Value.displayName;
+                serverName = QualaBexRegion.iterator.Current.Value.serverName;
+                return true;
+            }
+            QualaBexRegion.iterator = QualaBexRegion.specialUrls.GetEnumerator();
+            displayName = null;
+            serverName = null;
+            return false;
+        }
+
         internal static string URL(string location)
         {
             QualaBexRegion.ServerInfo serverInfo = null;
             QualaBexRegion.Init();
             // An override only wins when it has a non-empty URL; a subkey without one falls back
-            // to the built-in rule.
-            if (QualaBexRegion.specialUrls.TryGetValue(location, out serverInfo) && !string.IsNullOrEmpty(serverInfo.url))
+            // to the built-in rule. A null or empty location is us-east-1's.
+            if (QualaBexRegion.specialUrls.TryGetValue(string.IsNullOrEmpty(location) ? "us-east-1" : location, out serverInfo) && !string.IsNullOrEmpty(serverInfo.url))
             {
                 return serverInfo.url;
             }

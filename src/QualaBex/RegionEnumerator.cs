@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Amazon;
 using System.Runtime.CompilerServices;
 
@@ -24,6 +25,47 @@ namespace QualaBex
                 }
                 return RegionEnumerator.self;
             }
+        }
+
+        /// <summary>
+        /// Returns the SDK's regions that support storage, then the registry's servers whose names
+        /// the SDK lacks, one per call; false after the last, and the next call starts over.
+        /// </summary>
+        public bool NextRegion(out string displayName, out string systemName)
+        {
+            if (this.iterator == null)
+            {
+                this.iterator = RegionEndpoint.EnumerableAllRegions.GetEnumerator();
+                this.doneRegistry = false;
+            }
+            while (this.iterator.MoveNext())
+            {
+                if (RegionEnumerator.SupportsS3(this.iterator.Current))
+                {
+                    displayName = this.iterator.Current.DisplayName;
+                    systemName = this.iterator.Current.SystemName;
+                    return true;
+                }
+            }
+            while (!this.doneRegistry)
+            {
+                if (!QualaBexRegion.NextServer(out displayName, out systemName))
+                {
+                    this.doneRegistry = true;
+                }
+                else
+                {
+                    string name = systemName;
+                    if (!RegionEndpoint.EnumerableAllRegions.Any(r => r.SystemName == name && RegionEnumerator.SupportsS3(r)))
+                    {
+                        return true;
+                    }
+                }
+            }
+            this.iterator = null;
+            displayName = null;
+            systemName = null;
+            return false;
         }
 
         /// <summary>

@@ -436,6 +436,30 @@ namespace QualaBex
       GC.SuppressFinalize(this);
     }
 
+    public virtual bool NextContainer(out string container, out string regionDisplayName, out string regionSystemName)
+    {
+      if (buckets == null)
+      {
+        buckets = containerListClient.ListBuckets().Buckets.GetEnumerator();
+      }
+      if (!buckets.MoveNext())
+      {
+        buckets = null;
+        container = regionDisplayName = regionSystemName = null;
+        return false;
+      }
+      container = buckets.Current.BucketName;
+      SetClient(container);
+      // An empty location is us-east-1; "EU" is the old name of eu-west-1.
+      regionSystemName = string.IsNullOrEmpty(region) ? "us-east-1" : region;
+      if (regionSystemName.Equals("EU", StringComparison.OrdinalIgnoreCase))
+      {
+        regionSystemName = EU.Value;
+      }
+      regionDisplayName = Amazon.RegionEndpoint.GetBySystemName(regionSystemName).DisplayName;
+      return true;
+    }
+
     public virtual int CreateContainer(string container, string region)
     {
       PutBucketResponse response;
@@ -444,24 +468,12 @@ namespace QualaBex
       AmazonS3Client thisClient = GetClient(region);
       PutBucketRequest request = new PutBucketRequest();
       request.BucketName = container;
-      try
-      {
-        response = thisClient.PutBucket(request);
-        current = new KeyValuePair<AmazonS3Client, string>(thisClient, region);
-        // Caches the new bucket so later calls skip the location lookup; this throws if the name
-        // is already cached.
-        clients.Add(container, current);
-      }
-      catch (Exception)
-      {
-        if (thisClient != null)
-        {
-          // The disposed client stays in connections, so later use of that region gets a disposed
-          // client.
-          thisClient.Dispose();
-        }
-        throw;
-      }
+      // A refused request leaves the region's shared client open for its other buckets.
+      response = thisClient.PutBucket(request);
+      current = new KeyValuePair<AmazonS3Client, string>(thisClient, region);
+      // Caches the new bucket so later calls skip the location lookup; this throws if the name
+      // is already cached.
+      clients.Add(container, current);
       return 0;
     }
 
