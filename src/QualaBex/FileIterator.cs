@@ -68,14 +68,16 @@ namespace QualaBex
                         string text = this.folders.Current;
                         fileInfo.name = text;
                         // Folder prefixes end in the delimiter; trimming it and the parent prefix
-                        // leaves only the child name, e.g. "a/b/c/" under "a/b/" gives "c".
+                        // leaves only the child name, e.g. "a/b/c/" under "a/b/" gives "c". The
+                        // prefix is the one requested: a server may leave an empty one out of its
+                        // answer.
                         if (text.EndsWith("/"))
                         {
                             fileInfo.name = fileInfo.name.Substring(0, fileInfo.name.Length - 1);
                         }
-                        if (fileInfo.name.StartsWith(this.response.Prefix))
+                        if (fileInfo.name.StartsWith(this.parentFolder))
                         {
-                            fileInfo.name = fileInfo.name.Substring(this.response.Prefix.Length);
+                            fileInfo.name = fileInfo.name.Substring(this.parentFolder.Length);
                         }
                         fileInfo.isFolder = true;
                         return fileInfo;
@@ -91,9 +93,9 @@ namespace QualaBex
                         S3Object s3Object = this.objects.Current;
                         FileInfo fileInfo2 = new FileInfo();
                         fileInfo2.name = s3Object.Key;
-                        if (fileInfo2.name.StartsWith(this.response.Prefix))
+                        if (fileInfo2.name.StartsWith(this.parentFolder))
                         {
-                            fileInfo2.name = fileInfo2.name.Substring(this.response.Prefix.Length);
+                            fileInfo2.name = fileInfo2.name.Substring(this.parentFolder.Length);
                         }
                         fileInfo2.isFolder = false;
                         DateTime lastModified = s3Object.LastModified;
