@@ -1287,7 +1287,6 @@ internal partial class Module1
                         mailMessage.Attachments.Add(attachment);
                     }
                 }
-                int connectionLimit = smtpClient.ServicePoint.ConnectionLimit;
                 smtpClient.Send(mailMessage);
             }
             catch (FormatException)
