@@ -1,0 +1,28 @@
+using System;
+using System.IO;
+using System.Text.RegularExpressions;
+
+/// <summary>Calls Module1 through the example host, as the native host does.</summary>
+internal static class Calls
+{
+    /// <summary>Runs one "Function|arg|..." line and returns the function's result.</summary>
+    public static long Call(params object[] parts)
+    {
+        string printed = Program.Run(string.Join("|", parts));
+        return long.Parse(Regex.Match(printed, " -> (-?\\d+)").Groups[1].Value);
+    }
+
+    /// <summary>The named output of the last call.</summary>
+    public static string Output(string name)
+    {
+        return Host.Output(name);
+    }
+
+    /// <summary>A new empty folder for a test's files.</summary>
+    public static string Folder()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "qualabex-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        return folder;
+    }
+}
