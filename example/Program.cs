@@ -17,6 +17,8 @@ internal static unsafe class Program
 
     private static sbyte* S(int i) { return In(i < args.Length ? args[i] : ""); }
     private static int L(int i) { return Len(i < args.Length ? args[i] : ""); }
+    /// <summary>The inputs from i on, less the last trailing ones, as one: the headers "name|value|...".</summary>
+    private static sbyte* Rest(int i, int trailing) { return In(i < args.Length - trailing ? string.Join("|", args, i, args.Length - trailing - i) : ""); }
     private static int N(int i) { return i < args.Length && args[i].Length > 0 ? int.Parse(args[i]) : 0; }
 
     private static void Main()
@@ -82,9 +84,9 @@ internal static unsafe class Program
                     S(14), L(14), S(15), L(15), S(16), L(16), S(17), L(17), S(18), L(18), S(19), L(19), err, BufferSize);
                 break;
             case "SendSMS": r = Module1.SendSMS(S(1), L(1), S(2), L(2), S(3), L(3), N(4), N(5), N(6), N(7), S(8), L(8), S(9), L(9), S(10), L(10), S(11), L(11), S(12), L(12), err, BufferSize); break;
-            case "MakeHttpWebRequestExtPW": r = Module1.MakeHttpWebRequestExtPW(S(1), N(2), S(3), S(4), S(5), S(6), S(7), S(8), BufferSize, Out("responseOut")); break;
-            case "MakeHttpWebRequestToFileExtPW": r = Module1.MakeHttpWebRequestToFileExtPW(S(1), N(2), S(3), S(4), S(5), S(6), S(7), S(8), BufferSize, Out("errorOutStr"), S(9)); break;
-            case "HttpUploadFilePW": r = Module1.HttpUploadFilePW(S(1), S(2), S(3), S(4), S(5), S(6), S(7), S(8), BufferSize, Out("responseOut")); break;
+            case "MakeHttpWebRequestExtPW": r = Module1.MakeHttpWebRequestExtPW(S(1), N(2), S(3), S(4), S(5), S(6), S(7), Rest(8, 0), BufferSize, Out("responseOut")); break;
+            case "MakeHttpWebRequestToFileExtPW": r = Module1.MakeHttpWebRequestToFileExtPW(S(1), N(2), S(3), S(4), S(5), S(6), S(7), Rest(8, 1), BufferSize, Out("errorOutStr"), S(args.Length - 1)); break;
+            case "HttpUploadFilePW": r = Module1.HttpUploadFilePW(S(1), S(2), S(3), S(4), S(5), S(6), S(7), Rest(8, 0), BufferSize, Out("responseOut")); break;
             case "ImageToPNG1": r = Module1.ImageToPNG1(S(1), L(1)); break;
             case "ImageToPNG2": r = Module1.ImageToPNG2(S(1), L(1), S(2), L(2)); break;
             case "ImageToPNG3": r = Module1.ImageToPNG3(S(1), L(1), S(2), L(2), N(3)); break;
