@@ -5,11 +5,14 @@ using System.Text.RegularExpressions;
 /// <summary>Calls Module1 through the example host, as the native host does.</summary>
 internal static class Calls
 {
+    /// <summary>The line the example printed for the last call.</summary>
+    public static string Printed;
+
     /// <summary>Runs one "Function|arg|..." line and returns the function's result.</summary>
     public static long Call(params object[] parts)
     {
-        string printed = Program.Run(string.Join("|", parts));
-        return long.Parse(Regex.Match(printed, " -> (-?\\d+)").Groups[1].Value);
+        Printed = Program.Run(string.Join("|", parts));
+        return long.Parse(Regex.Match(Printed, " -> (-?\\d+)").Groups[1].Value);
     }
 
     /// <summary>The named output of the last call.</summary>
