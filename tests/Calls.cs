@@ -15,12 +15,6 @@ internal static class Calls
         return long.Parse(Regex.Match(Printed, " -> (-?\\d+)").Groups[1].Value);
     }
 
-    /// <summary>The named output of the last call.</summary>
-    public static string Output(string name)
-    {
-        return Host.Output(name);
-    }
-
     /// <summary>A new empty folder for a test's files.</summary>
     public static string Folder()
     {

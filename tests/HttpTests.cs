@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading.Tasks;
 using Xunit;
 using static Calls;
+using static Host;
 
 public class HttpTests
 {

@@ -7,6 +7,7 @@ using System.Net;
 using System.Threading;
 using Xunit;
 using static Calls;
+using static Host;
 
 [Collection("stand-ins")]
 public class S3Tests
