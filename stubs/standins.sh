@@ -10,7 +10,8 @@
 # The listing client needs AWS_ENDPOINT_URL_S3=https://127.0.0.1:5055 in the environment as well.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
-state="$here/bin"
+# One certificate for the machine, shared by every checkout, so a running stand-in stays trusted.
+state=/var/tmp/qualabex-standins
 mkdir -p "$state"
 
 answers() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }

@@ -10,6 +10,7 @@ using Xunit;
 using static Calls;
 using static Host;
 
+[Collection("stand-ins")]
 public class HttpTests
 {
     /// <summary>A local server that answers one request and keeps what it received.</summary>
@@ -169,6 +170,16 @@ public class HttpTests
             Assert.Equal(1500, Call("MakeHttpWebRequestExtPW", server.Url, 0, "", "", "", "", "", ""));
             Assert.Equal(answer.Substring(0, Host.BufferSize - 1), Output("responseOut"));
         }
+    }
+
+    [Fact]
+    public void MethodsFrom100SkipTheCertificateCheck()
+    {
+        // The S3 stand-in's certificate names 127.0.0.1, not localhost.
+        Assert.Equal(-1, Call("MakeHttpWebRequestExtPW", "https://localhost:5055/", 0, "", "", "", "", "", ""));
+        Assert.Contains("\"status\": \"TrustFailure\"", Output("responseOut"));
+        Assert.True(Call("MakeHttpWebRequestExtPW", "https://localhost:5055/", 100, "", "", "", "", "", "") >= 0);
+        Assert.Contains("ListAllMyBucketsResult", Output("responseOut"));
     }
 
     [Fact]

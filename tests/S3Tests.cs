@@ -18,7 +18,7 @@ public class S3Tests
 
     public S3Tests()
     {
-        Assert.NotEqual(0, Call("ConnectToS3", "AKIDEXAMPLE", "secret"));
+        Assert.True(Call("ConnectToS3", "AKIDEXAMPLE", "secret") != 0, Output("errorMessage"));
         Host.OnProgress = (percentDone, status) => { lock (statuses) statuses.Add(status); };
     }
 
@@ -155,6 +155,17 @@ public class S3Tests
         Assert.Equal(new[] { 1 }, FinalStatuses().Where(s => s != 0));
         Assert.Equal("in the background", File.ReadAllText(Local("back.txt")));
         Assert.Equal(2, Call("DownloadFile", "qb-no-such-bucket-here", "x", Local("none.txt"), 0));
+    }
+
+    [Fact]
+    public void AFailedAsynchronousTransferFillsTheErrorBuffers()
+    {
+        MakeBucketWith();
+        string missing = Local("missing.txt");
+        Assert.Equal(0, Call("UploadFile", missing, bucket, "missing.txt", 1, 0));
+        Assert.Equal(new[] { 3 }, FinalStatuses().Where(s => s != 0));
+        Assert.Contains("missing.txt", Output("errorMessage"));
+        Assert.Equal("", Output("errorCode"));
     }
 
     [Fact]
