@@ -178,6 +178,8 @@ public class S3Tests
         Assert.Equal(0, Call("CancelTransfer"));
         Assert.Contains(2, FinalStatuses());
         Thread.Sleep(500);
+        Assert.DoesNotContain(3, statuses);
+        Assert.Equal("", Output("errorMessage"));
         Assert.False(File.Exists(Local("copy.bin")));
     }
 

@@ -99,9 +99,10 @@ namespace QualaBex
       }
       catch (Exception e)
       {
-        // An aborted thread during cancel surfaces as an exception wrapping ThreadAbortException;
-        // it is not reported as a failure because CancelTransfer raises its own cancelled event.
-        if ((progressEventHandler != null) &&
+        // An aborted thread during cancel surfaces as ThreadAbortException (under Mono) or as an
+        // exception wrapping it; it is not reported as a failure because CancelTransfer raises its
+        // own cancelled event.
+        if ((progressEventHandler != null) && !(e is ThreadAbortException) &&
            !((e.InnerException != null) && (e.InnerException is ThreadAbortException)))
         {
           progressEventHandler (this, new AWSTransferProgressArgs (e));
