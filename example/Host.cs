@@ -52,18 +52,13 @@ internal static unsafe class Host
     public static sbyte* Out(string name)
     {
         sbyte* buffer = (sbyte*)Marshal.AllocHGlobal(BufferSize + 1);
-        Clear(buffer);
-        Outputs.Add(new KeyValuePair<string, IntPtr>(name, (IntPtr)buffer));
-        return buffer;
-    }
-
-    public static void Clear(sbyte* buffer)
-    {
         for (int i = 0; i < BufferSize; i++)
         {
             buffer[i] = (sbyte)' ';
         }
         buffer[BufferSize] = 0;
+        Outputs.Add(new KeyValuePair<string, IntPtr>(name, (IntPtr)buffer));
+        return buffer;
     }
 
     /// <summary>A buffer's text, up to a zero if any, without the padding.</summary>
