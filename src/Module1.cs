@@ -9,6 +9,7 @@ using System.Runtime.InteropServices;
 using System.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Web;
 using System.Windows.Forms;
 
 internal partial class Module1
@@ -1620,7 +1621,7 @@ internal partial class Module1
             text = Module1._HttpUploadFile(endpoint, fileNameIn2, paramNameIn2, contenttype, otherParameters, text2);
             IntPtr zero = IntPtr.Zero;
             int num = 0;
-            if (text.Length > (int)responseOutStrLen)
+            if (text.Length >= (int)responseOutStrLen)
             {
                 num = text.Length;
                 text = text.Substring(0, (int)responseOutStrLen - 1);
@@ -1633,13 +1634,14 @@ internal partial class Module1
             ptr = b;
             zero = b;
             Module1.strcpy_s(responseOut, responseOutStrLen + 1U, (sbyte*)(void*)zero);
+            Marshal.FreeHGlobal(zero);
             result = num;
         }
         catch (Exception ex)
         {
             string text6 = ex.ToString().Trim();
             int num2 = text6.Length;
-            if (num2 > (int)responseOutStrLen)
+            if (num2 >= (int)responseOutStrLen)
             {
                 text6 = text6.Substring(0, (int)responseOutStrLen - 1);
             }
@@ -1649,6 +1651,7 @@ internal partial class Module1
             }
             IntPtr intPtr = Marshal.StringToHGlobalAnsi(text6);
             Module1.strcpy_s(responseOut, responseOutStrLen + 1U, (sbyte*)(void*)intPtr);
+            Marshal.FreeHGlobal(intPtr);
             result = -1;
         }
         return result;
@@ -1735,7 +1738,7 @@ internal partial class Module1
             text4 = Module1._MakeHttpWebRequest(vtB, endpoint, method, postData, parameters, contenttype, headers, null);
             IntPtr zero = IntPtr.Zero;
             int num = 0;
-            if (text4.Length > (int)responseOutStrLen)
+            if (text4.Length >= (int)responseOutStrLen)
             {
                 num = text4.Length;
                 text4 = text4.Substring(0, (int)responseOutStrLen - 1);
@@ -1747,13 +1750,14 @@ internal partial class Module1
             IntPtr intPtr = Marshal.StringToHGlobalAnsi(text4);
             zero = intPtr;
             Module1.strcpy_s(responseOut, responseOutStrLen + 1U, (sbyte*)(void*)zero);
+            Marshal.FreeHGlobal(zero);
             return num;
         }
         catch (ApplicationException ex)
         {
             msg = ex.Message;
             int num2 = msg.Length;
-            if (num2 > (int)responseOutStrLen)
+            if (num2 >= (int)responseOutStrLen)
             {
                 msg = msg.Substring(0, (int)responseOutStrLen - 1);
             }
@@ -1763,6 +1767,7 @@ internal partial class Module1
             }
             IntPtr intPtr = Marshal.StringToHGlobalAnsi(msg);
             Module1.strcpy_s(responseOut, responseOutStrLen + 1U, (sbyte*)(void*)intPtr);
+            Marshal.FreeHGlobal(intPtr);
             return -1;
         }
         catch (WebException exception)
@@ -1771,19 +1776,19 @@ internal partial class Module1
             if (!string.IsNullOrEmpty(exception.Message))
             {
                 int statusNumber = (int)exception.Status;
-                text5 = "{" + string.Format("\"message\": \"{0}\", \"status\": \"{1}\", \"statusnumber\": {2}", exception.Message, exception.Status.ToString(), statusNumber.ToString()) + "}";
+                text5 = "{" + string.Format("\"message\": \"{0}\", \"status\": \"{1}\", \"statusnumber\": {2}", HttpUtility.JavaScriptStringEncode(exception.Message), exception.Status.ToString(), statusNumber.ToString()) + "}";
             }
             else
             {
                 object[] expr = new object[4];
-                expr[0] = exception.Message;
+                expr[0] = HttpUtility.JavaScriptStringEncode(exception.Message);
                 expr[1] = exception.Status.ToString();
                 expr[2] = ((int)exception.Status).ToString();
-                expr[3] = exception.ToString().Trim();
+                expr[3] = HttpUtility.JavaScriptStringEncode(exception.ToString().Trim());
                 text5 = "{" + string.Format("\"message\": \"{0}\", \"status\": \"{1}\", \"statusnumber\": {2}, \"exception\": \"{3}\"", expr) + "}";
             }
             int num3 = text5.Length;
-            if (num3 > (int)responseOutStrLen)
+            if (num3 >= (int)responseOutStrLen)
             {
                 text5 = text5.Substring(0, (int)responseOutStrLen - 1);
             }
@@ -1793,18 +1798,19 @@ internal partial class Module1
             }
             IntPtr intPtr = Marshal.StringToHGlobalAnsi(text5);
             Module1.strcpy_s(responseOut, responseOutStrLen + 1U, (sbyte*)(void*)intPtr);
+            Marshal.FreeHGlobal(intPtr);
             return -1;
         }
         catch (Exception ex2)
         {
             object[] expr6 = new object[4];
-            expr6[0] = ex2.Message;
+            expr6[0] = HttpUtility.JavaScriptStringEncode(ex2.Message);
             expr6[1] = ex2.GetType().ToString();
             expr6[2] = -1;
-            expr6[3] = ex2.ToString().Trim();
+            expr6[3] = HttpUtility.JavaScriptStringEncode(ex2.ToString().Trim());
             string text6 = "{" + string.Format("\"message\": \"{0}\", \"status\": \"{1}\", \"statusnumber\": {2}, \"exception\": \"{3}\"", expr6) + "}";
             int num4 = text6.Length;
-            if (num4 > (int)responseOutStrLen)
+            if (num4 >= (int)responseOutStrLen)
             {
                 text6 = text6.Substring(0, (int)responseOutStrLen - 1);
             }
@@ -1814,6 +1820,7 @@ internal partial class Module1
             }
             IntPtr intPtr = Marshal.StringToHGlobalAnsi(text6);
             Module1.strcpy_s(responseOut, responseOutStrLen + 1U, (sbyte*)(void*)intPtr);
+            Marshal.FreeHGlobal(intPtr);
             return -1;
         }
     }
@@ -1882,7 +1889,7 @@ internal partial class Module1
         {
             msg = ex.Message;
             int num = msg.Length;
-            if (num > (int)errorOutStrLen)
+            if (num >= (int)errorOutStrLen)
             {
                 msg = msg.Substring(0, (int)errorOutStrLen - 1);
             }
@@ -1892,6 +1899,7 @@ internal partial class Module1
             }
             IntPtr intPtr = Marshal.StringToHGlobalAnsi(msg);
             Module1.strcpy_s(errorOutStr, errorOutStrLen + 1U, (sbyte*)(void*)intPtr);
+            Marshal.FreeHGlobal(intPtr);
             return -1;
         }
         catch (WebException exception)
@@ -1900,19 +1908,19 @@ internal partial class Module1
             if (!string.IsNullOrEmpty(exception.Message))
             {
                 int statusNumber = (int)exception.Status;
-                text5 = "{" + string.Format("\"message\": \"{0}\", \"status\": \"{1}\", \"statusnumber\": {2}", exception.Message, exception.Status.ToString(), statusNumber.ToString()) + "}";
+                text5 = "{" + string.Format("\"message\": \"{0}\", \"status\": \"{1}\", \"statusnumber\": {2}", HttpUtility.JavaScriptStringEncode(exception.Message), exception.Status.ToString(), statusNumber.ToString()) + "}";
             }
             else
             {
                 object[] expr3 = new object[4];
-                expr3[0] = exception.Message;
+                expr3[0] = HttpUtility.JavaScriptStringEncode(exception.Message);
                 expr3[1] = exception.Status.ToString();
                 expr3[2] = ((int)exception.Status).ToString();
-                expr3[3] = exception.ToString().Trim();
+                expr3[3] = HttpUtility.JavaScriptStringEncode(exception.ToString().Trim());
                 text5 = "{" + string.Format("\"message\": \"{0}\", \"status\": \"{1}\", \"statusnumber\": {2}, \"exception\": \"{3}\"", expr3) + "}";
             }
             int num2 = text5.Length;
-            if (num2 > (int)errorOutStrLen)
+            if (num2 >= (int)errorOutStrLen)
             {
                 text5 = text5.Substring(0, (int)errorOutStrLen - 1);
             }
@@ -1922,18 +1930,19 @@ internal partial class Module1
             }
             IntPtr intPtr2 = Marshal.StringToHGlobalAnsi(text5);
             Module1.strcpy_s(errorOutStr, errorOutStrLen + 1U, (sbyte*)(void*)intPtr2);
+            Marshal.FreeHGlobal(intPtr2);
             return -1;
         }
         catch (Exception ex2)
         {
             object[] expr4 = new object[4];
-            expr4[0] = ex2.Message;
+            expr4[0] = HttpUtility.JavaScriptStringEncode(ex2.Message);
             expr4[1] = ex2.GetType().ToString();
             expr4[2] = -1;
-            expr4[3] = ex2.ToString().Trim();
+            expr4[3] = HttpUtility.JavaScriptStringEncode(ex2.ToString().Trim());
             string text6 = "{" + string.Format("\"message\": \"{0}\", \"status\": \"{1}\", \"statusnumber\": {2}, \"exception\": \"{3}\"", expr4) + "}";
             int num3 = text6.Length;
-            if (num3 > (int)errorOutStrLen)
+            if (num3 >= (int)errorOutStrLen)
             {
                 text6 = text6.Substring(0, (int)errorOutStrLen - 1);
             }
@@ -1943,6 +1952,7 @@ internal partial class Module1
             }
             IntPtr intPtr3 = Marshal.StringToHGlobalAnsi(text6);
             Module1.strcpy_s(errorOutStr, errorOutStrLen + 1U, (sbyte*)(void*)intPtr3);
+            Marshal.FreeHGlobal(intPtr3);
             return -1;
         }
     }
@@ -1961,8 +1971,8 @@ internal partial class Module1
             Bitmap bitmap;
             int height;
             int width;
-            FileStream stream = new FileStream(fileNameInString, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            Image image = Image.FromStream(stream);
+            using FileStream stream = new FileStream(fileNameInString, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            using Image image = Image.FromStream(stream);
             width = image.Width;
             height = image.Height;
             // libgdiplus reports 0 for a BMP or JPEG where GDI+ reports its default of 96 dpi.
@@ -1985,7 +1995,7 @@ internal partial class Module1
                 bitmap = new Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
             }
             bitmap.SetResolution(horizontalResolution, verticalResolution);
-            Graphics graphics = Graphics.FromImage(bitmap);
+            using Graphics graphics = Graphics.FromImage(bitmap);
             if (image.GetType().ToString() == "System.Drawing.Imaging.Metafile")
             {
                 Color color = Color.White;
@@ -1993,6 +2003,7 @@ internal partial class Module1
             }
             graphics.DrawImage(image, 0, 0, width, height);
             bitmap.Save(fileNameOutString, System.Drawing.Imaging.ImageFormat.Png);
+            bitmap.Dispose();
             stream.Close();
             result = 0;
         }
@@ -2079,14 +2090,14 @@ internal partial class Module1
             string text2 = new string(strNameOut, 0, outLen);
             if (File.Exists(text))
             {
-                FileStream stream = new FileStream(text, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                Image image = Image.FromStream(stream);
+                using FileStream stream = new FileStream(text, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                using Image image = Image.FromStream(stream);
                 int width = image.Width;
                 if (pixelsWidth > 0 && pixelsWidth < width)
                 {
                     Image.GetThumbnailImageAbort thumbnailImageAbort = new Image.GetThumbnailImageAbort(Module1.thumbnailCallback);
-                    int num = image.Height * (pixelsWidth * 100 / width) / 100;
-                    Image image2 = image.GetThumbnailImage(pixelsWidth, num, thumbnailImageAbort, IntPtr.Zero);
+                    int num = image.Height * pixelsWidth / width;
+                    using Image image2 = image.GetThumbnailImage(pixelsWidth, num, thumbnailImageAbort, IntPtr.Zero);
                     image2.Save(text2);
                 }
                 else
@@ -2094,8 +2105,12 @@ internal partial class Module1
                     image.Save(text2);
                 }
                 stream.Close();
+                result = 0;
             }
-            result = 0;
+            else
+            {
+                result = 1;
+            }
         }
         return result;
     }
@@ -2117,14 +2132,14 @@ internal partial class Module1
             string text2 = new string(strNameOut, 0, outLen);
             if (File.Exists(text))
             {
-                FileStream stream = new FileStream(text, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                Image image = Image.FromStream(stream);
+                using FileStream stream = new FileStream(text, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                using Image image = Image.FromStream(stream);
                 if (percentage >= 1 && percentage <= 99)
                 {
                     Image.GetThumbnailImageAbort thumbnailImageAbort = new Image.GetThumbnailImageAbort(Module1.thumbnailCallback);
                     int width = image.Width * percentage / 100;
                     int height = image.Height * percentage / 100;
-                    Image image2 = image.GetThumbnailImage(width, height, thumbnailImageAbort, IntPtr.Zero);
+                    using Image image2 = image.GetThumbnailImage(width, height, thumbnailImageAbort, IntPtr.Zero);
                     image2.Save(text2);
                 }
                 else
@@ -2132,8 +2147,12 @@ internal partial class Module1
                     image.Save(text2);
                 }
                 stream.Close();
+                result = 0;
             }
-            result = 0;
+            else
+            {
+                result = 1;
+            }
         }
         return result;
     }
@@ -2156,8 +2175,8 @@ internal partial class Module1
             string text2 = new string(strNameOut, 0, outLen);
             if (File.Exists(text))
             {
-                FileStream stream = new FileStream(text, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                Image image = Image.FromStream(stream);
+                using FileStream stream = new FileStream(text, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                using Image image = Image.FromStream(stream);
                 rotateFlipType = RotateFlipType.RotateNoneFlipNone;
                 if (_RotateFlipType == 1)
                 {
@@ -2231,8 +2250,12 @@ internal partial class Module1
                 image.RotateFlip(rotateFlipType);
                 image.Save(text2);
                 stream.Close();
+                result = 0;
             }
-            result = 0;
+            else
+            {
+                result = 1;
+            }
         }
         return result;
     }

@@ -162,13 +162,23 @@ public class HttpTests
     }
 
     [Fact]
-    public void ALongerResponseIsCutAndItsLengthReturned()
+    public unsafe void ALongerResponseIsCutAndItsLengthReturned()
     {
         string answer = new string('x', 1500);
         using (Server server = new Server(200, answer))
         {
             Assert.Equal(1500, Call("MakeHttpWebRequestExtPW", server.Url, 0, "", "", "", "", "", ""));
             Assert.Equal(answer.Substring(0, Host.BufferSize - 1), Output("responseOut"));
+        }
+        // One exactly as long as the buffer is cut as well, leaving the byte after the buffer alone.
+        using (Server server = new Server(200, new string('x', BufferSize)))
+        {
+            Outputs.Clear();
+            sbyte* response = Out("responseOut");
+            response[BufferSize] = (sbyte)'#';
+            Assert.Equal(BufferSize, Module1.MakeHttpWebRequestExtPW(In(server.Url), 0, In(""), In(""), In(""), In(""), In(""), In(""), BufferSize, response));
+            Assert.Equal((sbyte)'#', response[BufferSize]);
+            Assert.Equal(BufferSize - 1, Output("responseOut").Length);
         }
     }
 

@@ -84,6 +84,13 @@ public class ImageTests
         string output = Path.Combine(folder, "thumb.png");
         Assert.Equal(0, Call("SaveThumbnailPix", MakeImage("in.png", ImageFormat.Png), output, 10));
         AssertPng(output, 10, 5);
+        // Under one percent of the width the height still keeps the ratio.
+        string wide = Path.Combine(folder, "wide.png");
+        using (Bitmap bitmap = new Bitmap(1000, 500))
+            bitmap.Save(wide, ImageFormat.Png);
+        Assert.Equal(0, Call("SaveThumbnailPix", wide, output, 5));
+        using (Bitmap bitmap = Load(output))
+            Assert.Equal(new Size(5, 2), bitmap.Size);
     }
 
     [Theory]
@@ -139,8 +146,8 @@ public class ImageTests
         Assert.Equal(1, Module1.SaveThumbnail(null, 0, Host.In(output), Host.Len(output), 50));
         string missing = Path.Combine(folder, "missing.bmp");
         Assert.Equal(1, Call("ImageToPNG2", missing, output));
-        Assert.Equal(0, Call("SaveThumbnail", missing, output, 50));
-        Assert.Equal(0, Call("RotateFlip", missing, output, 1));
+        Assert.Equal(1, Call("SaveThumbnail", missing, output, 50));
+        Assert.Equal(1, Call("RotateFlip", missing, output, 1));
         Assert.False(File.Exists(output));
     }
 }
