@@ -171,6 +171,8 @@ public class S3Tests
     [Fact]
     public void CancelTransferStopsADownloadAndRemovesItsFile()
     {
+        Assert.Equal(0, Call("CancelTransfer"));
+        Assert.Equal("", Output("errorMessage"));
         MakeBucketWith();
         File.WriteAllBytes(Local("big.bin"), new byte[40 * 1024 * 1024]);
         Assert.Equal(0, Call("UploadFile", Local("big.bin"), bucket, "big.bin", 0, 0));
@@ -208,6 +210,8 @@ public class S3Tests
     {
         MakeBucketWith("open.txt");
         Assert.Equal(0, Call("HasPublicAccess", bucket, "open.txt"));
+        // Granting is the first call of a new connection.
+        Assert.True(Call("ConnectToS3", "AKIDEXAMPLE", "secret") != 0, Output("errorMessage"));
         Assert.Equal(0, Call("AllowPublicAccess", bucket, "open.txt", 1));
         Assert.Equal(1, Call("HasPublicAccess", bucket, "open.txt"));
         Assert.Equal(0, Call("AllowPublicAccess", bucket, "open.txt", 0));

@@ -51,7 +51,9 @@ namespace QualaBex
                         serverInfo.displayName = (string)registryKey2.GetValue(null);
                         serverInfo.url = (string)registryKey2.GetValue("URL");
                         QualaBexRegion.specialUrls.Add(text, serverInfo);
+                        registryKey2.Close();
                     }
+                    registryKey.Close();
                 }
                 QualaBexRegion.iterator = QualaBexRegion.specialUrls.GetEnumerator();
             }

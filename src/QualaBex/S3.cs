@@ -408,6 +408,7 @@ namespace QualaBex
         // permission, are ignored.
         if ((e.ErrorCode == "InvalidAccessKeyId") || (e.ErrorCode == "SignatureDoesNotMatch"))
         {
+          containerListClient.Dispose();
           throw;
         }
       }
@@ -617,8 +618,14 @@ namespace QualaBex
       }
       else
       {
-        getResponse.WriteResponseStreamToFile(destinationFile);
-        CleanupDownload();
+        try
+        {
+          getResponse.WriteResponseStreamToFile(destinationFile);
+        }
+        finally
+        {
+          CleanupDownload();
+        }
       }
 
       return 0;
@@ -753,7 +760,7 @@ namespace QualaBex
       SetClient(container);
       // Virtual-host style link built from the bucket's region; it works only when the object
       // allows public read.
-      return "https://" + container + "." + QualaBexRegion.URL(region) + "/" + file;
+      return "https://" + container + "." + QualaBexRegion.URL(region) + "/" + Amazon.Util.AWSSDKUtils.UrlEncode(file, true);
     }
 
     public virtual int AllowPublicAccess(string container, string file, bool setPublic)
@@ -762,12 +769,11 @@ namespace QualaBex
       GetACLRequest getRequest;
       GetACLResponse getResponse;
 
+      SetClient(container);
       getRequest = new GetACLRequest();
       getRequest.BucketName = container;
       getRequest.Key = file;
 
-      // Uses whichever client the last SetClient call chose, since this method does not select one
-      // for the container.
       getResponse = client.GetACL(getRequest);
       putRequest = new PutACLRequest();
       putRequest.BucketName = container;
@@ -801,13 +807,13 @@ namespace QualaBex
 
     public virtual int CancelTransfer()
     {
-      // A non-null putRequest means an upload is running; otherwise a download is assumed and
-      // getResponse must be set.
+      // A non-null putRequest means an upload is running, a non-null getResponse a download;
+      // with neither, no transfer is running.
       if (putRequest != null)
       {
         putRequest.StreamTransferProgress = null;
       }
-      else
+      else if (getResponse != null)
       {
         getResponse.WriteObjectProgressEvent -= OnWriteObjectProgressEvent;
         RemovePartialDownload();
