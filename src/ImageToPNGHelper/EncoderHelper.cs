@@ -53,8 +53,8 @@ namespace ImageToPNGHelper
 				{
 					// Despite the property name, this requests non-interlaced output.
 					EncoderParameter _1 = new EncoderParameter( System.Drawing.Imaging.Encoder.ScanMethod, (short)System.Drawing.Imaging.EncoderValue.ScanMethodNonInterlaced );
-					// Color depth is passed as a short, matching the scan method parameter above.
-					EncoderParameter _2 = new EncoderParameter( System.Drawing.Imaging.Encoder.ColorDepth, (short)2 );
+					// Color depth is a long value, as GDI+ expects for this parameter.
+					EncoderParameter _2 = new EncoderParameter( System.Drawing.Imaging.Encoder.ColorDepth, 2L );
 					// Built once and shared by all callers, so callers must not change or dispose
 					// it.
 					_interlacedEncoder = new EncoderParameters( 2 );
