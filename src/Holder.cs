@@ -5,32 +5,32 @@
 /// </summary>
 internal unsafe struct Holder
 {
-    public d storage;
-    public f fileIterator;
-    public g metaDataIterator;
-    public h callback;
+    public StorageRoot storage;
+    public FileIteratorRoot fileIterator;
+    public MetaDataIteratorRoot metaDataIterator;
+    public CallbackRoot callback;
     public sbyte* errorMessage;
     public int errMessageLen;
     public sbyte* errorCode;
     public int errorCodeLen;
 }
 
-internal struct d
+internal struct StorageRoot
 {
     public int handle;
 }
 
-internal struct f
+internal struct FileIteratorRoot
 {
     public int handle;
 }
 
-internal struct g
+internal struct MetaDataIteratorRoot
 {
     public int handle;
 }
 
-internal struct h
+internal struct CallbackRoot
 {
     public int handle;
 }

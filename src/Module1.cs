@@ -67,19 +67,20 @@ internal partial class Module1
 
     internal unsafe static void StoreTransferException(void* exSender, Exception ex)
     {
-        Module1.StoreExceptionDetails(ex, (sbyte*)*(nint*)((byte*)exSender + 16), *(int*)((byte*)exSender + 24), (sbyte*)*(nint*)((byte*)exSender + 32), *(int*)((byte*)exSender + 40));
+        Holder* holder = (Holder*)exSender;
+        Module1.StoreExceptionDetails(ex, holder->errorMessage, holder->errMessageLen, holder->errorCode, holder->errorCodeLen);
     }
 
-    internal unsafe static QualaBex.IAwsStorage HolderStorage(Holder* e)
+    internal unsafe static QualaBex.IAwsStorage HolderStorage(Holder* holder)
     {
-        return Module1.GetStorage((d*)e);
+        return Module1.GetStorage(&holder->storage);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal unsafe static bool HasFileIterator(Holder* e)
+    internal unsafe static bool HasFileIterator(Holder* holder)
     {
         int result;
-        if (Module1.GetFileIteratorRoot((f*)((byte*)e + 4)) == null)
+        if (Module1.GetFileIteratorRoot(&holder->fileIterator) == null)
         {
             result = 0;
         }
@@ -90,35 +91,35 @@ internal partial class Module1
         return (byte)result != 0;
     }
 
-    internal unsafe static void StartFileIterator(Holder* e, sbyte* container, int containerLen, sbyte* parentFolder, int parentFolderLen)
+    internal unsafe static void StartFileIterator(Holder* holder, sbyte* container, int containerLen, sbyte* parentFolder, int parentFolderLen)
     {
         string text;
         string text2 = Module1.MakeString(container, containerLen);
         text = Module1.MakeString(parentFolder, parentFolderLen);
-        Module1.SetFileIteratorRoot((f*)((byte*)e + 4), Module1.GetStorageTarget((d*)e).StartFolderIterator(text2, text));
+        Module1.SetFileIteratorRoot(&holder->fileIterator, Module1.GetStorageTarget(&holder->storage).StartFolderIterator(text2, text));
     }
 
-    internal unsafe static QualaBex.IAwsFileIterator HolderFileIterator(Holder* e)
+    internal unsafe static QualaBex.IAwsFileIterator HolderFileIterator(Holder* holder)
     {
-        return Module1.GetFileIteratorRoot((f*)((byte*)e + 4));
+        return Module1.GetFileIteratorRoot(&holder->fileIterator);
     }
 
-    internal unsafe static void EndFileIterator(Holder* e)
+    internal unsafe static void EndFileIterator(Holder* holder)
     {
-        f* ptr = (f*)((byte*)e + 4);
-        IDisposable disposable = (IDisposable)Module1.GetFileIteratorRoot(ptr);
+        FileIteratorRoot* root = &holder->fileIterator;
+        IDisposable disposable = (IDisposable)Module1.GetFileIteratorRoot(root);
         if (disposable != null)
         {
             disposable.Dispose();
         }
-        Module1.SetFileIteratorRoot(ptr, null);
+        Module1.SetFileIteratorRoot(root, null);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal unsafe static bool HasMetaDataIterator(Holder* e)
+    internal unsafe static bool HasMetaDataIterator(Holder* holder)
     {
         int result;
-        if (Module1.GetMetaDataIteratorRoot((g*)((byte*)e + 8)) == null)
+        if (Module1.GetMetaDataIteratorRoot(&holder->metaDataIterator) == null)
         {
             result = 0;
         }
@@ -129,37 +130,37 @@ internal partial class Module1
         return (byte)result != 0;
     }
 
-    internal unsafe static void StartMetaDataIterator(Holder* e, sbyte* container, int containerLen, sbyte* file, int fileLen)
+    internal unsafe static void StartMetaDataIterator(Holder* holder, sbyte* container, int containerLen, sbyte* file, int fileLen)
     {
         string text;
         string text2 = Module1.MakeString(container, containerLen);
         text = Module1.MakeString(file, fileLen);
-        Module1.SetMetaDataIteratorRoot((g*)((byte*)e + 8), Module1.GetStorageTarget((d*)e).StartMetaDataIterator(text2, text));
+        Module1.SetMetaDataIteratorRoot(&holder->metaDataIterator, Module1.GetStorageTarget(&holder->storage).StartMetaDataIterator(text2, text));
     }
 
-    internal unsafe static QualaBex.IAwsMetaDataIterator HolderMetaDataIterator(Holder* e)
+    internal unsafe static QualaBex.IAwsMetaDataIterator HolderMetaDataIterator(Holder* holder)
     {
-        return Module1.GetMetaDataIteratorRoot((g*)((byte*)e + 8));
+        return Module1.GetMetaDataIteratorRoot(&holder->metaDataIterator);
     }
 
-    internal unsafe static void EndMetaDataIterator(Holder* e)
+    internal unsafe static void EndMetaDataIterator(Holder* holder)
     {
-        g* ptr = (g*)((byte*)e + 8);
-        IDisposable disposable = (IDisposable)Module1.GetMetaDataIteratorRoot(ptr);
+        MetaDataIteratorRoot* root = &holder->metaDataIterator;
+        IDisposable disposable = (IDisposable)Module1.GetMetaDataIteratorRoot(root);
         if (disposable != null)
         {
             disposable.Dispose();
         }
-        Module1.SetMetaDataIteratorRoot(ptr, null);
+        Module1.SetMetaDataIteratorRoot(root, null);
     }
 
-    internal unsafe static void SetTransferCallback(Holder* e, IAWSTransfer* callback, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
+    internal unsafe static void SetTransferCallback(Holder* holder, IAWSTransfer* callback, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
-        *(nint*)((byte*)e + 16) = (nint)errorMessage;
-        *(int*)((byte*)e + 24) = errMessageLen;
-        *(nint*)((byte*)e + 32) = (nint)errorCode;
-        *(int*)((byte*)e + 40) = errorCodeLen;
-        Module1.GetCallbackTarget((h*)((byte*)e + 12)).SetTransferCallback(callback, &StoreTransferException, (void*)e);
+        holder->errorMessage = errorMessage;
+        holder->errMessageLen = errMessageLen;
+        holder->errorCode = errorCode;
+        holder->errorCodeLen = errorCodeLen;
+        Module1.GetCallbackTarget(&holder->callback).SetTransferCallback(callback, &StoreTransferException, holder);
     }
 
     internal unsafe static nint _ConnectToS3(sbyte* key, int keyLen, sbyte* secretKey, int secretKeyLen)
@@ -178,7 +179,7 @@ internal partial class Module1
             {
                 if (ptr != null)
                 {
-                    result = (nint)Module1.bu(ptr, awsStorage);
+                    result = (nint)Module1.ConstructHolder(ptr, awsStorage);
                     flag = true;
                 }
                 else
@@ -205,7 +206,7 @@ internal partial class Module1
         string text = null;
         string text3 = null;
         string text4 = null;
-        if (Module1.GetStorage((d*)netPtr).NextContainer(out text3, out text4, out text))
+        if (Module1.GetStorage((StorageRoot*)netPtr).NextContainer(out text3, out text4, out text))
         {
             Module1.CopyString(container, containerLen, text3);
             Module1.CopyString(regionDisplayName, regionDisplayNameLen, text4);
@@ -220,13 +221,13 @@ internal partial class Module1
         string text;
         string text2 = Module1.MakeString(container, containerLen);
         text = Module1.MakeString(region, regionLen);
-        return Module1.GetStorage((d*)netPtr).CreateContainer(text2, text);
+        return Module1.GetStorage((StorageRoot*)netPtr).CreateContainer(text2, text);
     }
 
     internal unsafe static int _DeleteContainer(nint netPtr, sbyte* container, int containerLen)
     {
         string container2 = Module1.MakeString(container, containerLen);
-        return Module1.GetStorage((d*)netPtr).DeleteContainer(container2);
+        return Module1.GetStorage((StorageRoot*)netPtr).DeleteContainer(container2);
     }
 
     internal unsafe static int _CreateFolder(nint netPtr, sbyte* container, int containerLen, sbyte* folder, int folderLen)
@@ -234,7 +235,7 @@ internal partial class Module1
         string text;
         string text2 = Module1.MakeString(container, containerLen);
         text = Module1.MakeString(folder, folderLen);
-        return Module1.GetStorage((d*)netPtr).CreateFolder(text2, text);
+        return Module1.GetStorage((StorageRoot*)netPtr).CreateFolder(text2, text);
     }
 
     internal unsafe static int _DeleteFolder(nint netPtr, sbyte* container, int containerLen, sbyte* folder, int folderLen)
@@ -242,7 +243,7 @@ internal partial class Module1
         string text;
         string text2 = Module1.MakeString(container, containerLen);
         text = Module1.MakeString(folder, folderLen);
-        return Module1.GetStorage((d*)netPtr).DeleteFolder(text2, text);
+        return Module1.GetStorage((StorageRoot*)netPtr).DeleteFolder(text2, text);
     }
 
     internal unsafe static int _DeleteFile(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen)
@@ -250,7 +251,7 @@ internal partial class Module1
         string text;
         string text2 = Module1.MakeString(container, containerLen);
         text = Module1.MakeString(fileName, fileNameLen);
-        return Module1.GetStorage((d*)netPtr).DeleteFile(text2, text);
+        return Module1.GetStorage((StorageRoot*)netPtr).DeleteFile(text2, text);
     }
 
     internal unsafe static int _FileExists(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen)
@@ -258,12 +259,12 @@ internal partial class Module1
         string text;
         string text2 = Module1.MakeString(container, containerLen);
         text = Module1.MakeString(fileName, fileNameLen);
-        return Module1.GetStorage((d*)netPtr).FileExists(text2, text);
+        return Module1.GetStorage((StorageRoot*)netPtr).FileExists(text2, text);
     }
 
     internal unsafe static int _CancelTransfer(nint netPtr)
     {
-        return Module1.GetStorage((d*)netPtr).CancelTransfer();
+        return Module1.GetStorage((StorageRoot*)netPtr).CancelTransfer();
     }
 
     internal unsafe static void _GetTemporaryURL(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, int days, int hours, int minutes, sbyte* ret, int retLen)
@@ -272,7 +273,7 @@ internal partial class Module1
         string text2;
         string text3 = Module1.MakeString(container, containerLen);
         text2 = Module1.MakeString(fileName, fileNameLen);
-        text = Module1.GetStorage((d*)netPtr).GetTemporaryURL(text3, text2, days, hours, minutes);
+        text = Module1.GetStorage((StorageRoot*)netPtr).GetTemporaryURL(text3, text2, days, hours, minutes);
         Module1.CopyString(ret, retLen, text);
     }
 
@@ -282,7 +283,7 @@ internal partial class Module1
         string text2;
         string text3 = Module1.MakeString(container, containerLen);
         text2 = Module1.MakeString(fileName, fileNameLen);
-        text = Module1.GetStorage((d*)netPtr).GetPermanentURL(text3, text2);
+        text = Module1.GetStorage((StorageRoot*)netPtr).GetPermanentURL(text3, text2);
         Module1.CopyString(ret, retLen, text);
     }
 
@@ -302,7 +303,7 @@ internal partial class Module1
             b = 1;
         }
         num = b;
-        return Module1.GetStorage((d*)netPtr).AllowPublicAccess(text2, text, num != 0);
+        return Module1.GetStorage((StorageRoot*)netPtr).AllowPublicAccess(text2, text, num != 0);
     }
 
     internal unsafe static int _HasPublicAccess(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen)
@@ -310,7 +311,7 @@ internal partial class Module1
         string text;
         string text2 = Module1.MakeString(container, containerLen);
         text = Module1.MakeString(fileName, fileNameLen);
-        QualaBex.IAwsStorage awsStorage = Module1.GetStorage((d*)netPtr);
+        QualaBex.IAwsStorage awsStorage = Module1.GetStorage((StorageRoot*)netPtr);
         int result;
         if (!awsStorage.HasPublicAccess(text2, text))
         {
@@ -330,7 +331,7 @@ internal partial class Module1
         string text = Module1.MakeString(container, containerLen);
         string text2 = Module1.MakeString(fileName, fileNameLen);
         string key2 = Module1.MakeString(key, keyLen);
-        metaData = Module1.GetStorage((d*)netPtr).GetMetaData(text, text2, key2, out value);
+        metaData = Module1.GetStorage((StorageRoot*)netPtr).GetMetaData(text, text2, key2, out value);
         if (metaData == 0)
         {
             Module1.CopyString(ret, retLen, value);
@@ -348,7 +349,7 @@ internal partial class Module1
         array = new char[1];
         array[0] = Convert.ToChar(2);
         metaDataArray = text3.Split(array, StringSplitOptions.RemoveEmptyEntries);
-        return Module1.GetStorage((d*)netPtr).SetAllMetaData(text, text2, metaDataArray);
+        return Module1.GetStorage((StorageRoot*)netPtr).SetAllMetaData(text, text2, metaDataArray);
     }
 
     internal unsafe static int _SetMetaData(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* key, int keyLen, sbyte* value, int valueLen)
@@ -359,7 +360,7 @@ internal partial class Module1
         text = Module1.MakeString(fileName, fileNameLen);
         string key2 = Module1.MakeString(key, keyLen);
         metaDataValue = Module1.MakeString(value, valueLen);
-        return Module1.GetStorage((d*)netPtr).SetMetaData(container2, text, key2, metaDataValue);
+        return Module1.GetStorage((StorageRoot*)netPtr).SetMetaData(container2, text, key2, metaDataValue);
     }
 
     internal unsafe static int _RemoveMetaData(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* key, int keyLen)
@@ -368,20 +369,20 @@ internal partial class Module1
         string text = Module1.MakeString(container, containerLen);
         string fileName2 = Module1.MakeString(fileName, fileNameLen);
         key2 = Module1.MakeString(key, keyLen);
-        return Module1.GetStorage((d*)netPtr).RemoveMetaData(text, fileName2, key2);
+        return Module1.GetStorage((StorageRoot*)netPtr).RemoveMetaData(text, fileName2, key2);
     }
 
     internal unsafe static int _GetNextFile(nint netPtr, sbyte* container, int containerLen, sbyte* parentFolder, int parentFolderLen, sbyte* file, int fileLen, int* isFolder, int* modifiedDate, int* modifiedTime, uint* loSize, int* highSize)
     {
-        Holder* e = (Holder*)netPtr;
-        if (!Module1.HasFileIterator(e))
+        Holder* holder = (Holder*)netPtr;
+        if (!Module1.HasFileIterator(holder))
         {
-            Module1.StartFileIterator(e, container, containerLen, parentFolder, parentFolderLen);
+            Module1.StartFileIterator(holder, container, containerLen, parentFolder, parentFolderLen);
         }
-        QualaBex.FileInfo fileInfo = Module1.HolderFileIterator(e).NextFile();
+        QualaBex.FileInfo fileInfo = Module1.HolderFileIterator(holder).NextFile();
         if (fileInfo == null)
         {
-            Module1.EndFileIterator(e);
+            Module1.EndFileIterator(holder);
             return 0;
         }
         Module1.CopyString(file, fileLen, fileInfo.name);
@@ -405,7 +406,7 @@ internal partial class Module1
         string text = Module1.MakeString(sourceFile, sourceFileLen);
         string text2 = Module1.MakeString(container, containerLen);
         string text3 = Module1.MakeString(destinationFile, destinationFileLen);
-        return Module1.GetStorage((d*)netPtr).UploadFile(text, text2, text3, asynchronous != 0, encrypted != 0);
+        return Module1.GetStorage((StorageRoot*)netPtr).UploadFile(text, text2, text3, asynchronous != 0, encrypted != 0);
     }
 
     internal unsafe static int _DownloadFile(nint netPtr, sbyte* container, int containerLen, sbyte* sourceFile, int sourceFileLen, sbyte* destinationFile, int destinationFileLen, int asynchronous, IAWSTransfer* callback, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
@@ -414,20 +415,20 @@ internal partial class Module1
         string text = Module1.MakeString(container, containerLen);
         string text2 = Module1.MakeString(sourceFile, sourceFileLen);
         string text3 = Module1.MakeString(destinationFile, destinationFileLen);
-        return Module1.GetStorage((d*)netPtr).DownloadFile(text2, text, text3, asynchronous != 0);
+        return Module1.GetStorage((StorageRoot*)netPtr).DownloadFile(text2, text, text3, asynchronous != 0);
     }
 
     internal unsafe static int _GetNextMetaData(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* key, int keyLen, sbyte* value, int valueLen)
     {
-        Holder* e = (Holder*)netPtr;
-        if (!Module1.HasMetaDataIterator(e))
+        Holder* holder = (Holder*)netPtr;
+        if (!Module1.HasMetaDataIterator(holder))
         {
-            Module1.StartMetaDataIterator(e, container, containerLen, fileName, fileNameLen);
+            Module1.StartMetaDataIterator(holder, container, containerLen, fileName, fileNameLen);
         }
-        ValueType metaData = Module1.HolderMetaDataIterator(e).NextMetaData();
+        ValueType metaData = Module1.HolderMetaDataIterator(holder).NextMetaData();
         if (metaData == null)
         {
-            Module1.EndMetaDataIterator(e);
+            Module1.EndMetaDataIterator(holder);
             return 0;
         }
         System.Collections.Generic.KeyValuePair<string, string> pair = (System.Collections.Generic.KeyValuePair<string, string>)metaData;
@@ -450,7 +451,7 @@ internal partial class Module1
         if (ex is Amazon.Runtime.AmazonServiceException)
         {
             Amazon.Runtime.AmazonServiceException ex2 = (Amazon.Runtime.AmazonServiceException)ex;
-            result = Module1.GetStorage((d*)netPtr).MapError(op, ex2.ErrorCode);
+            result = Module1.GetStorage((StorageRoot*)netPtr).MapError(op, ex2.ErrorCode);
         }
         else
         {
@@ -478,46 +479,46 @@ internal partial class Module1
     {
         if (ptr != 0)
         {
-            Module1.bv((Holder*)ptr);
+            Module1.DestructHolder((Holder*)ptr);
             Module1.delete((void*)ptr);
         }
     }
 
-    internal unsafe static Holder* bu(Holder* e, QualaBex.IAwsStorage storage)
+    internal unsafe static Holder* ConstructHolder(Holder* holder, QualaBex.IAwsStorage storage)
     {
-        Module1.InitStorageRoot((d*)e);
-        Module1.InitFileIteratorRoot((f*)((byte*)e + 4));
-        Module1.InitMetaDataIteratorRoot((g*)((byte*)e + 8));
-        Module1.InitCallbackRoot((h*)((byte*)e + 12));
-        Module1.SetStorageRoot((d*)e, storage);
-        Module1.SetCallbackRoot((h*)((byte*)e + 12), new QualaBex.HolderCallback(storage));
-        e->errorMessage = null;
-        e->errMessageLen = 0;
-        e->errorCode = null;
-        e->errorCodeLen = 0;
-        return e;
+        Module1.InitStorageRoot(&holder->storage);
+        Module1.InitFileIteratorRoot(&holder->fileIterator);
+        Module1.InitMetaDataIteratorRoot(&holder->metaDataIterator);
+        Module1.InitCallbackRoot(&holder->callback);
+        Module1.SetStorageRoot(&holder->storage, storage);
+        Module1.SetCallbackRoot(&holder->callback, new QualaBex.HolderCallback(storage));
+        holder->errorMessage = null;
+        holder->errMessageLen = 0;
+        holder->errorCode = null;
+        holder->errorCodeLen = 0;
+        return holder;
     }
 
-    internal unsafe static void bv(Holder* e)
+    internal unsafe static void DestructHolder(Holder* holder)
     {
-        Module1.EndFileIterator(e);
-        Module1.EndMetaDataIterator(e);
-        Module1.GetCallbackRoot((h*)((byte*)e + 12)).Dispose();
-        Module1.GetStorage((d*)e).Dispose();
-        Module1.FreeCallbackRoot((h*)((byte*)e + 12));
-        Module1.FreeMetaDataIteratorRoot((g*)((byte*)e + 8));
-        Module1.FreeFileIteratorRoot((f*)((byte*)e + 4));
-        Module1.FreeStorageRoot((d*)e);
+        Module1.EndFileIterator(holder);
+        Module1.EndMetaDataIterator(holder);
+        Module1.GetCallbackRoot(&holder->callback).Dispose();
+        Module1.GetStorage(&holder->storage).Dispose();
+        Module1.FreeCallbackRoot(&holder->callback);
+        Module1.FreeMetaDataIteratorRoot(&holder->metaDataIterator);
+        Module1.FreeFileIteratorRoot(&holder->fileIterator);
+        Module1.FreeStorageRoot(&holder->storage);
     }
 
-    internal unsafe static void* DestroyHolder(Holder* e, uint flags)
+    internal unsafe static void* DestroyHolder(Holder* holder, uint flags)
     {
-        Module1.bv(e);
+        Module1.DestructHolder(holder);
         if ((flags & 1U) != 0U)
         {
-            Module1.delete((void*)e);
+            Module1.delete((void*)holder);
         }
-        return e;
+        return holder;
     }
 
     internal unsafe static int GetContainer(nint netPtr, sbyte* container, int containerLen, sbyte* regionDisplayName, int regionDisplayNameLen, sbyte* regionSystemName, int regionSystemNameLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
@@ -549,7 +550,7 @@ internal partial class Module1
             ex = ex2 as Amazon.Runtime.AmazonServiceException;
             if (ex != null)
             {
-                result = Module1.GetStorage((d*)netPtr).MapError(QualaBex.StorageOp.Create, ex.ErrorCode);
+                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.Create, ex.ErrorCode);
             }
             else
             {
@@ -573,7 +574,7 @@ internal partial class Module1
             ex = ex2 as Amazon.Runtime.AmazonServiceException;
             if (ex != null)
             {
-                result = Module1.GetStorage((d*)netPtr).MapError(QualaBex.StorageOp.Delete, ex.ErrorCode);
+                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.Delete, ex.ErrorCode);
             }
             else
             {
@@ -597,7 +598,7 @@ internal partial class Module1
             ex = ex2 as Amazon.Runtime.AmazonServiceException;
             if (ex != null)
             {
-                result = Module1.GetStorage((d*)netPtr).MapError(QualaBex.StorageOp.Create, ex.ErrorCode);
+                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.Create, ex.ErrorCode);
             }
             else
             {
@@ -621,7 +622,7 @@ internal partial class Module1
             ex = ex2 as Amazon.Runtime.AmazonServiceException;
             if (ex != null)
             {
-                result = Module1.GetStorage((d*)netPtr).MapError(QualaBex.StorageOp.Delete, ex.ErrorCode);
+                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.Delete, ex.ErrorCode);
             }
             else
             {
@@ -660,7 +661,7 @@ internal partial class Module1
             ex = ex2 as Amazon.Runtime.AmazonServiceException;
             if (ex != null)
             {
-                result = Module1.GetStorage((d*)netPtr).MapError(QualaBex.StorageOp.Upload, ex.ErrorCode);
+                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.Upload, ex.ErrorCode);
             }
             else
             {
@@ -684,7 +685,7 @@ internal partial class Module1
             ex = ex2 as Amazon.Runtime.AmazonServiceException;
             if (ex != null)
             {
-                result = Module1.GetStorage((d*)netPtr).MapError(QualaBex.StorageOp.Download, ex.ErrorCode);
+                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.Download, ex.ErrorCode);
             }
             else
             {
@@ -708,7 +709,7 @@ internal partial class Module1
             ex = ex2 as Amazon.Runtime.AmazonServiceException;
             if (ex != null)
             {
-                result = Module1.GetStorage((d*)netPtr).MapError(QualaBex.StorageOp.Delete, ex.ErrorCode);
+                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.Delete, ex.ErrorCode);
             }
             else
             {
@@ -732,7 +733,7 @@ internal partial class Module1
             ex = ex2 as Amazon.Runtime.AmazonServiceException;
             if (ex != null)
             {
-                result = Module1.GetStorage((d*)netPtr).MapError(QualaBex.StorageOp.Delete, ex.ErrorCode);
+                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.Delete, ex.ErrorCode);
             }
             else
             {
@@ -756,7 +757,7 @@ internal partial class Module1
             ex = ex2 as Amazon.Runtime.AmazonServiceException;
             if (ex != null)
             {
-                result = Module1.GetStorage((d*)netPtr).MapError(QualaBex.StorageOp.Cancel, ex.ErrorCode);
+                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.Cancel, ex.ErrorCode);
             }
             else
             {
@@ -804,7 +805,7 @@ internal partial class Module1
             ex = ex2 as Amazon.Runtime.AmazonServiceException;
             if (ex != null)
             {
-                result = Module1.GetStorage((d*)netPtr).MapError(QualaBex.StorageOp.PublicAccess, ex.ErrorCode);
+                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.PublicAccess, ex.ErrorCode);
             }
             else
             {
@@ -828,7 +829,7 @@ internal partial class Module1
             ex = ex2 as Amazon.Runtime.AmazonServiceException;
             if (ex != null)
             {
-                result = Module1.GetStorage((d*)netPtr).MapError(QualaBex.StorageOp.PublicAccess, ex.ErrorCode);
+                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.PublicAccess, ex.ErrorCode);
             }
             else
             {
@@ -867,7 +868,7 @@ internal partial class Module1
             ex = ex2 as Amazon.Runtime.AmazonServiceException;
             if (ex != null)
             {
-                result = Module1.GetStorage((d*)netPtr).MapError(QualaBex.StorageOp.GetMetaData, ex.ErrorCode);
+                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.GetMetaData, ex.ErrorCode);
             }
             else
             {
@@ -891,7 +892,7 @@ internal partial class Module1
             ex = ex2 as Amazon.Runtime.AmazonServiceException;
             if (ex != null)
             {
-                result = Module1.GetStorage((d*)netPtr).MapError(QualaBex.StorageOp.SetMetaData, ex.ErrorCode);
+                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.SetMetaData, ex.ErrorCode);
             }
             else
             {
@@ -915,7 +916,7 @@ internal partial class Module1
             ex = ex2 as Amazon.Runtime.AmazonServiceException;
             if (ex != null)
             {
-                result = Module1.GetStorage((d*)netPtr).MapError(QualaBex.StorageOp.SetMetaData, ex.ErrorCode);
+                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.SetMetaData, ex.ErrorCode);
             }
             else
             {
@@ -939,7 +940,7 @@ internal partial class Module1
             ex = ex2 as Amazon.Runtime.AmazonServiceException;
             if (ex != null)
             {
-                result = Module1.GetStorage((d*)netPtr).MapError(QualaBex.StorageOp.RemoveMetaData, ex.ErrorCode);
+                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.RemoveMetaData, ex.ErrorCode);
             }
             else
             {
@@ -951,164 +952,164 @@ internal partial class Module1
 
     [SecuritySafeCritical]
     [DebuggerStepThrough]
-    internal unsafe static d* InitStorageRoot(d* e)
+    internal unsafe static StorageRoot* InitStorageRoot(StorageRoot* root)
     {
         IntPtr ptr = (IntPtr)GCHandle.Alloc(null);
-        *(int*)e = (int)ptr.ToPointer();
-        return e;
+        root->handle = (int)ptr.ToPointer();
+        return root;
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal unsafe static void FreeStorageRoot(d* e)
+    internal unsafe static void FreeStorageRoot(StorageRoot* root)
     {
-        IntPtr gptr = new IntPtr(*(int*)e);
+        IntPtr gptr = new IntPtr(root->handle);
         GCHandle gchandle = (GCHandle)gptr;
         gchandle.Free();
-        *(int*)e = 0;
+        root->handle = 0;
     }
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static d* SetStorageRoot(d* e, QualaBex.IAwsStorage value)
+    internal unsafe static StorageRoot* SetStorageRoot(StorageRoot* root, QualaBex.IAwsStorage value)
     {
-        IntPtr gptr = new IntPtr(*(int*)e);
+        IntPtr gptr = new IntPtr(root->handle);
         GCHandle gchandle = (GCHandle)gptr;
         gchandle.Target = value;
-        return e;
+        return root;
     }
 
     [SecuritySafeCritical]
-    internal unsafe static QualaBex.IAwsStorage GetStorage(d* e)
+    internal unsafe static QualaBex.IAwsStorage GetStorage(StorageRoot* root)
     {
-        IntPtr gptr = new IntPtr(*(int*)e);
+        IntPtr gptr = new IntPtr(root->handle);
         GCHandle gchandle = (GCHandle)gptr;
         return (QualaBex.IAwsStorage)gchandle.Target;
     }
 
     [SecuritySafeCritical]
-    internal unsafe static QualaBex.IAwsStorage GetStorageTarget(d* e)
+    internal unsafe static QualaBex.IAwsStorage GetStorageTarget(StorageRoot* root)
     {
-        IntPtr gptr = new IntPtr(*(int*)e);
+        IntPtr gptr = new IntPtr(root->handle);
         GCHandle gchandle = (GCHandle)gptr;
         return (QualaBex.IAwsStorage)gchandle.Target;
     }
 
     [SecuritySafeCritical]
     [DebuggerStepThrough]
-    internal unsafe static f* InitFileIteratorRoot(f* e)
+    internal unsafe static FileIteratorRoot* InitFileIteratorRoot(FileIteratorRoot* root)
     {
         IntPtr ptr = (IntPtr)GCHandle.Alloc(null);
-        *(int*)e = (int)ptr.ToPointer();
-        return e;
+        root->handle = (int)ptr.ToPointer();
+        return root;
     }
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static void FreeFileIteratorRoot(f* e)
+    internal unsafe static void FreeFileIteratorRoot(FileIteratorRoot* root)
     {
-        IntPtr gptr = new IntPtr(*(int*)e);
+        IntPtr gptr = new IntPtr(root->handle);
         GCHandle gchandle = (GCHandle)gptr;
         gchandle.Free();
-        *(int*)e = 0;
+        root->handle = 0;
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal unsafe static f* SetFileIteratorRoot(f* e, QualaBex.IAwsFileIterator value)
+    internal unsafe static FileIteratorRoot* SetFileIteratorRoot(FileIteratorRoot* root, QualaBex.IAwsFileIterator value)
     {
-        IntPtr gptr = new IntPtr(*(int*)e);
+        IntPtr gptr = new IntPtr(root->handle);
         GCHandle gchandle = (GCHandle)gptr;
         gchandle.Target = value;
-        return e;
+        return root;
     }
 
     [SecuritySafeCritical]
-    internal unsafe static QualaBex.IAwsFileIterator GetFileIteratorRoot(f* e)
+    internal unsafe static QualaBex.IAwsFileIterator GetFileIteratorRoot(FileIteratorRoot* root)
     {
-        IntPtr gptr = new IntPtr(*(int*)e);
+        IntPtr gptr = new IntPtr(root->handle);
         GCHandle gchandle = (GCHandle)gptr;
         return (QualaBex.IAwsFileIterator)gchandle.Target;
     }
 
     [DebuggerStepThrough]
     [SecuritySafeCritical]
-    internal unsafe static g* InitMetaDataIteratorRoot(g* e)
+    internal unsafe static MetaDataIteratorRoot* InitMetaDataIteratorRoot(MetaDataIteratorRoot* root)
     {
         IntPtr ptr = (IntPtr)GCHandle.Alloc(null);
-        *(int*)e = (int)ptr.ToPointer();
-        return e;
+        root->handle = (int)ptr.ToPointer();
+        return root;
     }
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static void FreeMetaDataIteratorRoot(g* e)
+    internal unsafe static void FreeMetaDataIteratorRoot(MetaDataIteratorRoot* root)
     {
-        IntPtr gptr = new IntPtr(*(int*)e);
+        IntPtr gptr = new IntPtr(root->handle);
         GCHandle gchandle = (GCHandle)gptr;
         gchandle.Free();
-        *(int*)e = 0;
+        root->handle = 0;
     }
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static g* SetMetaDataIteratorRoot(g* e, QualaBex.IAwsMetaDataIterator value)
+    internal unsafe static MetaDataIteratorRoot* SetMetaDataIteratorRoot(MetaDataIteratorRoot* root, QualaBex.IAwsMetaDataIterator value)
     {
-        IntPtr gptr = new IntPtr(*(int*)e);
+        IntPtr gptr = new IntPtr(root->handle);
         GCHandle gchandle = (GCHandle)gptr;
         gchandle.Target = value;
-        return e;
+        return root;
     }
 
     [SecuritySafeCritical]
-    internal unsafe static QualaBex.IAwsMetaDataIterator GetMetaDataIteratorRoot(g* e)
+    internal unsafe static QualaBex.IAwsMetaDataIterator GetMetaDataIteratorRoot(MetaDataIteratorRoot* root)
     {
-        IntPtr gptr = new IntPtr(*(int*)e);
+        IntPtr gptr = new IntPtr(root->handle);
         GCHandle gchandle = (GCHandle)gptr;
         return (QualaBex.IAwsMetaDataIterator)gchandle.Target;
     }
 
     [SecuritySafeCritical]
     [DebuggerStepThrough]
-    internal unsafe static h* InitCallbackRoot(h* e)
+    internal unsafe static CallbackRoot* InitCallbackRoot(CallbackRoot* root)
     {
         IntPtr ptr = (IntPtr)GCHandle.Alloc(null);
-        *(int*)e = (int)ptr.ToPointer();
-        return e;
+        root->handle = (int)ptr.ToPointer();
+        return root;
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal unsafe static void FreeCallbackRoot(h* e)
+    internal unsafe static void FreeCallbackRoot(CallbackRoot* root)
     {
-        IntPtr gptr = new IntPtr(*(int*)e);
+        IntPtr gptr = new IntPtr(root->handle);
         GCHandle gchandle = (GCHandle)gptr;
         gchandle.Free();
-        *(int*)e = 0;
+        root->handle = 0;
     }
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static h* SetCallbackRoot(h* e, QualaBex.HolderCallback value)
+    internal unsafe static CallbackRoot* SetCallbackRoot(CallbackRoot* root, QualaBex.HolderCallback value)
     {
-        IntPtr gptr = new IntPtr(*(int*)e);
+        IntPtr gptr = new IntPtr(root->handle);
         GCHandle gchandle = (GCHandle)gptr;
         gchandle.Target = value;
-        return e;
+        return root;
     }
 
     [SecuritySafeCritical]
-    internal unsafe static QualaBex.HolderCallback GetCallbackRoot(h* e)
+    internal unsafe static QualaBex.HolderCallback GetCallbackRoot(CallbackRoot* root)
     {
-        IntPtr gptr = new IntPtr(*(int*)e);
+        IntPtr gptr = new IntPtr(root->handle);
         GCHandle gchandle = (GCHandle)gptr;
         return (QualaBex.HolderCallback)gchandle.Target;
     }
 
     [SecuritySafeCritical]
-    internal unsafe static QualaBex.HolderCallback GetCallbackTarget(h* e)
+    internal unsafe static QualaBex.HolderCallback GetCallbackTarget(CallbackRoot* root)
     {
-        IntPtr gptr = new IntPtr(*(int*)e);
+        IntPtr gptr = new IntPtr(root->handle);
         GCHandle gchandle = (GCHandle)gptr;
         return (QualaBex.HolderCallback)gchandle.Target;
     }
