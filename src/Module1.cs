@@ -29,7 +29,7 @@ internal partial class Module1
     internal unsafe static int GetAWSRegion(sbyte* displayName, int displayNameLen, sbyte* systemName, int systemNameLen, sbyte* errorMessage, int errMessageLen)
     {
         int result;
-        string text;
+        string message;
         try
         {
             result = _GetAWSRegion(displayName, displayNameLen, systemName, systemNameLen);
@@ -38,8 +38,8 @@ internal partial class Module1
         {
             if (errorMessage != null && errMessageLen != 0)
             {
-                text = GetErrorMessage(ex);
-                CopyString(errorMessage, errMessageLen, text);
+                message = GetErrorMessage(ex);
+                CopyString(errorMessage, errMessageLen, message);
                 return 0;
             }
             return 0;
@@ -49,12 +49,12 @@ internal partial class Module1
 
     internal unsafe static int _GetAWSRegion(sbyte* displayName, int displayNameLen, sbyte* systemName, int systemNameLen)
     {
-        string text = null;
-        string text2 = null;
-        if (QualaBex.RegionEnumerator.Self.NextRegion(out text, out text2))
+        string regionDisplayName = null;
+        string regionSystemName = null;
+        if (QualaBex.RegionEnumerator.Self.NextRegion(out regionDisplayName, out regionSystemName))
         {
-            Module1.CopyString(displayName, displayNameLen, text);
-            Module1.CopyString(systemName, systemNameLen, text2);
+            Module1.CopyString(displayName, displayNameLen, regionDisplayName);
+            Module1.CopyString(systemName, systemNameLen, regionSystemName);
             return 1;
         }
         return 0;
@@ -93,10 +93,10 @@ internal partial class Module1
 
     internal unsafe static void StartFileIterator(Holder* holder, sbyte* container, int containerLen, sbyte* parentFolder, int parentFolderLen)
     {
-        string text;
-        string text2 = Module1.MakeString(container, containerLen);
-        text = Module1.MakeString(parentFolder, parentFolderLen);
-        Module1.SetFileIteratorRoot(&holder->fileIterator, Module1.GetStorageTarget(&holder->storage).StartFolderIterator(text2, text));
+        string parentFolderString;
+        string containerString = Module1.MakeString(container, containerLen);
+        parentFolderString = Module1.MakeString(parentFolder, parentFolderLen);
+        Module1.SetFileIteratorRoot(&holder->fileIterator, Module1.GetStorageTarget(&holder->storage).StartFolderIterator(containerString, parentFolderString));
     }
 
     internal unsafe static QualaBex.IAwsFileIterator HolderFileIterator(Holder* holder)
@@ -132,10 +132,10 @@ internal partial class Module1
 
     internal unsafe static void StartMetaDataIterator(Holder* holder, sbyte* container, int containerLen, sbyte* file, int fileLen)
     {
-        string text;
-        string text2 = Module1.MakeString(container, containerLen);
-        text = Module1.MakeString(file, fileLen);
-        Module1.SetMetaDataIteratorRoot(&holder->metaDataIterator, Module1.GetStorageTarget(&holder->storage).StartMetaDataIterator(text2, text));
+        string fileString;
+        string containerString = Module1.MakeString(container, containerLen);
+        fileString = Module1.MakeString(file, fileLen);
+        Module1.SetMetaDataIteratorRoot(&holder->metaDataIterator, Module1.GetStorageTarget(&holder->storage).StartMetaDataIterator(containerString, fileString));
     }
 
     internal unsafe static QualaBex.IAwsMetaDataIterator HolderMetaDataIterator(Holder* holder)
@@ -165,34 +165,34 @@ internal partial class Module1
 
     internal unsafe static nint _ConnectToS3(sbyte* key, int keyLen, sbyte* secretKey, int secretKeyLen)
     {
-        Holder* ptr;
+        Holder* holder;
         nint result;
-        bool flag;
-        string text = Module1.MakeString(key, keyLen);
-        string text2 = Module1.MakeString(secretKey, secretKeyLen);
-        QualaBex.IAwsStorage awsStorage = Module1.CreateStorage(text, text2);
+        bool constructed;
+        string keyString = Module1.MakeString(key, keyLen);
+        string secretKeyString = Module1.MakeString(secretKey, secretKeyLen);
+        QualaBex.IAwsStorage awsStorage = Module1.CreateStorage(keyString, secretKeyString);
         if (awsStorage != null)
         {
-            ptr = (Holder*)Module1.@new((uint)sizeof(Holder));
-            flag = false;
+            holder = (Holder*)Module1.@new((uint)sizeof(Holder));
+            constructed = false;
             try
             {
-                if (ptr != null)
+                if (holder != null)
                 {
-                    result = (nint)Module1.ConstructHolder(ptr, awsStorage);
-                    flag = true;
+                    result = (nint)Module1.ConstructHolder(holder, awsStorage);
+                    constructed = true;
                 }
                 else
                 {
                     result = 0;
-                    flag = true;
+                    constructed = true;
                 }
             }
             catch
             {
-                if (!flag)
+                if (!constructed)
                 {
-                    Module1.delete((void*)ptr);
+                    Module1.delete((void*)holder);
                 }
                 throw;
             }
@@ -203,14 +203,14 @@ internal partial class Module1
 
     internal unsafe static int _GetContainer(nint netPtr, sbyte* container, int containerLen, sbyte* regionDisplayName, int regionDisplayNameLen, sbyte* regionSystemName, int regionSystemNameLen)
     {
-        string text = null;
-        string text3 = null;
-        string text4 = null;
-        if (Module1.GetStorage((StorageRoot*)netPtr).NextContainer(out text3, out text4, out text))
+        string regionSystemNameString = null;
+        string containerString = null;
+        string regionDisplayNameString = null;
+        if (Module1.GetStorage((StorageRoot*)netPtr).NextContainer(out containerString, out regionDisplayNameString, out regionSystemNameString))
         {
-            Module1.CopyString(container, containerLen, text3);
-            Module1.CopyString(regionDisplayName, regionDisplayNameLen, text4);
-            Module1.CopyString(regionSystemName, regionSystemNameLen, text);
+            Module1.CopyString(container, containerLen, containerString);
+            Module1.CopyString(regionDisplayName, regionDisplayNameLen, regionDisplayNameString);
+            Module1.CopyString(regionSystemName, regionSystemNameLen, regionSystemNameString);
             return 1;
         }
         return 0;
@@ -218,48 +218,48 @@ internal partial class Module1
 
     internal unsafe static int _CreateContainer(nint netPtr, sbyte* container, int containerLen, sbyte* region, int regionLen)
     {
-        string text;
-        string text2 = Module1.MakeString(container, containerLen);
-        text = Module1.MakeString(region, regionLen);
-        return Module1.GetStorage((StorageRoot*)netPtr).CreateContainer(text2, text);
+        string regionString;
+        string containerString = Module1.MakeString(container, containerLen);
+        regionString = Module1.MakeString(region, regionLen);
+        return Module1.GetStorage((StorageRoot*)netPtr).CreateContainer(containerString, regionString);
     }
 
     internal unsafe static int _DeleteContainer(nint netPtr, sbyte* container, int containerLen)
     {
-        string container2 = Module1.MakeString(container, containerLen);
-        return Module1.GetStorage((StorageRoot*)netPtr).DeleteContainer(container2);
+        string containerString = Module1.MakeString(container, containerLen);
+        return Module1.GetStorage((StorageRoot*)netPtr).DeleteContainer(containerString);
     }
 
     internal unsafe static int _CreateFolder(nint netPtr, sbyte* container, int containerLen, sbyte* folder, int folderLen)
     {
-        string text;
-        string text2 = Module1.MakeString(container, containerLen);
-        text = Module1.MakeString(folder, folderLen);
-        return Module1.GetStorage((StorageRoot*)netPtr).CreateFolder(text2, text);
+        string folderString;
+        string containerString = Module1.MakeString(container, containerLen);
+        folderString = Module1.MakeString(folder, folderLen);
+        return Module1.GetStorage((StorageRoot*)netPtr).CreateFolder(containerString, folderString);
     }
 
     internal unsafe static int _DeleteFolder(nint netPtr, sbyte* container, int containerLen, sbyte* folder, int folderLen)
     {
-        string text;
-        string text2 = Module1.MakeString(container, containerLen);
-        text = Module1.MakeString(folder, folderLen);
-        return Module1.GetStorage((StorageRoot*)netPtr).DeleteFolder(text2, text);
+        string folderString;
+        string containerString = Module1.MakeString(container, containerLen);
+        folderString = Module1.MakeString(folder, folderLen);
+        return Module1.GetStorage((StorageRoot*)netPtr).DeleteFolder(containerString, folderString);
     }
 
     internal unsafe static int _DeleteFile(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen)
     {
-        string text;
-        string text2 = Module1.MakeString(container, containerLen);
-        text = Module1.MakeString(fileName, fileNameLen);
-        return Module1.GetStorage((StorageRoot*)netPtr).DeleteFile(text2, text);
+        string fileNameString;
+        string containerString = Module1.MakeString(container, containerLen);
+        fileNameString = Module1.MakeString(fileName, fileNameLen);
+        return Module1.GetStorage((StorageRoot*)netPtr).DeleteFile(containerString, fileNameString);
     }
 
     internal unsafe static int _FileExists(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen)
     {
-        string text;
-        string text2 = Module1.MakeString(container, containerLen);
-        text = Module1.MakeString(fileName, fileNameLen);
-        return Module1.GetStorage((StorageRoot*)netPtr).FileExists(text2, text);
+        string fileNameString;
+        string containerString = Module1.MakeString(container, containerLen);
+        fileNameString = Module1.MakeString(fileName, fileNameLen);
+        return Module1.GetStorage((StorageRoot*)netPtr).FileExists(containerString, fileNameString);
     }
 
     internal unsafe static int _CancelTransfer(nint netPtr)
@@ -269,30 +269,30 @@ internal partial class Module1
 
     internal unsafe static void _GetTemporaryURL(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, int days, int hours, int minutes, sbyte* ret, int retLen)
     {
-        string text;
-        string text2;
-        string text3 = Module1.MakeString(container, containerLen);
-        text2 = Module1.MakeString(fileName, fileNameLen);
-        text = Module1.GetStorage((StorageRoot*)netPtr).GetTemporaryURL(text3, text2, days, hours, minutes);
-        Module1.CopyString(ret, retLen, text);
+        string url;
+        string fileNameString;
+        string containerString = Module1.MakeString(container, containerLen);
+        fileNameString = Module1.MakeString(fileName, fileNameLen);
+        url = Module1.GetStorage((StorageRoot*)netPtr).GetTemporaryURL(containerString, fileNameString, days, hours, minutes);
+        Module1.CopyString(ret, retLen, url);
     }
 
     internal unsafe static void _GetPermanentURL(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* ret, int retLen)
     {
-        string text;
-        string text2;
-        string text3 = Module1.MakeString(container, containerLen);
-        text2 = Module1.MakeString(fileName, fileNameLen);
-        text = Module1.GetStorage((StorageRoot*)netPtr).GetPermanentURL(text3, text2);
-        Module1.CopyString(ret, retLen, text);
+        string url;
+        string fileNameString;
+        string containerString = Module1.MakeString(container, containerLen);
+        fileNameString = Module1.MakeString(fileName, fileNameLen);
+        url = Module1.GetStorage((StorageRoot*)netPtr).GetPermanentURL(containerString, fileNameString);
+        Module1.CopyString(ret, retLen, url);
     }
 
     internal unsafe static int _AllowPublicAccess(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, int setPublic)
     {
         byte num;
-        string text;
-        string text2 = Module1.MakeString(container, containerLen);
-        text = Module1.MakeString(fileName, fileNameLen);
+        string fileNameString;
+        string containerString = Module1.MakeString(container, containerLen);
+        fileNameString = Module1.MakeString(fileName, fileNameLen);
         byte b;
         if (setPublic == 0)
         {
@@ -303,17 +303,17 @@ internal partial class Module1
             b = 1;
         }
         num = b;
-        return Module1.GetStorage((StorageRoot*)netPtr).AllowPublicAccess(text2, text, num != 0);
+        return Module1.GetStorage((StorageRoot*)netPtr).AllowPublicAccess(containerString, fileNameString, num != 0);
     }
 
     internal unsafe static int _HasPublicAccess(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen)
     {
-        string text;
-        string text2 = Module1.MakeString(container, containerLen);
-        text = Module1.MakeString(fileName, fileNameLen);
+        string fileNameString;
+        string containerString = Module1.MakeString(container, containerLen);
+        fileNameString = Module1.MakeString(fileName, fileNameLen);
         QualaBex.IAwsStorage awsStorage = Module1.GetStorage((StorageRoot*)netPtr);
         int result;
-        if (!awsStorage.HasPublicAccess(text2, text))
+        if (!awsStorage.HasPublicAccess(containerString, fileNameString))
         {
             result = 0;
         }
@@ -326,50 +326,50 @@ internal partial class Module1
 
     internal unsafe static int _GetMetaData(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* key, int keyLen, sbyte* ret, int retLen)
     {
-        int metaData;
+        int result;
         string value = null;
-        string text = Module1.MakeString(container, containerLen);
-        string text2 = Module1.MakeString(fileName, fileNameLen);
-        string key2 = Module1.MakeString(key, keyLen);
-        metaData = Module1.GetStorage((StorageRoot*)netPtr).GetMetaData(text, text2, key2, out value);
-        if (metaData == 0)
+        string containerString = Module1.MakeString(container, containerLen);
+        string fileNameString = Module1.MakeString(fileName, fileNameLen);
+        string keyString = Module1.MakeString(key, keyLen);
+        result = Module1.GetStorage((StorageRoot*)netPtr).GetMetaData(containerString, fileNameString, keyString, out value);
+        if (result == 0)
         {
             Module1.CopyString(ret, retLen, value);
         }
-        return metaData;
+        return result;
     }
 
     internal unsafe static int _SetAllMetaData(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* metaData, int metaDataLen)
     {
-        char[] array;
+        char[] separators;
         string[] metaDataArray;
-        string text = Module1.MakeString(container, containerLen);
-        string text2 = Module1.MakeString(fileName, fileNameLen);
-        string text3 = Module1.MakeString(metaData, metaDataLen);
-        array = new char[1];
-        array[0] = Convert.ToChar(2);
-        metaDataArray = text3.Split(array, StringSplitOptions.RemoveEmptyEntries);
-        return Module1.GetStorage((StorageRoot*)netPtr).SetAllMetaData(text, text2, metaDataArray);
+        string containerString = Module1.MakeString(container, containerLen);
+        string fileNameString = Module1.MakeString(fileName, fileNameLen);
+        string metaDataString = Module1.MakeString(metaData, metaDataLen);
+        separators = new char[1];
+        separators[0] = Convert.ToChar(2);
+        metaDataArray = metaDataString.Split(separators, StringSplitOptions.RemoveEmptyEntries);
+        return Module1.GetStorage((StorageRoot*)netPtr).SetAllMetaData(containerString, fileNameString, metaDataArray);
     }
 
     internal unsafe static int _SetMetaData(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* key, int keyLen, sbyte* value, int valueLen)
     {
-        string metaDataValue;
-        string text;
-        string container2 = Module1.MakeString(container, containerLen);
-        text = Module1.MakeString(fileName, fileNameLen);
-        string key2 = Module1.MakeString(key, keyLen);
-        metaDataValue = Module1.MakeString(value, valueLen);
-        return Module1.GetStorage((StorageRoot*)netPtr).SetMetaData(container2, text, key2, metaDataValue);
+        string valueString;
+        string fileNameString;
+        string containerString = Module1.MakeString(container, containerLen);
+        fileNameString = Module1.MakeString(fileName, fileNameLen);
+        string keyString = Module1.MakeString(key, keyLen);
+        valueString = Module1.MakeString(value, valueLen);
+        return Module1.GetStorage((StorageRoot*)netPtr).SetMetaData(containerString, fileNameString, keyString, valueString);
     }
 
     internal unsafe static int _RemoveMetaData(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* key, int keyLen)
     {
-        string key2;
-        string text = Module1.MakeString(container, containerLen);
-        string fileName2 = Module1.MakeString(fileName, fileNameLen);
-        key2 = Module1.MakeString(key, keyLen);
-        return Module1.GetStorage((StorageRoot*)netPtr).RemoveMetaData(text, fileName2, key2);
+        string keyString;
+        string containerString = Module1.MakeString(container, containerLen);
+        string fileNameString = Module1.MakeString(fileName, fileNameLen);
+        keyString = Module1.MakeString(key, keyLen);
+        return Module1.GetStorage((StorageRoot*)netPtr).RemoveMetaData(containerString, fileNameString, keyString);
     }
 
     internal unsafe static int _GetNextFile(nint netPtr, sbyte* container, int containerLen, sbyte* parentFolder, int parentFolderLen, sbyte* file, int fileLen, int* isFolder, int* modifiedDate, int* modifiedTime, uint* loSize, int* highSize)
@@ -403,19 +403,19 @@ internal partial class Module1
     internal unsafe static int _UploadFile(nint netPtr, sbyte* sourceFile, int sourceFileLen, sbyte* container, int containerLen, sbyte* destinationFile, int destinationFileLen, int asynchronous, int encrypted, IAWSTransfer* callback, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         Module1.SetTransferCallback((Holder*)netPtr, callback, errorMessage, errMessageLen, errorCode, errorCodeLen);
-        string text = Module1.MakeString(sourceFile, sourceFileLen);
-        string text2 = Module1.MakeString(container, containerLen);
-        string text3 = Module1.MakeString(destinationFile, destinationFileLen);
-        return Module1.GetStorage((StorageRoot*)netPtr).UploadFile(text, text2, text3, asynchronous != 0, encrypted != 0);
+        string sourceFileString = Module1.MakeString(sourceFile, sourceFileLen);
+        string containerString = Module1.MakeString(container, containerLen);
+        string destinationFileString = Module1.MakeString(destinationFile, destinationFileLen);
+        return Module1.GetStorage((StorageRoot*)netPtr).UploadFile(sourceFileString, containerString, destinationFileString, asynchronous != 0, encrypted != 0);
     }
 
     internal unsafe static int _DownloadFile(nint netPtr, sbyte* container, int containerLen, sbyte* sourceFile, int sourceFileLen, sbyte* destinationFile, int destinationFileLen, int asynchronous, IAWSTransfer* callback, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         Module1.SetTransferCallback((Holder*)netPtr, callback, errorMessage, errMessageLen, errorCode, errorCodeLen);
-        string text = Module1.MakeString(container, containerLen);
-        string text2 = Module1.MakeString(sourceFile, sourceFileLen);
-        string text3 = Module1.MakeString(destinationFile, destinationFileLen);
-        return Module1.GetStorage((StorageRoot*)netPtr).DownloadFile(text2, text, text3, asynchronous != 0);
+        string containerString = Module1.MakeString(container, containerLen);
+        string sourceFileString = Module1.MakeString(sourceFile, sourceFileLen);
+        string destinationFileString = Module1.MakeString(destinationFile, destinationFileLen);
+        return Module1.GetStorage((StorageRoot*)netPtr).DownloadFile(sourceFileString, containerString, destinationFileString, asynchronous != 0);
     }
 
     internal unsafe static int _GetNextMetaData(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* key, int keyLen, sbyte* value, int valueLen)
@@ -440,8 +440,8 @@ internal partial class Module1
     internal unsafe static void StoreExceptionDetails(Exception ex, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         Module1.CopyString(errorMessage, errMessageLen, Module1.GetErrorMessage(ex));
-        Amazon.Runtime.AmazonServiceException ex2 = ex as Amazon.Runtime.AmazonServiceException;
-        Module1.CopyString(errorCode, errorCodeLen, (ex2 != null) ? ex2.ErrorCode : "");
+        Amazon.Runtime.AmazonServiceException serviceException = ex as Amazon.Runtime.AmazonServiceException;
+        Module1.CopyString(errorCode, errorCodeLen, (serviceException != null) ? serviceException.ErrorCode : "");
     }
 
     internal unsafe static int ProcessException(Exception ex, nint netPtr, QualaBex.StorageOp op, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
@@ -450,8 +450,8 @@ internal partial class Module1
         Module1.StoreExceptionDetails(ex, errorMessage, errMessageLen, errorCode, errorCodeLen);
         if (ex is Amazon.Runtime.AmazonServiceException)
         {
-            Amazon.Runtime.AmazonServiceException ex2 = (Amazon.Runtime.AmazonServiceException)ex;
-            result = Module1.GetStorage((StorageRoot*)netPtr).MapError(op, ex2.ErrorCode);
+            Amazon.Runtime.AmazonServiceException serviceException = (Amazon.Runtime.AmazonServiceException)ex;
+            result = Module1.GetStorage((StorageRoot*)netPtr).MapError(op, serviceException.ErrorCode);
         }
         else
         {
@@ -539,18 +539,18 @@ internal partial class Module1
     internal unsafe static int CreateContainer(nint netPtr, sbyte* container, int containerLen, sbyte* region, int regionLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         int result;
-        Amazon.Runtime.AmazonServiceException ex;
+        Amazon.Runtime.AmazonServiceException serviceException;
         try
         {
             result = Module1._CreateContainer(netPtr, container, containerLen, region, regionLen);
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
-            Module1.StoreExceptionDetails(ex2, errorMessage, errMessageLen, errorCode, errorCodeLen);
-            ex = ex2 as Amazon.Runtime.AmazonServiceException;
-            if (ex != null)
+            Module1.StoreExceptionDetails(ex, errorMessage, errMessageLen, errorCode, errorCodeLen);
+            serviceException = ex as Amazon.Runtime.AmazonServiceException;
+            if (serviceException != null)
             {
-                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.Create, ex.ErrorCode);
+                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.Create, serviceException.ErrorCode);
             }
             else
             {
@@ -563,18 +563,18 @@ internal partial class Module1
     internal unsafe static int DeleteContainer(nint netPtr, sbyte* container, int containerLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         int result;
-        Amazon.Runtime.AmazonServiceException ex;
+        Amazon.Runtime.AmazonServiceException serviceException;
         try
         {
             result = Module1._DeleteContainer(netPtr, container, containerLen);
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
-            Module1.StoreExceptionDetails(ex2, errorMessage, errMessageLen, errorCode, errorCodeLen);
-            ex = ex2 as Amazon.Runtime.AmazonServiceException;
-            if (ex != null)
+            Module1.StoreExceptionDetails(ex, errorMessage, errMessageLen, errorCode, errorCodeLen);
+            serviceException = ex as Amazon.Runtime.AmazonServiceException;
+            if (serviceException != null)
             {
-                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.Delete, ex.ErrorCode);
+                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.Delete, serviceException.ErrorCode);
             }
             else
             {
@@ -587,18 +587,18 @@ internal partial class Module1
     internal unsafe static int CreateFolder(nint netPtr, sbyte* container, int containerLen, sbyte* folder, int folderLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         int result;
-        Amazon.Runtime.AmazonServiceException ex;
+        Amazon.Runtime.AmazonServiceException serviceException;
         try
         {
             result = Module1._CreateFolder(netPtr, container, containerLen, folder, folderLen);
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
-            Module1.StoreExceptionDetails(ex2, errorMessage, errMessageLen, errorCode, errorCodeLen);
-            ex = ex2 as Amazon.Runtime.AmazonServiceException;
-            if (ex != null)
+            Module1.StoreExceptionDetails(ex, errorMessage, errMessageLen, errorCode, errorCodeLen);
+            serviceException = ex as Amazon.Runtime.AmazonServiceException;
+            if (serviceException != null)
             {
-                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.Create, ex.ErrorCode);
+                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.Create, serviceException.ErrorCode);
             }
             else
             {
@@ -611,18 +611,18 @@ internal partial class Module1
     internal unsafe static int DeleteFolder(nint netPtr, sbyte* container, int containerLen, sbyte* folder, int folderLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         int result;
-        Amazon.Runtime.AmazonServiceException ex;
+        Amazon.Runtime.AmazonServiceException serviceException;
         try
         {
             result = Module1._DeleteFolder(netPtr, container, containerLen, folder, folderLen);
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
-            Module1.StoreExceptionDetails(ex2, errorMessage, errMessageLen, errorCode, errorCodeLen);
-            ex = ex2 as Amazon.Runtime.AmazonServiceException;
-            if (ex != null)
+            Module1.StoreExceptionDetails(ex, errorMessage, errMessageLen, errorCode, errorCodeLen);
+            serviceException = ex as Amazon.Runtime.AmazonServiceException;
+            if (serviceException != null)
             {
-                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.Delete, ex.ErrorCode);
+                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.Delete, serviceException.ErrorCode);
             }
             else
             {
@@ -650,18 +650,18 @@ internal partial class Module1
     internal unsafe static int UploadFile(nint netPtr, sbyte* sourceFile, int sourceFileLen, sbyte* container, int containerLen, sbyte* destinationFile, int destinationFileLen, int asynchronous, int encrypted, IAWSTransfer* callback, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         int result;
-        Amazon.Runtime.AmazonServiceException ex;
+        Amazon.Runtime.AmazonServiceException serviceException;
         try
         {
             result = Module1._UploadFile(netPtr, sourceFile, sourceFileLen, container, containerLen, destinationFile, destinationFileLen, asynchronous, encrypted, callback, errorMessage, errMessageLen, errorCode, errorCodeLen);
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
-            Module1.StoreExceptionDetails(ex2, errorMessage, errMessageLen, errorCode, errorCodeLen);
-            ex = ex2 as Amazon.Runtime.AmazonServiceException;
-            if (ex != null)
+            Module1.StoreExceptionDetails(ex, errorMessage, errMessageLen, errorCode, errorCodeLen);
+            serviceException = ex as Amazon.Runtime.AmazonServiceException;
+            if (serviceException != null)
             {
-                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.Upload, ex.ErrorCode);
+                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.Upload, serviceException.ErrorCode);
             }
             else
             {
@@ -674,18 +674,18 @@ internal partial class Module1
     internal unsafe static int DownloadFile(nint netPtr, sbyte* container, int containerLen, sbyte* sourceFile, int sourceFileLen, sbyte* destinationFile, int destinationFileLen, int asynchronous, IAWSTransfer* callback, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         int result;
-        Amazon.Runtime.AmazonServiceException ex;
+        Amazon.Runtime.AmazonServiceException serviceException;
         try
         {
             result = Module1._DownloadFile(netPtr, container, containerLen, sourceFile, sourceFileLen, destinationFile, destinationFileLen, asynchronous, callback, errorMessage, errMessageLen, errorCode, errorCodeLen);
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
-            Module1.StoreExceptionDetails(ex2, errorMessage, errMessageLen, errorCode, errorCodeLen);
-            ex = ex2 as Amazon.Runtime.AmazonServiceException;
-            if (ex != null)
+            Module1.StoreExceptionDetails(ex, errorMessage, errMessageLen, errorCode, errorCodeLen);
+            serviceException = ex as Amazon.Runtime.AmazonServiceException;
+            if (serviceException != null)
             {
-                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.Download, ex.ErrorCode);
+                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.Download, serviceException.ErrorCode);
             }
             else
             {
@@ -698,18 +698,18 @@ internal partial class Module1
     internal unsafe static int DeleteFile(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         int result;
-        Amazon.Runtime.AmazonServiceException ex;
+        Amazon.Runtime.AmazonServiceException serviceException;
         try
         {
             result = Module1._DeleteFile(netPtr, container, containerLen, fileName, fileNameLen);
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
-            Module1.StoreExceptionDetails(ex2, errorMessage, errMessageLen, errorCode, errorCodeLen);
-            ex = ex2 as Amazon.Runtime.AmazonServiceException;
-            if (ex != null)
+            Module1.StoreExceptionDetails(ex, errorMessage, errMessageLen, errorCode, errorCodeLen);
+            serviceException = ex as Amazon.Runtime.AmazonServiceException;
+            if (serviceException != null)
             {
-                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.Delete, ex.ErrorCode);
+                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.Delete, serviceException.ErrorCode);
             }
             else
             {
@@ -722,18 +722,18 @@ internal partial class Module1
     internal unsafe static int FileExists(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         int result;
-        Amazon.Runtime.AmazonServiceException ex;
+        Amazon.Runtime.AmazonServiceException serviceException;
         try
         {
             result = Module1._FileExists(netPtr, container, containerLen, fileName, fileNameLen);
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
-            Module1.StoreExceptionDetails(ex2, errorMessage, errMessageLen, errorCode, errorCodeLen);
-            ex = ex2 as Amazon.Runtime.AmazonServiceException;
-            if (ex != null)
+            Module1.StoreExceptionDetails(ex, errorMessage, errMessageLen, errorCode, errorCodeLen);
+            serviceException = ex as Amazon.Runtime.AmazonServiceException;
+            if (serviceException != null)
             {
-                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.Delete, ex.ErrorCode);
+                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.Delete, serviceException.ErrorCode);
             }
             else
             {
@@ -746,18 +746,18 @@ internal partial class Module1
     internal unsafe static int CancelTransfer(nint netPtr, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         int result;
-        Amazon.Runtime.AmazonServiceException ex;
+        Amazon.Runtime.AmazonServiceException serviceException;
         try
         {
             result = Module1._CancelTransfer(netPtr);
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
-            Module1.StoreExceptionDetails(ex2, errorMessage, errMessageLen, errorCode, errorCodeLen);
-            ex = ex2 as Amazon.Runtime.AmazonServiceException;
-            if (ex != null)
+            Module1.StoreExceptionDetails(ex, errorMessage, errMessageLen, errorCode, errorCodeLen);
+            serviceException = ex as Amazon.Runtime.AmazonServiceException;
+            if (serviceException != null)
             {
-                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.Cancel, ex.ErrorCode);
+                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.Cancel, serviceException.ErrorCode);
             }
             else
             {
@@ -794,18 +794,18 @@ internal partial class Module1
     internal unsafe static int AllowPublicAccess(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, int setPublic, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         int result;
-        Amazon.Runtime.AmazonServiceException ex;
+        Amazon.Runtime.AmazonServiceException serviceException;
         try
         {
             result = Module1._AllowPublicAccess(netPtr, container, containerLen, fileName, fileNameLen, setPublic);
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
-            Module1.StoreExceptionDetails(ex2, errorMessage, errMessageLen, errorCode, errorCodeLen);
-            ex = ex2 as Amazon.Runtime.AmazonServiceException;
-            if (ex != null)
+            Module1.StoreExceptionDetails(ex, errorMessage, errMessageLen, errorCode, errorCodeLen);
+            serviceException = ex as Amazon.Runtime.AmazonServiceException;
+            if (serviceException != null)
             {
-                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.PublicAccess, ex.ErrorCode);
+                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.PublicAccess, serviceException.ErrorCode);
             }
             else
             {
@@ -818,18 +818,18 @@ internal partial class Module1
     internal unsafe static int HasPublicAccess(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         int result;
-        Amazon.Runtime.AmazonServiceException ex;
+        Amazon.Runtime.AmazonServiceException serviceException;
         try
         {
             result = Module1._HasPublicAccess(netPtr, container, containerLen, fileName, fileNameLen);
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
-            Module1.StoreExceptionDetails(ex2, errorMessage, errMessageLen, errorCode, errorCodeLen);
-            ex = ex2 as Amazon.Runtime.AmazonServiceException;
-            if (ex != null)
+            Module1.StoreExceptionDetails(ex, errorMessage, errMessageLen, errorCode, errorCodeLen);
+            serviceException = ex as Amazon.Runtime.AmazonServiceException;
+            if (serviceException != null)
             {
-                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.PublicAccess, ex.ErrorCode);
+                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.PublicAccess, serviceException.ErrorCode);
             }
             else
             {
@@ -857,18 +857,18 @@ internal partial class Module1
     internal unsafe static int GetMetaData(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* key, int keyLen, sbyte* ret, int retLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         int result;
-        Amazon.Runtime.AmazonServiceException ex;
+        Amazon.Runtime.AmazonServiceException serviceException;
         try
         {
             result = Module1._GetMetaData(netPtr, container, containerLen, fileName, fileNameLen, key, keyLen, ret, retLen);
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
-            Module1.StoreExceptionDetails(ex2, errorMessage, errMessageLen, errorCode, errorCodeLen);
-            ex = ex2 as Amazon.Runtime.AmazonServiceException;
-            if (ex != null)
+            Module1.StoreExceptionDetails(ex, errorMessage, errMessageLen, errorCode, errorCodeLen);
+            serviceException = ex as Amazon.Runtime.AmazonServiceException;
+            if (serviceException != null)
             {
-                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.GetMetaData, ex.ErrorCode);
+                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.GetMetaData, serviceException.ErrorCode);
             }
             else
             {
@@ -881,18 +881,18 @@ internal partial class Module1
     internal unsafe static int SetAllMetaData(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* metaData, int metaDataLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         int result;
-        Amazon.Runtime.AmazonServiceException ex;
+        Amazon.Runtime.AmazonServiceException serviceException;
         try
         {
             result = Module1._SetAllMetaData(netPtr, container, containerLen, fileName, fileNameLen, metaData, metaDataLen);
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
-            Module1.StoreExceptionDetails(ex2, errorMessage, errMessageLen, errorCode, errorCodeLen);
-            ex = ex2 as Amazon.Runtime.AmazonServiceException;
-            if (ex != null)
+            Module1.StoreExceptionDetails(ex, errorMessage, errMessageLen, errorCode, errorCodeLen);
+            serviceException = ex as Amazon.Runtime.AmazonServiceException;
+            if (serviceException != null)
             {
-                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.SetMetaData, ex.ErrorCode);
+                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.SetMetaData, serviceException.ErrorCode);
             }
             else
             {
@@ -905,18 +905,18 @@ internal partial class Module1
     internal unsafe static int SetMetaData(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* key, int keyLen, sbyte* value, int valueLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         int result;
-        Amazon.Runtime.AmazonServiceException ex;
+        Amazon.Runtime.AmazonServiceException serviceException;
         try
         {
             result = Module1._SetMetaData(netPtr, container, containerLen, fileName, fileNameLen, key, keyLen, value, valueLen);
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
-            Module1.StoreExceptionDetails(ex2, errorMessage, errMessageLen, errorCode, errorCodeLen);
-            ex = ex2 as Amazon.Runtime.AmazonServiceException;
-            if (ex != null)
+            Module1.StoreExceptionDetails(ex, errorMessage, errMessageLen, errorCode, errorCodeLen);
+            serviceException = ex as Amazon.Runtime.AmazonServiceException;
+            if (serviceException != null)
             {
-                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.SetMetaData, ex.ErrorCode);
+                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.SetMetaData, serviceException.ErrorCode);
             }
             else
             {
@@ -929,18 +929,18 @@ internal partial class Module1
     internal unsafe static int RemoveMetaData(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* key, int keyLen, sbyte* errorMessage, int errMessageLen, sbyte* errorCode, int errorCodeLen)
     {
         int result;
-        Amazon.Runtime.AmazonServiceException ex;
+        Amazon.Runtime.AmazonServiceException serviceException;
         try
         {
             result = Module1._RemoveMetaData(netPtr, container, containerLen, fileName, fileNameLen, key, keyLen);
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
-            Module1.StoreExceptionDetails(ex2, errorMessage, errMessageLen, errorCode, errorCodeLen);
-            ex = ex2 as Amazon.Runtime.AmazonServiceException;
-            if (ex != null)
+            Module1.StoreExceptionDetails(ex, errorMessage, errMessageLen, errorCode, errorCodeLen);
+            serviceException = ex as Amazon.Runtime.AmazonServiceException;
+            if (serviceException != null)
             {
-                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.RemoveMetaData, ex.ErrorCode);
+                result = Module1.GetStorage((StorageRoot*)netPtr).MapError(QualaBex.StorageOp.RemoveMetaData, serviceException.ErrorCode);
             }
             else
             {
