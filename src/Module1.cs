@@ -1116,30 +1116,30 @@ internal partial class Module1
 
     internal static MailAddress ToMailAddress(string address, Encoding encoding)
     {
-        int num;
+        int bracket;
         if (encoding == null)
         {
             return new MailAddress(address);
         }
-        num = address.IndexOf('<');
-        if (num > 0)
+        bracket = address.IndexOf('<');
+        if (bracket > 0)
         {
-            return new MailAddress(address.Substring(num), address.Substring(0, num - 1), encoding);
+            return new MailAddress(address.Substring(bracket), address.Substring(0, bracket - 1), encoding);
         }
         return new MailAddress(address);
     }
 
     internal static void AddAddresses(MailAddressCollection collection, string address, Encoding encoding)
     {
-        int num;
-        string[] allAddresses;
-        char[] chArray = new char[1];
-        chArray[0] = ',';
-        allAddresses = address.Split(chArray);
-        for (num = 0; num < allAddresses.Length; ++num)
+        int i;
+        string[] addresses;
+        char[] separators = new char[1];
+        separators[0] = ',';
+        addresses = address.Split(separators);
+        for (i = 0; i < addresses.Length; ++i)
         {
-            string s = allAddresses[num];
-            collection.Add(ToMailAddress(s.Trim(), encoding));
+            string oneAddress = addresses[i];
+            collection.Add(ToMailAddress(oneAddress.Trim(), encoding));
         }
     }
 
@@ -1151,12 +1151,12 @@ internal partial class Module1
 
     internal static int _SendMail(string SMTPServerHost, string SMTPLoginUserName, string SMTPLoginPassword, int SMTPPort, int SMTPEnableSsl, int SMTPForceCertChek, int showErrorMessage, int receiveRequest, string textMessageEncoding, string fromAddress, string toAddress, string replyToAddress, string subject, string htmlMessage, string embeddedImageFileNames, string textMessage, string attachedFileNames, string ccList, string bccList, out string errMsg)
     {
-        int num = 0;
+        int result = 0;
         SmtpClient smtpClient = null;
         NetworkCredential networkCredential = null;
         MailMessage mailMessage = null;
-        string errInfo = null;
-        string s = null;
+        string fieldName = null;
+        string address = null;
         Encoding encoding = null;
         string errorMessage;
         errMsg = null;
@@ -1207,11 +1207,11 @@ internal partial class Module1
                     mailMessage.IsBodyHtml = false;
                 }
 
-                s = toAddress;
-                errInfo = "toAddress";
+                address = toAddress;
+                fieldName = "toAddress";
                 Module1.AddAddresses(mailMessage.To, toAddress, encoding);
-                s = fromAddress;
-                errInfo = "fromAddress";
+                address = fromAddress;
+                fieldName = "fromAddress";
                 mailMessage.From = Module1.ToMailAddress(fromAddress, encoding);
                 smtpClient.Credentials = networkCredential;
                 if (SMTPEnableSsl > 0)
@@ -1225,8 +1225,8 @@ internal partial class Module1
                 }
                 if (!string.IsNullOrEmpty(replyToAddress))
                 {
-                    s = replyToAddress;
-                    errInfo = "replyToAddress";
+                    address = replyToAddress;
+                    fieldName = "replyToAddress";
                     mailMessage.ReplyTo = Module1.ToMailAddress(replyToAddress, encoding);
                 }
                 mailMessage.Subject = subject;
@@ -1237,14 +1237,14 @@ internal partial class Module1
                 mailMessage.Priority = MailPriority.Normal;
                 if (!string.IsNullOrEmpty(ccList))
                 {
-                    s = ccList;
-                    errInfo = "ccList";
+                    address = ccList;
+                    fieldName = "ccList";
                     Module1.AddAddresses(mailMessage.CC, ccList, encoding);
                 }
                 if (!string.IsNullOrEmpty(bccList))
                 {
-                    s = bccList;
-                    errInfo = "bccList";
+                    address = bccList;
+                    fieldName = "bccList";
                     Module1.AddAddresses(mailMessage.Bcc, bccList, encoding);
                 }
                 if (!string.IsNullOrEmpty(htmlMessage))
@@ -1253,35 +1253,35 @@ internal partial class Module1
                     mailMessage.IsBodyHtml = true;
                     if (!string.IsNullOrEmpty(embeddedImageFileNames))
                     {
-                        string[] array;
-                        int num2 = 0;
+                        string[] imageFileNames;
+                        int imageNumber = 0;
                         AlternateView alternateView = AlternateView.CreateAlternateViewFromString(htmlMessage, mailMessage.BodyEncoding, "text/html");
-                        char[] chArray = new char[1];
-                        chArray[0] = ';';
-                        array = embeddedImageFileNames.Split(chArray);
-                        for (int i = 0; i < array.Length; i++)
+                        char[] separators = new char[1];
+                        separators[0] = ';';
+                        imageFileNames = embeddedImageFileNames.Split(separators);
+                        for (int i = 0; i < imageFileNames.Length; i++)
                         {
-                            string source = array[i];
-                            LinkedResource resource = new LinkedResource(source, new System.Net.Mime.ContentType("image/" + Path.GetExtension(source).Substring(1)));
-                            num2++;
-                            resource.ContentId = "imageId" + num2;
+                            string imageFileName = imageFileNames[i];
+                            LinkedResource resource = new LinkedResource(imageFileName, new System.Net.Mime.ContentType("image/" + Path.GetExtension(imageFileName).Substring(1)));
+                            imageNumber++;
+                            resource.ContentId = "imageId" + imageNumber;
                             alternateView.LinkedResources.Add(resource);
                         }
                         mailMessage.AlternateViews.Add(alternateView);
                         if (!string.IsNullOrEmpty(textMessage))
                         {
-                            AlternateView item = AlternateView.CreateAlternateViewFromString(textMessage, new System.Net.Mime.ContentType("text/plain"));
-                            mailMessage.AlternateViews.Add(item);
+                            AlternateView textView = AlternateView.CreateAlternateViewFromString(textMessage, new System.Net.Mime.ContentType("text/plain"));
+                            mailMessage.AlternateViews.Add(textView);
                         }
                     }
                 }
                 Attachment attachment = null;
                 if (!string.IsNullOrEmpty(attachedFileNames))
                 {
-                    char[] chArray = new char[2];
-                    chArray[0] = ';';
-                    chArray[1] = '|';
-                    string[] fileNames = attachedFileNames.Split(chArray);
+                    char[] separators = new char[2];
+                    separators[0] = ';';
+                    separators[1] = '|';
+                    string[] fileNames = attachedFileNames.Split(separators);
                     for (int j = 0; j < fileNames.Length; j++)
                     {
                         string path = fileNames[j];
@@ -1293,24 +1293,24 @@ internal partial class Module1
             }
             catch (FormatException)
             {
-                errorMessage = string.Format("{0} is an invalid email address format for {1}.", s, errInfo);
+                errorMessage = string.Format("{0} is an invalid email address format for {1}.", address, fieldName);
                 errMsg = errorMessage;
                 Module1.ShowErrorMessage(showErrorMessage, errorMessage, "Send Message - Error in Format");
-                num = 2;
+                result = 2;
             }
-            catch (SmtpException ex2)
+            catch (SmtpException ex)
             {
-                errorMessage = Module1.GetErrorMessage(ex2);
+                errorMessage = Module1.GetErrorMessage(ex);
                 errMsg = errorMessage;
                 Module1.ShowErrorMessage(showErrorMessage, errorMessage, "Send Message - Smtp Error");
-                num = 1;
+                result = 1;
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
-                errorMessage = Module1.GetErrorMessage(ex3);
+                errorMessage = Module1.GetErrorMessage(ex);
                 errMsg = errorMessage;
                 Module1.ShowErrorMessage(showErrorMessage, errorMessage, "Send Message - Error");
-                num = 99;
+                result = 99;
             }
         }
         finally
@@ -1332,60 +1332,60 @@ internal partial class Module1
                 }
             }
         }
-        return num;
+        return result;
     }
 
     internal unsafe static int SendMail(sbyte* SMTPServerHost, int hostLen, sbyte* SMTPLoginUserName, int userLen, sbyte* SMTPLoginPassword, int pwdLen, int SMTPPort, int SMTPEnableSsl, int SMTPForceCertChek, int showErrorMessage, int receiveRequest, sbyte* textMessageEncoding, int encodingLen, sbyte* fromAddress, int fromLen, sbyte* toAddress, int toLen, sbyte* replyToAddress, int replyLen, sbyte* subject, int subjectLen, sbyte* htmlMessage, int htmlLen, sbyte* embeddedImageFileNames, int imagesLen, sbyte* textMessage, int textLen, sbyte* attachedFileNames, int attachmentsLen, sbyte* ccList, int ccLen, sbyte* bccList, int bccLen, sbyte* errMessage, int errMessageLen)
     {
         int result;
-        string text;
-        string text2;
-        string text3;
-        string text4;
-        string text5;
-        string toAddress2 = null;
+        string toAddressString;
+        string serverHostString;
+        string fromAddressString;
+        string replyToAddressString;
+        string message;
+        string errMsg = null;
         try
         {
-            string text6;
-            string text7;
-            string text8;
-            string text9;
-            string text10;
-            string text11;
-            string text12;
-            string text13;
-            string text14;
-            string text15 = Module1.MakeString(textMessageEncoding, encodingLen);
-            text2 = Module1.MakeString(SMTPServerHost, hostLen);
-            text14 = Module1.MakeString(SMTPLoginUserName, userLen);
-            text13 = Module1.MakeString(SMTPLoginPassword, pwdLen);
-            text3 = Module1.MakeString(fromAddress, fromLen);
-            text = Module1.MakeString(toAddress, toLen);
-            text4 = Module1.MakeString(replyToAddress, replyLen);
-            text12 = Module1.MakeString(subject, subjectLen);
-            text11 = Module1.MakeString(htmlMessage, htmlLen);
-            text10 = Module1.MakeString(embeddedImageFileNames, imagesLen);
-            text9 = Module1.MakeString(textMessage, textLen);
-            text8 = Module1.MakeString(attachedFileNames, attachmentsLen);
-            text7 = Module1.MakeString(ccList, ccLen);
-            text6 = Module1.MakeString(bccList, bccLen);
-            toAddress2 = null;
-            text3 = text3.Trim();
-            text = text.Trim();
-            text4 = text4.Trim();
-            text2 = text2.Trim();
-            int num = Module1._SendMail(text2, text14, text13, SMTPPort, SMTPEnableSsl, SMTPForceCertChek, showErrorMessage, receiveRequest, text15, text3, text, text4, text12, text11, text10, text9, text8, text7, text6, out toAddress2);
-            Module1.ReturnError(num, errMessage, errMessageLen, toAddress2);
-            result = num;
+            string bccListString;
+            string ccListString;
+            string attachedFileNamesString;
+            string textMessageString;
+            string imageFileNamesString;
+            string htmlMessageString;
+            string subjectString;
+            string passwordString;
+            string userNameString;
+            string encodingString = Module1.MakeString(textMessageEncoding, encodingLen);
+            serverHostString = Module1.MakeString(SMTPServerHost, hostLen);
+            userNameString = Module1.MakeString(SMTPLoginUserName, userLen);
+            passwordString = Module1.MakeString(SMTPLoginPassword, pwdLen);
+            fromAddressString = Module1.MakeString(fromAddress, fromLen);
+            toAddressString = Module1.MakeString(toAddress, toLen);
+            replyToAddressString = Module1.MakeString(replyToAddress, replyLen);
+            subjectString = Module1.MakeString(subject, subjectLen);
+            htmlMessageString = Module1.MakeString(htmlMessage, htmlLen);
+            imageFileNamesString = Module1.MakeString(embeddedImageFileNames, imagesLen);
+            textMessageString = Module1.MakeString(textMessage, textLen);
+            attachedFileNamesString = Module1.MakeString(attachedFileNames, attachmentsLen);
+            ccListString = Module1.MakeString(ccList, ccLen);
+            bccListString = Module1.MakeString(bccList, bccLen);
+            errMsg = null;
+            fromAddressString = fromAddressString.Trim();
+            toAddressString = toAddressString.Trim();
+            replyToAddressString = replyToAddressString.Trim();
+            serverHostString = serverHostString.Trim();
+            int status = Module1._SendMail(serverHostString, userNameString, passwordString, SMTPPort, SMTPEnableSsl, SMTPForceCertChek, showErrorMessage, receiveRequest, encodingString, fromAddressString, toAddressString, replyToAddressString, subjectString, htmlMessageString, imageFileNamesString, textMessageString, attachedFileNamesString, ccListString, bccListString, out errMsg);
+            Module1.ReturnError(status, errMessage, errMessageLen, errMsg);
+            result = status;
         }
         catch (Exception ex)
         {
-            text5 = Module1.GetErrorMessage(ex);
+            message = Module1.GetErrorMessage(ex);
             if (showErrorMessage != 0)
             {
-                MessageBox.Show(text5, "Send Message - Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                MessageBox.Show(message, "Send Message - Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
             }
-            Module1.ReturnError(99, errMessage, errMessageLen, text5);
+            Module1.ReturnError(99, errMessage, errMessageLen, message);
             result = 99;
         }
         return result;
@@ -1394,52 +1394,52 @@ internal partial class Module1
     internal unsafe static int SendSMS(sbyte* SMTPServerHost, int hostLen, sbyte* SMTPLoginUserName, int nameLen, sbyte* SMTPLoginPassword, int pwdLen, int SMTPPort, int SMTPEnableSsl, int SMTPForceCertChek, int showErrorMessage, sbyte* fromAddress, int fromLen, sbyte* toPhoneNumber, int toLen, sbyte* toCarrier, int carrierLen, sbyte* subject, int subjectLen, sbyte* textMessage, int textLen, sbyte* errorMessage, int errorMessageLen)
     {
         int result;
-        string text;
-        string carrier;
-        string text3 = null;
+        string toAddressString;
+        string phoneNumberString;
+        string errMsg = null;
         try
         {
-            string text4 = Module1.MakeString(SMTPServerHost, hostLen);
-            string text5 = Module1.MakeString(SMTPLoginUserName, nameLen);
-            string text6 = Module1.MakeString(SMTPLoginPassword, pwdLen);
-            string text7 = Module1.MakeString(fromAddress, fromLen);
-            text7 = text7.Trim();
-            text = "";
-            carrier = Module1.MakeString(toPhoneNumber, toLen);
-            string text8 = Module1.MakeString(toCarrier, carrierLen);
-            if (text8.Contains("{number}"))
+            string serverHostString = Module1.MakeString(SMTPServerHost, hostLen);
+            string userNameString = Module1.MakeString(SMTPLoginUserName, nameLen);
+            string passwordString = Module1.MakeString(SMTPLoginPassword, pwdLen);
+            string fromAddressString = Module1.MakeString(fromAddress, fromLen);
+            fromAddressString = fromAddressString.Trim();
+            toAddressString = "";
+            phoneNumberString = Module1.MakeString(toPhoneNumber, toLen);
+            string carrierString = Module1.MakeString(toCarrier, carrierLen);
+            if (carrierString.Contains("{number}"))
             {
-                text = text8.Replace("{number}", carrier);
+                toAddressString = carrierString.Replace("{number}", phoneNumberString);
             }
-            else if (text8[0] == '@')
+            else if (carrierString[0] == '@')
             {
-                text = carrier + text8;
+                toAddressString = phoneNumberString + carrierString;
             }
             else
             {
-                text = carrier + "@" + text8;
+                toAddressString = phoneNumberString + "@" + carrierString;
             }
             string text9 = "";
             string replyToAddress = text9;
             string text10 = text9;
             string htmlMessage = text9;
-            string subject2 = Module1.MakeString(subject, subjectLen);
+            string subjectString = Module1.MakeString(subject, subjectLen);
             text9 = "";
             string embeddedImageFileNames = text9;
             string embeddedImageFileNames2 = text9;
-            string text11 = Module1.MakeString(textMessage, textLen);
+            string textMessageString = Module1.MakeString(textMessage, textLen);
             text9 = "";
             string attachedFileNames = text9;
-            text3 = null;
-            int num = Module1._SendMail(text4, text5, text6, SMTPPort, SMTPEnableSsl, SMTPForceCertChek, showErrorMessage, 0, text10, text7, text, replyToAddress, subject2, embeddedImageFileNames, embeddedImageFileNames2, text11, attachedFileNames, null, null, out text3);
-            Module1.ReturnError(num, errorMessage, errorMessageLen, text3);
-            result = num;
+            errMsg = null;
+            int status = Module1._SendMail(serverHostString, userNameString, passwordString, SMTPPort, SMTPEnableSsl, SMTPForceCertChek, showErrorMessage, 0, text10, fromAddressString, toAddressString, replyToAddress, subjectString, embeddedImageFileNames, embeddedImageFileNames2, textMessageString, attachedFileNames, null, null, out errMsg);
+            Module1.ReturnError(status, errorMessage, errorMessageLen, errMsg);
+            result = status;
         }
         catch (Exception ex)
         {
-            string errorMessage2 = Module1.GetErrorMessage(ex);
-            Module1.ShowErrorMessage(showErrorMessage, errorMessage2, "Send Message - Error");
-            Module1.ReturnError(99, errorMessage, errorMessageLen, errorMessage2);
+            string message = Module1.GetErrorMessage(ex);
+            Module1.ShowErrorMessage(showErrorMessage, message, "Send Message - Error");
+            Module1.ReturnError(99, errorMessage, errorMessageLen, message);
             result = 99;
         }
         return result;
@@ -1452,24 +1452,24 @@ internal partial class Module1
 
     internal unsafe static int SendMail(sbyte* SMTPServerHost, sbyte* SMTPLoginUserName, sbyte* SMTPLoginPassword, int SMTPPort, int SMTPEnableSsl, int showErrorMessage, int receiveRequest, sbyte* textMessageEncoding, sbyte* fromAddress, sbyte* toAddress, sbyte* replyToAddress, sbyte* subject, sbyte* htmlMessage, sbyte* embeddedImageFileNames, sbyte* textMessage, sbyte* attachedFileNames)
     {
-        string temp2 = new string(textMessageEncoding);
-        string temp12 = new string(SMTPServerHost);
-        string temp11 = new string(SMTPLoginUserName);
-        string temp10 = new string(SMTPLoginPassword);
-        string temp9 = new string(fromAddress);
-        string temp8 = new string(toAddress);
-        string temp3 = new string(replyToAddress);
-        string temp7 = new string(subject);
-        string temp6 = new string(htmlMessage);
-        string temp5 = new string(embeddedImageFileNames);
-        string temp4 = new string(textMessage);
-        string temp = new string(attachedFileNames);
-        temp9 = temp9.Trim();
-        temp8 = temp8.Trim();
-        temp3 = temp3.Trim();
-        temp12 = temp12.Trim();
+        string encodingString = new string(textMessageEncoding);
+        string serverHostString = new string(SMTPServerHost);
+        string userNameString = new string(SMTPLoginUserName);
+        string passwordString = new string(SMTPLoginPassword);
+        string fromAddressString = new string(fromAddress);
+        string toAddressString = new string(toAddress);
+        string replyToAddressString = new string(replyToAddress);
+        string subjectString = new string(subject);
+        string htmlMessageString = new string(htmlMessage);
+        string imageFileNamesString = new string(embeddedImageFileNames);
+        string textMessageString = new string(textMessage);
+        string attachedFileNamesString = new string(attachedFileNames);
+        fromAddressString = fromAddressString.Trim();
+        toAddressString = toAddressString.Trim();
+        replyToAddressString = replyToAddressString.Trim();
+        serverHostString = serverHostString.Trim();
         string errorMessage = null;
-        int result = _SendMail(temp12, temp11, temp10, SMTPPort, SMTPEnableSsl, 1, showErrorMessage, receiveRequest, temp2, temp9, temp8, temp3, temp7, temp6, temp5, temp4, temp, null, null, out errorMessage);
+        int result = _SendMail(serverHostString, userNameString, passwordString, SMTPPort, SMTPEnableSsl, 1, showErrorMessage, receiveRequest, encodingString, fromAddressString, toAddressString, replyToAddressString, subjectString, htmlMessageString, imageFileNamesString, textMessageString, attachedFileNamesString, null, null, out errorMessage);
         return result;
     }
 
@@ -1481,35 +1481,35 @@ internal partial class Module1
     internal unsafe static int SendSMS(sbyte* SMTPServerHost, sbyte* SMTPLoginUserName, sbyte* SMTPLoginPassword, int SMTPPort, int SMTPEnableSsl, int showErrorMessage, sbyte* fromAddress, sbyte* toPhoneNumber, sbyte* toCarrier, sbyte* subject, sbyte* textMessage)
     {
         string errorMessage = null;
-        string temp = new string(SMTPServerHost);
-        string text = new string(SMTPLoginUserName);
-        string text2 = new string(SMTPLoginPassword);
-        string text3 = new string(fromAddress);
-        text3 = text3.Trim();
-        string temp2 = new string(toPhoneNumber);
-        string text4 = new string(toCarrier);
+        string serverHostString = new string(SMTPServerHost);
+        string userNameString = new string(SMTPLoginUserName);
+        string passwordString = new string(SMTPLoginPassword);
+        string fromAddressString = new string(fromAddress);
+        fromAddressString = fromAddressString.Trim();
+        string phoneNumberString = new string(toPhoneNumber);
+        string carrierString = new string(toCarrier);
         string toAddress;
-        if (text4.Contains("{number}"))
+        if (carrierString.Contains("{number}"))
         {
-            toAddress = text4.Replace("{number}", temp2);
+            toAddress = carrierString.Replace("{number}", phoneNumberString);
         }
-        else if (text4[0] == '@')
+        else if (carrierString[0] == '@')
         {
-            toAddress = temp2 + text4;
+            toAddress = phoneNumberString + carrierString;
         }
         else
         {
-            toAddress = temp2 + "@" + text4;
+            toAddress = phoneNumberString + "@" + carrierString;
         }
         string temp3 = "";
         string text5 = "";
-        string temp4 = new string(subject);
+        string subjectString = new string(subject);
         string temp5 = "";
         string temp6 = "";
-        string temp8 = new string(textMessage);
+        string textMessageString = new string(textMessage);
         string temp9 = "";
         errorMessage = null;
-        return _SendMail(temp, text, text2, SMTPPort, SMTPEnableSsl, 1, showErrorMessage, 0, temp3, text3, toAddress, text5, temp4, temp5, temp6, temp8, temp9, null, null, out errorMessage);
+        return _SendMail(serverHostString, userNameString, passwordString, SMTPPort, SMTPEnableSsl, 1, showErrorMessage, 0, temp3, fromAddressString, toAddress, text5, subjectString, temp5, temp6, textMessageString, temp9, null, null, out errorMessage);
     }
 
     internal static void AddException(StringBuilder sb, Exception ex)
