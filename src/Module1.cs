@@ -79,16 +79,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal unsafe static bool HasFileIterator(Holder* holder)
     {
-        int result;
-        if (Module1.GetFileIteratorRoot(&holder->fileIterator) == null)
-        {
-            result = 0;
-        }
-        else
-        {
-            result = 1;
-        }
-        return (byte)result != 0;
+        return Module1.GetFileIteratorRoot(&holder->fileIterator) != null;
     }
 
     internal unsafe static void StartFileIterator(Holder* holder, sbyte* container, int containerLen, sbyte* parentFolder, int parentFolderLen)
@@ -118,16 +109,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal unsafe static bool HasMetaDataIterator(Holder* holder)
     {
-        int result;
-        if (Module1.GetMetaDataIteratorRoot(&holder->metaDataIterator) == null)
-        {
-            result = 0;
-        }
-        else
-        {
-            result = 1;
-        }
-        return (byte)result != 0;
+        return Module1.GetMetaDataIteratorRoot(&holder->metaDataIterator) != null;
     }
 
     internal unsafe static void StartMetaDataIterator(Holder* holder, sbyte* container, int containerLen, sbyte* file, int fileLen)
@@ -289,21 +271,10 @@ internal partial class Module1
 
     internal unsafe static int _AllowPublicAccess(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, int setPublic)
     {
-        byte num;
         string fileNameString;
         string containerString = Module1.MakeString(container, containerLen);
         fileNameString = Module1.MakeString(fileName, fileNameLen);
-        byte b;
-        if (setPublic == 0)
-        {
-            b = 0;
-        }
-        else
-        {
-            b = 1;
-        }
-        num = b;
-        return Module1.GetStorage((StorageRoot*)netPtr).AllowPublicAccess(containerString, fileNameString, num != 0);
+        return Module1.GetStorage((StorageRoot*)netPtr).AllowPublicAccess(containerString, fileNameString, setPublic != 0);
     }
 
     internal unsafe static int _HasPublicAccess(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen)
@@ -311,17 +282,7 @@ internal partial class Module1
         string fileNameString;
         string containerString = Module1.MakeString(container, containerLen);
         fileNameString = Module1.MakeString(fileName, fileNameLen);
-        QualaBex.IAwsStorage awsStorage = Module1.GetStorage((StorageRoot*)netPtr);
-        int result;
-        if (!awsStorage.HasPublicAccess(containerString, fileNameString))
-        {
-            result = 0;
-        }
-        else
-        {
-            result = 1;
-        }
-        return result;
+        return Module1.GetStorage((StorageRoot*)netPtr).HasPublicAccess(containerString, fileNameString) ? 1 : 0;
     }
 
     internal unsafe static int _GetMetaData(nint netPtr, sbyte* container, int containerLen, sbyte* fileName, int fileNameLen, sbyte* key, int keyLen, sbyte* ret, int retLen)
@@ -1419,19 +1380,10 @@ internal partial class Module1
             {
                 toAddressString = phoneNumberString + "@" + carrierString;
             }
-            string text9 = "";
-            string replyToAddress = text9;
-            string text10 = text9;
-            string htmlMessage = text9;
             string subjectString = Module1.MakeString(subject, subjectLen);
-            text9 = "";
-            string embeddedImageFileNames = text9;
-            string embeddedImageFileNames2 = text9;
             string textMessageString = Module1.MakeString(textMessage, textLen);
-            text9 = "";
-            string attachedFileNames = text9;
             errMsg = null;
-            int status = Module1._SendMail(serverHostString, userNameString, passwordString, SMTPPort, SMTPEnableSsl, SMTPForceCertChek, showErrorMessage, 0, text10, fromAddressString, toAddressString, replyToAddress, subjectString, embeddedImageFileNames, embeddedImageFileNames2, textMessageString, attachedFileNames, null, null, out errMsg);
+            int status = Module1._SendMail(serverHostString, userNameString, passwordString, SMTPPort, SMTPEnableSsl, SMTPForceCertChek, showErrorMessage, 0, "", fromAddressString, toAddressString, "", subjectString, "", "", textMessageString, "", null, null, out errMsg);
             Module1.ReturnError(status, errorMessage, errorMessageLen, errMsg);
             result = status;
         }
@@ -1501,15 +1453,10 @@ internal partial class Module1
         {
             toAddress = phoneNumberString + "@" + carrierString;
         }
-        string temp3 = "";
-        string text5 = "";
         string subjectString = new string(subject);
-        string temp5 = "";
-        string temp6 = "";
         string textMessageString = new string(textMessage);
-        string temp9 = "";
         errorMessage = null;
-        return _SendMail(serverHostString, userNameString, passwordString, SMTPPort, SMTPEnableSsl, 1, showErrorMessage, 0, temp3, fromAddressString, toAddress, text5, subjectString, temp5, temp6, textMessageString, temp9, null, null, out errorMessage);
+        return _SendMail(serverHostString, userNameString, passwordString, SMTPPort, SMTPEnableSsl, 1, showErrorMessage, 0, "", fromAddressString, toAddress, "", subjectString, "", "", textMessageString, "", null, null, out errorMessage);
     }
 
     internal static void AddException(StringBuilder sb, Exception ex)
