@@ -1543,62 +1543,56 @@ internal partial class Module1
 
     internal unsafe static int HttpUploadFilePW(sbyte* urlIn, sbyte* fileNameIn, sbyte* paramNameIn, sbyte* contentTypeIn, sbyte* otherParametersIn, sbyte* basicUserName, sbyte* basicPassword, sbyte* headersIn, uint responseOutStrLen, sbyte* responseOut)
     {
-        string text;
-        IntPtr ptr;
+        string response;
         int result;
         try
         {
             string endpoint = new string(urlIn);
-            string fileNameIn2 = new string(fileNameIn);
-            string paramNameIn2 = new string(paramNameIn);
+            string fileNameString = new string(fileNameIn);
+            string paramNameString = new string(paramNameIn);
             string contenttype = new string(contentTypeIn);
             string otherParameters = new string(otherParametersIn);
-            string text2 = new string(headersIn);
-            string text3 = new string(basicUserName);
-            string text4 = new string(basicPassword);
-            if (!string.IsNullOrEmpty(text3))
+            string headers = new string(headersIn);
+            string userName = new string(basicUserName);
+            string password = new string(basicPassword);
+            if (!string.IsNullOrEmpty(userName))
             {
-                if (!string.IsNullOrEmpty(text2))
+                if (!string.IsNullOrEmpty(headers))
                 {
-                    text2 = "|" + text2;
+                    headers = "|" + headers;
                 }
-                string text5 = Convert.ToBase64String(Encoding.UTF8.GetBytes(text3 + ":" + text4));
-                text2 = "Authorization|Basic " + text5 + text2;
+                string credentials = Convert.ToBase64String(Encoding.UTF8.GetBytes(userName + ":" + password));
+                headers = "Authorization|Basic " + credentials + headers;
             }
-            text = null;
-            text = Module1._HttpUploadFile(endpoint, fileNameIn2, paramNameIn2, contenttype, otherParameters, text2);
-            IntPtr zero = IntPtr.Zero;
-            int num = 0;
-            if (text.Length >= (int)responseOutStrLen)
+            response = Module1._HttpUploadFile(endpoint, fileNameString, paramNameString, contenttype, otherParameters, headers);
+            int fullLength = 0;
+            if (response.Length >= (int)responseOutStrLen)
             {
-                num = text.Length;
-                text = text.Substring(0, (int)responseOutStrLen - 1);
+                fullLength = response.Length;
+                response = response.Substring(0, (int)responseOutStrLen - 1);
             }
             else
             {
-                responseOutStrLen = (uint)text.Length;
+                responseOutStrLen = (uint)response.Length;
             }
-            IntPtr b = Marshal.StringToHGlobalAnsi(text);
-            ptr = b;
-            zero = b;
-            Module1.strcpy_s(responseOut, responseOutStrLen + 1U, (sbyte*)(void*)zero);
-            Marshal.FreeHGlobal(zero);
-            result = num;
+            IntPtr intPtr = Marshal.StringToHGlobalAnsi(response);
+            Module1.strcpy_s(responseOut, responseOutStrLen + 1U, (sbyte*)intPtr);
+            Marshal.FreeHGlobal(intPtr);
+            result = fullLength;
         }
         catch (Exception ex)
         {
-            string text6 = ex.ToString().Trim();
-            int num2 = text6.Length;
-            if (num2 >= (int)responseOutStrLen)
+            string message = ex.ToString().Trim();
+            if (message.Length >= (int)responseOutStrLen)
             {
-                text6 = text6.Substring(0, (int)responseOutStrLen - 1);
+                message = message.Substring(0, (int)responseOutStrLen - 1);
             }
             else
             {
-                responseOutStrLen = (uint)text6.Length;
+                responseOutStrLen = (uint)message.Length;
             }
-            IntPtr intPtr = Marshal.StringToHGlobalAnsi(text6);
-            Module1.strcpy_s(responseOut, responseOutStrLen + 1U, (sbyte*)(void*)intPtr);
+            IntPtr intPtr = Marshal.StringToHGlobalAnsi(message);
+            Module1.strcpy_s(responseOut, responseOutStrLen + 1U, (sbyte*)intPtr);
             Marshal.FreeHGlobal(intPtr);
             result = -1;
         }
@@ -1629,7 +1623,7 @@ internal partial class Module1
     internal unsafe static int MakeHttpWebRequestExtPW(sbyte* endpointIn, int methodIn, sbyte* postDataIn, sbyte* parametersIn, sbyte* contentTypeIn, sbyte* basicUserName, sbyte* basicPassword, sbyte* headersIn, uint responseOutStrLen, sbyte* responseOut)
     {
         string msg;
-        ValueType vtB = false;
+        ValueType disableCertificateValidation = false;
         try
         {
             string endpoint = new string(endpointIn);
@@ -1637,18 +1631,17 @@ internal partial class Module1
             string parameters = new string(parametersIn);
             string contenttype = new string(contentTypeIn);
             string headers = new string(headersIn);
-            string text = new string(basicUserName);
-            string text2 = new string(basicPassword);
-            if (!string.IsNullOrEmpty(text))
+            string userName = new string(basicUserName);
+            string password = new string(basicPassword);
+            if (!string.IsNullOrEmpty(userName))
             {
                 if (!string.IsNullOrEmpty(headers))
                 {
                     headers = "|" + headers;
                 }
-                string text3 = Convert.ToBase64String(Encoding.UTF8.GetBytes(text + ":" + text2));
-                headers = "Authorization|Basic " + text3 + headers;
+                string credentials = Convert.ToBase64String(Encoding.UTF8.GetBytes(userName + ":" + password));
+                headers = "Authorization|Basic " + credentials + headers;
             }
-            vtB = false;
             switch (methodIn)
             {
                 case 100:
@@ -1656,7 +1649,7 @@ internal partial class Module1
                 case 102:
                 case 103:
                 case 104:
-                    vtB = true;
+                    disableCertificateValidation = true;
                     break;
             }
             PridaRio.HttpVerb method;
@@ -1682,30 +1675,26 @@ internal partial class Module1
                     method = PridaRio.HttpVerb._GET_;
                     break;
             }
-            string text4 = null;
-            text4 = Module1._MakeHttpWebRequest(vtB, endpoint, method, postData, parameters, contenttype, headers, null);
-            IntPtr zero = IntPtr.Zero;
-            int num = 0;
-            if (text4.Length >= (int)responseOutStrLen)
+            string response = Module1._MakeHttpWebRequest(disableCertificateValidation, endpoint, method, postData, parameters, contenttype, headers, null);
+            int fullLength = 0;
+            if (response.Length >= (int)responseOutStrLen)
             {
-                num = text4.Length;
-                text4 = text4.Substring(0, (int)responseOutStrLen - 1);
+                fullLength = response.Length;
+                response = response.Substring(0, (int)responseOutStrLen - 1);
             }
             else
             {
-                responseOutStrLen = (uint)text4.Length;
+                responseOutStrLen = (uint)response.Length;
             }
-            IntPtr intPtr = Marshal.StringToHGlobalAnsi(text4);
-            zero = intPtr;
-            Module1.strcpy_s(responseOut, responseOutStrLen + 1U, (sbyte*)(void*)zero);
-            Marshal.FreeHGlobal(zero);
-            return num;
+            IntPtr intPtr = Marshal.StringToHGlobalAnsi(response);
+            Module1.strcpy_s(responseOut, responseOutStrLen + 1U, (sbyte*)intPtr);
+            Marshal.FreeHGlobal(intPtr);
+            return fullLength;
         }
         catch (ApplicationException ex)
         {
             msg = ex.Message;
-            int num2 = msg.Length;
-            if (num2 >= (int)responseOutStrLen)
+            if (msg.Length >= (int)responseOutStrLen)
             {
                 msg = msg.Substring(0, (int)responseOutStrLen - 1);
             }
@@ -1714,60 +1703,58 @@ internal partial class Module1
                 responseOutStrLen = (uint)msg.Length;
             }
             IntPtr intPtr = Marshal.StringToHGlobalAnsi(msg);
-            Module1.strcpy_s(responseOut, responseOutStrLen + 1U, (sbyte*)(void*)intPtr);
+            Module1.strcpy_s(responseOut, responseOutStrLen + 1U, (sbyte*)intPtr);
             Marshal.FreeHGlobal(intPtr);
             return -1;
         }
         catch (WebException exception)
         {
-            string text5;
+            string json;
             if (!string.IsNullOrEmpty(exception.Message))
             {
                 int statusNumber = (int)exception.Status;
-                text5 = "{" + string.Format("\"message\": \"{0}\", \"status\": \"{1}\", \"statusnumber\": {2}", HttpUtility.JavaScriptStringEncode(exception.Message), exception.Status.ToString(), statusNumber.ToString()) + "}";
+                json = "{" + string.Format("\"message\": \"{0}\", \"status\": \"{1}\", \"statusnumber\": {2}", HttpUtility.JavaScriptStringEncode(exception.Message), exception.Status.ToString(), statusNumber.ToString()) + "}";
             }
             else
             {
-                object[] expr = new object[4];
-                expr[0] = HttpUtility.JavaScriptStringEncode(exception.Message);
-                expr[1] = exception.Status.ToString();
-                expr[2] = ((int)exception.Status).ToString();
-                expr[3] = HttpUtility.JavaScriptStringEncode(exception.ToString().Trim());
-                text5 = "{" + string.Format("\"message\": \"{0}\", \"status\": \"{1}\", \"statusnumber\": {2}, \"exception\": \"{3}\"", expr) + "}";
+                object[] formatArgs = new object[4];
+                formatArgs[0] = HttpUtility.JavaScriptStringEncode(exception.Message);
+                formatArgs[1] = exception.Status.ToString();
+                formatArgs[2] = ((int)exception.Status).ToString();
+                formatArgs[3] = HttpUtility.JavaScriptStringEncode(exception.ToString().Trim());
+                json = "{" + string.Format("\"message\": \"{0}\", \"status\": \"{1}\", \"statusnumber\": {2}, \"exception\": \"{3}\"", formatArgs) + "}";
             }
-            int num3 = text5.Length;
-            if (num3 >= (int)responseOutStrLen)
+            if (json.Length >= (int)responseOutStrLen)
             {
-                text5 = text5.Substring(0, (int)responseOutStrLen - 1);
+                json = json.Substring(0, (int)responseOutStrLen - 1);
             }
             else
             {
-                responseOutStrLen = (uint)text5.Length;
+                responseOutStrLen = (uint)json.Length;
             }
-            IntPtr intPtr = Marshal.StringToHGlobalAnsi(text5);
-            Module1.strcpy_s(responseOut, responseOutStrLen + 1U, (sbyte*)(void*)intPtr);
+            IntPtr intPtr = Marshal.StringToHGlobalAnsi(json);
+            Module1.strcpy_s(responseOut, responseOutStrLen + 1U, (sbyte*)intPtr);
             Marshal.FreeHGlobal(intPtr);
             return -1;
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
-            object[] expr6 = new object[4];
-            expr6[0] = HttpUtility.JavaScriptStringEncode(ex2.Message);
-            expr6[1] = ex2.GetType().ToString();
-            expr6[2] = -1;
-            expr6[3] = HttpUtility.JavaScriptStringEncode(ex2.ToString().Trim());
-            string text6 = "{" + string.Format("\"message\": \"{0}\", \"status\": \"{1}\", \"statusnumber\": {2}, \"exception\": \"{3}\"", expr6) + "}";
-            int num4 = text6.Length;
-            if (num4 >= (int)responseOutStrLen)
+            object[] formatArgs = new object[4];
+            formatArgs[0] = HttpUtility.JavaScriptStringEncode(ex.Message);
+            formatArgs[1] = ex.GetType().ToString();
+            formatArgs[2] = -1;
+            formatArgs[3] = HttpUtility.JavaScriptStringEncode(ex.ToString().Trim());
+            string json = "{" + string.Format("\"message\": \"{0}\", \"status\": \"{1}\", \"statusnumber\": {2}, \"exception\": \"{3}\"", formatArgs) + "}";
+            if (json.Length >= (int)responseOutStrLen)
             {
-                text6 = text6.Substring(0, (int)responseOutStrLen - 1);
+                json = json.Substring(0, (int)responseOutStrLen - 1);
             }
             else
             {
-                responseOutStrLen = (uint)text6.Length;
+                responseOutStrLen = (uint)json.Length;
             }
-            IntPtr intPtr = Marshal.StringToHGlobalAnsi(text6);
-            Module1.strcpy_s(responseOut, responseOutStrLen + 1U, (sbyte*)(void*)intPtr);
+            IntPtr intPtr = Marshal.StringToHGlobalAnsi(json);
+            Module1.strcpy_s(responseOut, responseOutStrLen + 1U, (sbyte*)intPtr);
             Marshal.FreeHGlobal(intPtr);
             return -1;
         }
@@ -1776,27 +1763,26 @@ internal partial class Module1
     internal unsafe static int MakeHttpWebRequestToFileExtPW(sbyte* endpointIn, int methodIn, sbyte* postDataIn, sbyte* parametersIn, sbyte* contentTypeIn, sbyte* basicUserName, sbyte* basicPassword, sbyte* headersIn, uint errorOutStrLen, sbyte* errorOutStr, sbyte* outputFilename)
     {
         string msg;
-        ValueType vtB = false;
+        ValueType disableCertificateValidation = false;
         try
         {
             string endpoint = new string(endpointIn);
             string postData = new string(postDataIn);
             string parameters = new string(parametersIn);
             string contenttype = new string(contentTypeIn);
-            string text = new string(headersIn);
+            string headers = new string(headersIn);
             string outputFileName = new string(outputFilename);
-            string text2 = new string(basicUserName);
-            string text3 = new string(basicPassword);
-            if (!string.IsNullOrEmpty(text2))
+            string userName = new string(basicUserName);
+            string password = new string(basicPassword);
+            if (!string.IsNullOrEmpty(userName))
             {
-                if (!string.IsNullOrEmpty(text))
+                if (!string.IsNullOrEmpty(headers))
                 {
-                    text = "|" + text;
+                    headers = "|" + headers;
                 }
-                string text4 = Convert.ToBase64String(Encoding.UTF8.GetBytes(text2 + ":" + text3));
-                text = "Authorization|Basic " + text4 + text;
+                string credentials = Convert.ToBase64String(Encoding.UTF8.GetBytes(userName + ":" + password));
+                headers = "Authorization|Basic " + credentials + headers;
             }
-            vtB = false;
             switch (methodIn)
             {
                 case 100:
@@ -1804,7 +1790,7 @@ internal partial class Module1
                 case 102:
                 case 103:
                 case 104:
-                    vtB = true;
+                    disableCertificateValidation = true;
                     break;
             }
             PridaRio.HttpVerb method;
@@ -1830,14 +1816,13 @@ internal partial class Module1
                     method = PridaRio.HttpVerb._GET_;
                     break;
             }
-            Module1._MakeHttpWebRequest(vtB, endpoint, method, postData, parameters, contenttype, text, outputFileName);
+            Module1._MakeHttpWebRequest(disableCertificateValidation, endpoint, method, postData, parameters, contenttype, headers, outputFileName);
             return 0;
         }
         catch (ApplicationException ex)
         {
             msg = ex.Message;
-            int num = msg.Length;
-            if (num >= (int)errorOutStrLen)
+            if (msg.Length >= (int)errorOutStrLen)
             {
                 msg = msg.Substring(0, (int)errorOutStrLen - 1);
             }
@@ -1846,61 +1831,59 @@ internal partial class Module1
                 errorOutStrLen = (uint)msg.Length;
             }
             IntPtr intPtr = Marshal.StringToHGlobalAnsi(msg);
-            Module1.strcpy_s(errorOutStr, errorOutStrLen + 1U, (sbyte*)(void*)intPtr);
+            Module1.strcpy_s(errorOutStr, errorOutStrLen + 1U, (sbyte*)intPtr);
             Marshal.FreeHGlobal(intPtr);
             return -1;
         }
         catch (WebException exception)
         {
-            string text5;
+            string json;
             if (!string.IsNullOrEmpty(exception.Message))
             {
                 int statusNumber = (int)exception.Status;
-                text5 = "{" + string.Format("\"message\": \"{0}\", \"status\": \"{1}\", \"statusnumber\": {2}", HttpUtility.JavaScriptStringEncode(exception.Message), exception.Status.ToString(), statusNumber.ToString()) + "}";
+                json = "{" + string.Format("\"message\": \"{0}\", \"status\": \"{1}\", \"statusnumber\": {2}", HttpUtility.JavaScriptStringEncode(exception.Message), exception.Status.ToString(), statusNumber.ToString()) + "}";
             }
             else
             {
-                object[] expr3 = new object[4];
-                expr3[0] = HttpUtility.JavaScriptStringEncode(exception.Message);
-                expr3[1] = exception.Status.ToString();
-                expr3[2] = ((int)exception.Status).ToString();
-                expr3[3] = HttpUtility.JavaScriptStringEncode(exception.ToString().Trim());
-                text5 = "{" + string.Format("\"message\": \"{0}\", \"status\": \"{1}\", \"statusnumber\": {2}, \"exception\": \"{3}\"", expr3) + "}";
+                object[] formatArgs = new object[4];
+                formatArgs[0] = HttpUtility.JavaScriptStringEncode(exception.Message);
+                formatArgs[1] = exception.Status.ToString();
+                formatArgs[2] = ((int)exception.Status).ToString();
+                formatArgs[3] = HttpUtility.JavaScriptStringEncode(exception.ToString().Trim());
+                json = "{" + string.Format("\"message\": \"{0}\", \"status\": \"{1}\", \"statusnumber\": {2}, \"exception\": \"{3}\"", formatArgs) + "}";
             }
-            int num2 = text5.Length;
-            if (num2 >= (int)errorOutStrLen)
+            if (json.Length >= (int)errorOutStrLen)
             {
-                text5 = text5.Substring(0, (int)errorOutStrLen - 1);
+                json = json.Substring(0, (int)errorOutStrLen - 1);
             }
             else
             {
-                errorOutStrLen = (uint)text5.Length;
+                errorOutStrLen = (uint)json.Length;
             }
-            IntPtr intPtr2 = Marshal.StringToHGlobalAnsi(text5);
-            Module1.strcpy_s(errorOutStr, errorOutStrLen + 1U, (sbyte*)(void*)intPtr2);
-            Marshal.FreeHGlobal(intPtr2);
+            IntPtr intPtr = Marshal.StringToHGlobalAnsi(json);
+            Module1.strcpy_s(errorOutStr, errorOutStrLen + 1U, (sbyte*)intPtr);
+            Marshal.FreeHGlobal(intPtr);
             return -1;
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
-            object[] expr4 = new object[4];
-            expr4[0] = HttpUtility.JavaScriptStringEncode(ex2.Message);
-            expr4[1] = ex2.GetType().ToString();
-            expr4[2] = -1;
-            expr4[3] = HttpUtility.JavaScriptStringEncode(ex2.ToString().Trim());
-            string text6 = "{" + string.Format("\"message\": \"{0}\", \"status\": \"{1}\", \"statusnumber\": {2}, \"exception\": \"{3}\"", expr4) + "}";
-            int num3 = text6.Length;
-            if (num3 >= (int)errorOutStrLen)
+            object[] formatArgs = new object[4];
+            formatArgs[0] = HttpUtility.JavaScriptStringEncode(ex.Message);
+            formatArgs[1] = ex.GetType().ToString();
+            formatArgs[2] = -1;
+            formatArgs[3] = HttpUtility.JavaScriptStringEncode(ex.ToString().Trim());
+            string json = "{" + string.Format("\"message\": \"{0}\", \"status\": \"{1}\", \"statusnumber\": {2}, \"exception\": \"{3}\"", formatArgs) + "}";
+            if (json.Length >= (int)errorOutStrLen)
             {
-                text6 = text6.Substring(0, (int)errorOutStrLen - 1);
+                json = json.Substring(0, (int)errorOutStrLen - 1);
             }
             else
             {
-                errorOutStrLen = (uint)text6.Length;
+                errorOutStrLen = (uint)json.Length;
             }
-            IntPtr intPtr3 = Marshal.StringToHGlobalAnsi(text6);
-            Module1.strcpy_s(errorOutStr, errorOutStrLen + 1U, (sbyte*)(void*)intPtr3);
-            Marshal.FreeHGlobal(intPtr3);
+            IntPtr intPtr = Marshal.StringToHGlobalAnsi(json);
+            Module1.strcpy_s(errorOutStr, errorOutStrLen + 1U, (sbyte*)intPtr);
+            Marshal.FreeHGlobal(intPtr);
             return -1;
         }
     }
