@@ -1912,10 +1912,9 @@ internal partial class Module1
             if (imageRes >= 120)
             {
                 width = (int)((double)(float)(width * imageRes) / (double)horizontalResolution);
-                float num = imageRes;
-                horizontalResolution = num;
+                horizontalResolution = imageRes;
                 height = (int)((double)(float)(height * imageRes) / (double)verticalResolution);
-                verticalResolution = num;
+                verticalResolution = imageRes;
             }
             if (fileNameInString.EndsWith(".ico", StringComparison.OrdinalIgnoreCase))
             {
@@ -1929,8 +1928,7 @@ internal partial class Module1
             using Graphics graphics = Graphics.FromImage(bitmap);
             if (image.GetType().ToString() == "System.Drawing.Imaging.Metafile")
             {
-                Color color = Color.White;
-                graphics.Clear(color);
+                graphics.Clear(Color.White);
             }
             graphics.DrawImage(image, 0, 0, width, height);
             bitmap.Save(fileNameOutString, System.Drawing.Imaging.ImageFormat.Png);
@@ -2017,23 +2015,23 @@ internal partial class Module1
         }
         else
         {
-            string text = new string(strNameIn, 0, inLen);
-            string text2 = new string(strNameOut, 0, outLen);
-            if (File.Exists(text))
+            string fileNameInString = new string(strNameIn, 0, inLen);
+            string fileNameOutString = new string(strNameOut, 0, outLen);
+            if (File.Exists(fileNameInString))
             {
-                using FileStream stream = new FileStream(text, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                using FileStream stream = new FileStream(fileNameInString, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 using Image image = Image.FromStream(stream);
                 int width = image.Width;
                 if (pixelsWidth > 0 && pixelsWidth < width)
                 {
                     Image.GetThumbnailImageAbort thumbnailImageAbort = new Image.GetThumbnailImageAbort(Module1.thumbnailCallback);
-                    int num = image.Height * pixelsWidth / width;
-                    using Image image2 = image.GetThumbnailImage(pixelsWidth, num, thumbnailImageAbort, IntPtr.Zero);
-                    image2.Save(text2);
+                    int height = image.Height * pixelsWidth / width;
+                    using Image thumbnail = image.GetThumbnailImage(pixelsWidth, height, thumbnailImageAbort, IntPtr.Zero);
+                    thumbnail.Save(fileNameOutString);
                 }
                 else
                 {
-                    image.Save(text2);
+                    image.Save(fileNameOutString);
                 }
                 stream.Close();
                 result = 0;
@@ -2059,23 +2057,23 @@ internal partial class Module1
         }
         else
         {
-            string text = new string(strNameIn, 0, inLen);
-            string text2 = new string(strNameOut, 0, outLen);
-            if (File.Exists(text))
+            string fileNameInString = new string(strNameIn, 0, inLen);
+            string fileNameOutString = new string(strNameOut, 0, outLen);
+            if (File.Exists(fileNameInString))
             {
-                using FileStream stream = new FileStream(text, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                using FileStream stream = new FileStream(fileNameInString, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 using Image image = Image.FromStream(stream);
                 if (percentage >= 1 && percentage <= 99)
                 {
                     Image.GetThumbnailImageAbort thumbnailImageAbort = new Image.GetThumbnailImageAbort(Module1.thumbnailCallback);
                     int width = image.Width * percentage / 100;
                     int height = image.Height * percentage / 100;
-                    using Image image2 = image.GetThumbnailImage(width, height, thumbnailImageAbort, IntPtr.Zero);
-                    image2.Save(text2);
+                    using Image thumbnail = image.GetThumbnailImage(width, height, thumbnailImageAbort, IntPtr.Zero);
+                    thumbnail.Save(fileNameOutString);
                 }
                 else
                 {
-                    image.Save(text2);
+                    image.Save(fileNameOutString);
                 }
                 stream.Close();
                 result = 0;
@@ -2102,11 +2100,11 @@ internal partial class Module1
         else
         {
             RotateFlipType rotateFlipType;
-            string text = new string(strNameIn, 0, inLen);
-            string text2 = new string(strNameOut, 0, outLen);
-            if (File.Exists(text))
+            string fileNameInString = new string(strNameIn, 0, inLen);
+            string fileNameOutString = new string(strNameOut, 0, outLen);
+            if (File.Exists(fileNameInString))
             {
-                using FileStream stream = new FileStream(text, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                using FileStream stream = new FileStream(fileNameInString, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 using Image image = Image.FromStream(stream);
                 rotateFlipType = RotateFlipType.RotateNoneFlipNone;
                 if (_RotateFlipType == 1)
@@ -2139,47 +2137,38 @@ internal partial class Module1
                 }
                 else if (_RotateFlipType == 8)
                 {
-                    rotateFlipType = RotateFlipType.Rotate180FlipX;
+                    rotateFlipType = RotateFlipType.RotateNoneFlipY;
                 }
                 else if (_RotateFlipType == 9)
                 {
-                    rotateFlipType = RotateFlipType.Rotate270FlipX;
+                    rotateFlipType = RotateFlipType.Rotate90FlipY;
                 }
                 else if (_RotateFlipType == 10)
                 {
-                    rotateFlipType = RotateFlipType.RotateNoneFlipX;
+                    rotateFlipType = RotateFlipType.Rotate180FlipY;
                 }
                 else if (_RotateFlipType == 11)
                 {
-                    rotateFlipType = RotateFlipType.Rotate90FlipX;
+                    rotateFlipType = RotateFlipType.Rotate270FlipY;
                 }
                 else if (_RotateFlipType == 12)
                 {
-                    rotateFlipType = RotateFlipType.Rotate180FlipNone;
+                    rotateFlipType = RotateFlipType.RotateNoneFlipXY;
                 }
                 else if (_RotateFlipType == 13)
                 {
-                    rotateFlipType = RotateFlipType.Rotate270FlipNone;
+                    rotateFlipType = RotateFlipType.Rotate90FlipXY;
                 }
                 else if (_RotateFlipType == 14)
                 {
-                    rotateFlipType = RotateFlipType.RotateNoneFlipNone;
+                    rotateFlipType = RotateFlipType.Rotate180FlipXY;
                 }
-                else
+                else if (_RotateFlipType == 15)
                 {
-                    RotateFlipType rotateFlipType2;
-                    if (_RotateFlipType != 15)
-                    {
-                        rotateFlipType2 = rotateFlipType;
-                    }
-                    else
-                    {
-                        rotateFlipType2 = RotateFlipType.Rotate90FlipNone;
-                    }
-                    rotateFlipType = rotateFlipType2;
+                    rotateFlipType = RotateFlipType.Rotate270FlipXY;
                 }
                 image.RotateFlip(rotateFlipType);
-                image.Save(text2);
+                image.Save(fileNameOutString);
                 stream.Close();
                 result = 0;
             }
