@@ -1496,9 +1496,9 @@ internal partial class Module1
     /// Writes text into the host's fixed-length buffer: ANSI bytes cut to length, the rest filled
     /// with spaces.
     /// </summary>
-    internal unsafe static void ReturnError(int num, sbyte* buffer, int length, string text)
+    internal unsafe static void ReturnError(int status, sbyte* buffer, int length, string text)
     {
-        if (num != 0 && buffer != null)
+        if (status != 0 && buffer != null)
         {
             byte[] bytes = Encoding.Default.GetBytes(text ?? "");
             for (int i = 0; i < length; i++)
@@ -1508,9 +1508,9 @@ internal partial class Module1
         }
     }
 
-    internal unsafe static void CopyString(sbyte* errMessage, int errMessageLen, string errMsg)
+    internal unsafe static void CopyString(sbyte* buffer, int length, string text)
     {
-        Module1.ReturnError(1, errMessage, errMessageLen, errMsg);
+        Module1.ReturnError(1, buffer, length, text);
     }
 
     internal static void ShowErrorMessage(int showErrorMessage, string errMsg, string titleMsg)
