@@ -65,13 +65,13 @@ namespace QualaBex
                     if (this.folders.MoveNext())
                     {
                         FileInfo fileInfo = new FileInfo();
-                        string text = this.folders.Current;
-                        fileInfo.name = text;
+                        string prefix = this.folders.Current;
+                        fileInfo.name = prefix;
                         // Folder prefixes end in the delimiter; trimming it and the parent prefix
                         // leaves only the child name, e.g. "a/b/c/" under "a/b/" gives "c". The
                         // prefix is the one requested: a server may leave an empty one out of its
                         // answer.
-                        if (text.EndsWith("/"))
+                        if (prefix.EndsWith("/"))
                         {
                             fileInfo.name = fileInfo.name.Substring(0, fileInfo.name.Length - 1);
                         }
@@ -91,17 +91,16 @@ namespace QualaBex
                     if (!this.objects.Current.Key.EndsWith("/"))
                     {
                         S3Object s3Object = this.objects.Current;
-                        FileInfo fileInfo2 = new FileInfo();
-                        fileInfo2.name = s3Object.Key;
-                        if (fileInfo2.name.StartsWith(this.parentFolder))
+                        FileInfo fileInfo = new FileInfo();
+                        fileInfo.name = s3Object.Key;
+                        if (fileInfo.name.StartsWith(this.parentFolder))
                         {
-                            fileInfo2.name = fileInfo2.name.Substring(this.parentFolder.Length);
+                            fileInfo.name = fileInfo.name.Substring(this.parentFolder.Length);
                         }
-                        fileInfo2.isFolder = false;
-                        DateTime lastModified = s3Object.LastModified;
-                        fileInfo2.lastModified = lastModified;
-                        fileInfo2.size = s3Object.Size;
-                        return fileInfo2;
+                        fileInfo.isFolder = false;
+                        fileInfo.lastModified = s3Object.LastModified;
+                        fileInfo.size = s3Object.Size;
+                        return fileInfo;
                     }
                 }
                 // A null NextMarker is taken to mean the last page.
@@ -170,8 +169,7 @@ namespace QualaBex
             listObjectsRequest.Prefix = this.parentFolder;
             listObjectsRequest.Delimiter = "/";
             // A zero howMany requests a 1000-key page.
-            int num = (howMany == 0) ? 1000 : howMany;
-            listObjectsRequest.MaxKeys = num;
+            listObjectsRequest.MaxKeys = (howMany == 0) ? 1000 : howMany;
             if (nextFile != null)
             {
                 listObjectsRequest.Marker = nextFile;

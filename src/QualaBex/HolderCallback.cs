@@ -4,7 +4,7 @@ namespace QualaBex
 {
   internal partial class HolderCallback: IDisposable
   {
-    private IAwsStorage iface;
+    private IAwsStorage storage;
     /// <summary>
     /// Raw pointers from the caller; they stay valid only as long as the caller keeps them alive.
     /// </summary>
@@ -12,18 +12,18 @@ namespace QualaBex
     private unsafe delegate* <void *, Exception, void> exCallback;
     private unsafe void* exSender;
 
-    public HolderCallback(IAwsStorage iface)
+    public HolderCallback(IAwsStorage storage)
     {
-      this.iface = iface;
+      this.storage = storage;
       // Subscribing keeps this object referenced by the storage until Dispose removes the handler.
-      this.iface.TransferProgress += OnTransferProgress;
+      this.storage.TransferProgress += OnTransferProgress;
     }
 
-    protected virtual void Dispose(bool extraDispose)
+    protected virtual void Dispose(bool disposing)
     {
-      if (extraDispose)
+      if (disposing)
       {
-        iface.TransferProgress -= OnTransferProgress;
+        storage.TransferProgress -= OnTransferProgress;
       }
     }
 

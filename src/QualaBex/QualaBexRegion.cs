@@ -36,24 +36,24 @@ namespace QualaBex
                 QualaBexRegion.specialUrls = new Dictionary<string, QualaBexRegion.ServerInfo>();
                 // If this key is absent, no overrides exist and every location falls through to
                 // the built-in host names.
-                RegistryKey registryKey = Registry.LocalMachine.OpenSubKey("Software\\DorbeVo\\AWS\\Regions");
-                if (registryKey != null)
+                RegistryKey regionsKey = Registry.LocalMachine.OpenSubKey("Software\\DorbeVo\\AWS\\Regions");
+                if (regionsKey != null)
                 {
-                    string[] subKeyNames = registryKey.GetSubKeyNames();
+                    string[] subKeyNames = regionsKey.GetSubKeyNames();
                     for (int i = 0; i < subKeyNames.Length; i++)
                     {
-                        string text = subKeyNames[i];
+                        string serverName = subKeyNames[i];
                         QualaBexRegion.ServerInfo serverInfo = new QualaBexRegion.ServerInfo();
-                        RegistryKey registryKey2 = registryKey.OpenSubKey(text);
-                        serverInfo.serverName = text;
+                        RegistryKey serverKey = regionsKey.OpenSubKey(serverName);
+                        serverInfo.serverName = serverName;
                         // The subkey's default value becomes the display name; the name of the
                         // subkey itself is the dictionary key.
-                        serverInfo.displayName = (string)registryKey2.GetValue(null);
-                        serverInfo.url = (string)registryKey2.GetValue("URL");
-                        QualaBexRegion.specialUrls.Add(text, serverInfo);
-                        registryKey2.Close();
+                        serverInfo.displayName = (string)serverKey.GetValue(null);
+                        serverInfo.url = (string)serverKey.GetValue("URL");
+                        QualaBexRegion.specialUrls.Add(serverName, serverInfo);
+                        serverKey.Close();
                     }
-                    registryKey.Close();
+                    regionsKey.Close();
                 }
                 QualaBexRegion.iterator = QualaBexRegion.specialUrls.GetEnumerator();
             }

@@ -183,7 +183,6 @@ namespace QualaBex
       string        thisRegion;
       KeyValuePair<AmazonS3Client, string> current;
 
-      current = new KeyValuePair<AmazonS3Client, string>();
       // On a cache miss the location lookup goes through containerListClient, whose region is
       // fixed, and the bucket's own regional client is then chosen from the answer.
       if (!clients.TryGetValue(bucket, out current))
@@ -295,13 +294,11 @@ namespace QualaBex
         // throws.
         if (string.IsNullOrEmpty(value))
         {
-          DateTime? nothing = null;
-          request.Headers.Expires = nothing;
+          request.Headers.Expires = null;
         }
         else
         {
-          DateTime? temp = Convert.ToDateTime(value);
-          request.Headers.Expires = temp;
+          request.Headers.Expires = Convert.ToDateTime(value);
         }
         return true;
       }
@@ -331,7 +328,6 @@ namespace QualaBex
       CopyObjectRequest request;
       GetObjectMetadataRequest readRequest;
       GetObjectMetadataResponse readResponse;
-      string key;
       GetACLRequest aclRequest;
       GetACLResponse aclResponse;
 
@@ -353,12 +349,10 @@ namespace QualaBex
       request.Headers.ContentEncoding = readResponse.Headers.ContentEncoding;
       request.Headers.ContentMD5 = readResponse.Headers.ContentMD5;
       request.Headers.ContentType = readResponse.Headers.ContentType;
-      DateTime? readEx = readResponse.Expires;
-      request.Headers.Expires = readEx;
+      request.Headers.Expires = readResponse.Expires;
 
-      foreach (string iter in readResponse.Metadata.Keys)
+      foreach (string key in readResponse.Metadata.Keys)
       {
-        key = iter;
         // Skipping the removed key here is how RemoveMetaData deletes user metadata.
         if (key != keyToRemove)
         {
@@ -400,7 +394,7 @@ namespace QualaBex
       containerListClient = new AmazonS3Client(key, secretKey, Amazon.RegionEndpoint.USWest1);  // Region doesn't mean anything for this call to list containers
       try
       {
-        var response = containerListClient.ListBuckets();  // Try to list the buckets to validate credentials
+        containerListClient.ListBuckets();  // Try to list the buckets to validate credentials
       }
       catch (AmazonS3Exception e)
       {
@@ -414,9 +408,9 @@ namespace QualaBex
       }
     }
 
-    protected virtual void Dispose(bool extraDispose)
+    protected virtual void Dispose(bool disposing)
     {
-      if (extraDispose)
+      if (disposing)
       {
         foreach (IDisposable connection in connections.Values)
         {
@@ -464,14 +458,13 @@ namespace QualaBex
 
     public virtual int CreateContainer(string container, string region)
     {
-      PutBucketResponse response;
       KeyValuePair<AmazonS3Client, string> current;
       // Uses the given region directly, since the bucket does not exist yet to be located.
       AmazonS3Client thisClient = GetClient(region);
       PutBucketRequest request = new PutBucketRequest();
       request.BucketName = container;
       // A refused request leaves the region's shared client open for its other buckets.
-      response = thisClient.PutBucket(request);
+      thisClient.PutBucket(request);
       current = new KeyValuePair<AmazonS3Client, string>(thisClient, region);
       // Caches the new bucket so later calls skip the location lookup; this throws if the name
       // is already cached.
@@ -482,14 +475,13 @@ namespace QualaBex
     public virtual int DeleteContainer(string container)
     {
       DeleteBucketRequest request;
-      DeleteBucketResponse response;
 
       SetClient(container);
 
       request = new DeleteBucketRequest();
       request.BucketName = container;
 
-      response = client.DeleteBucket(request);
+      client.DeleteBucket(request);
 
       return 0;
     }
@@ -503,7 +495,6 @@ namespace QualaBex
     public virtual int CreateFolder(string container, string folder)
     {
       PutObjectRequest request;
-      PutObjectResponse response;
 
       // Folders are zero-length objects whose key ends in a slash.
       if (!folder.EndsWith("/"))
@@ -518,7 +509,7 @@ namespace QualaBex
       request.ServerSideEncryptionMethod = ServerSideEncryptionMethod.None;
       request.Key = folder;
       request.ContentBody = string.Empty;
-      response = client.PutObject(request);
+      client.PutObject(request);
 
       return 0;
     }
@@ -541,7 +532,7 @@ namespace QualaBex
       request.BucketName = container;
       request.Key = fileName;
 
-      var response = client.DeleteObject (request);
+      client.DeleteObject (request);
 
       return 0;
     }
@@ -652,11 +643,11 @@ namespace QualaBex
       {
         // User metadata keys are matched ignoring case; an unknown key leaves value null and still
         // returns 0.
-        foreach (string username in response.Metadata.Keys)
+        foreach (string metaDataKey in response.Metadata.Keys)
         {
-          if (username.Equals(key, StringComparison.OrdinalIgnoreCase))
+          if (metaDataKey.Equals(key, StringComparison.OrdinalIgnoreCase))
           {
-            value = response.Metadata[username];
+            value = response.Metadata[metaDataKey];
             break;
           }
         }
@@ -745,12 +736,9 @@ namespace QualaBex
       request.BucketName = container;
       request.Key = file;
 
-      DateTime tempDate;
-
       // Local time plus the given offsets, e.g. 1 day, 2 hours, 0 minutes gives a link valid for
       // 26 hours.
-      tempDate = DateTime.Now.AddDays (days).AddHours (hours).AddMinutes (minutes);
-      request.Expires = tempDate;
+      request.Expires = DateTime.Now.AddDays (days).AddHours (hours).AddMinutes (minutes);
       request.Protocol = Protocol.HTTPS;
       return client.GetPreSignedURL(request);
     }
@@ -783,9 +771,9 @@ namespace QualaBex
       {
         // Making public keeps every existing grant and adds public read.
         putRequest.AccessControlList = getResponse.AccessControlList;
-        S3Grantee grantee1 = new S3Grantee();
-        grantee1.URI = "http://acs.amazonaws.com/groups/global/AllUsers";
-        putRequest.AccessControlList.AddGrant(grantee1, S3Permission.READ);
+        S3Grantee allUsers = new S3Grantee();
+        allUsers.URI = "http://acs.amazonaws.com/groups/global/AllUsers";
+        putRequest.AccessControlList.AddGrant(allUsers, S3Permission.READ);
       }
       else
       {
