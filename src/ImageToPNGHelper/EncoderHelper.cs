@@ -52,14 +52,14 @@ namespace ImageToPNGHelper
 				if ( _interlacedEncoder == null )
 				{
 					// Despite the property name, this requests non-interlaced output.
-					EncoderParameter _1 = new EncoderParameter( System.Drawing.Imaging.Encoder.ScanMethod, (short)System.Drawing.Imaging.EncoderValue.ScanMethodNonInterlaced );
+					EncoderParameter _scanMethod = new EncoderParameter( System.Drawing.Imaging.Encoder.ScanMethod, (short)System.Drawing.Imaging.EncoderValue.ScanMethodNonInterlaced );
 					// Color depth is a long value, as GDI+ expects for this parameter.
-					EncoderParameter _2 = new EncoderParameter( System.Drawing.Imaging.Encoder.ColorDepth, 2L );
+					EncoderParameter _colorDepth = new EncoderParameter( System.Drawing.Imaging.Encoder.ColorDepth, 2L );
 					// Built once and shared by all callers, so callers must not change or dispose
 					// it.
 					_interlacedEncoder = new EncoderParameters( 2 );
-					_interlacedEncoder.Param[ 0 ] = _1;
-					_interlacedEncoder.Param[ 1 ] = _2;
+					_interlacedEncoder.Param[ 0 ] = _scanMethod;
+					_interlacedEncoder.Param[ 1 ] = _colorDepth;
 				}
 				return _interlacedEncoder;
 			}
