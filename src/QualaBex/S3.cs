@@ -753,43 +753,43 @@ namespace QualaBex
 
     public virtual int AllowPublicAccess(string container, string file, bool setPublic)
     {
-      PutACLRequest putRequest;
-      GetACLRequest getRequest;
-      GetACLResponse getResponse;
+      PutACLRequest putAclRequest;
+      GetACLRequest getAclRequest;
+      GetACLResponse getAclResponse;
 
       SetClient(container);
-      getRequest = new GetACLRequest();
-      getRequest.BucketName = container;
-      getRequest.Key = file;
+      getAclRequest = new GetACLRequest();
+      getAclRequest.BucketName = container;
+      getAclRequest.Key = file;
 
-      getResponse = client.GetACL(getRequest);
-      putRequest = new PutACLRequest();
-      putRequest.BucketName = container;
-      putRequest.Key = file;
+      getAclResponse = client.GetACL(getAclRequest);
+      putAclRequest = new PutACLRequest();
+      putAclRequest.BucketName = container;
+      putAclRequest.Key = file;
 
       if (setPublic)
       {
         // Making public keeps every existing grant and adds public read.
-        putRequest.AccessControlList = getResponse.AccessControlList;
+        putAclRequest.AccessControlList = getAclResponse.AccessControlList;
         S3Grantee allUsers = new S3Grantee();
         allUsers.URI = "http://acs.amazonaws.com/groups/global/AllUsers";
-        putRequest.AccessControlList.AddGrant(allUsers, S3Permission.READ);
+        putAclRequest.AccessControlList.AddGrant(allUsers, S3Permission.READ);
       }
       else
       {
         // Removing access rebuilds the list with the same owner and every grant except the public
         // ones.
-        putRequest.AccessControlList = new S3AccessControlList();
-        putRequest.AccessControlList.Owner = getResponse.AccessControlList.Owner;
-        foreach (S3Grant grant in getResponse.AccessControlList.Grants)
+        putAclRequest.AccessControlList = new S3AccessControlList();
+        putAclRequest.AccessControlList.Owner = getAclResponse.AccessControlList.Owner;
+        foreach (S3Grant grant in getAclResponse.AccessControlList.Grants)
         {
           if (!IsPublicAccess (grant))
           {
-            putRequest.AccessControlList.AddGrant(grant.Grantee, grant.Permission);
+            putAclRequest.AccessControlList.AddGrant(grant.Grantee, grant.Permission);
           }
         }
       }
-      client.PutACL(putRequest);
+      client.PutACL(putAclRequest);
       return 0;
     }
 
